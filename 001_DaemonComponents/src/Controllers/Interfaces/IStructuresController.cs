@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using Common.Persistence.Interfaces;
+using Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
+
+namespace DaemonComponents.Controllers.Interfaces
+{
+    public interface IStructuresController
+    {
+        List<StructureSerialization> GetInitData(IQueryExecutor queryExecutor);
+    }
+}

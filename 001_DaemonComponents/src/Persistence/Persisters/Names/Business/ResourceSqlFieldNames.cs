@@ -1,0 +1,22 @@
+namespace DaemonComponents.Persistence.Persisters.Names.Business
+{
+    /// <summary>
+    /// Column names for the resources table.
+    /// </summary>
+    public static class ResourceSqlFieldNames
+    {
+        public const string TableName = "resources";
+        public const string LocalUrn = "local_urn";
+        public const string GlobalUrn = "global_urn";
+        public const string Type = "type";
+        public const string Title = "title";
+        public const string LocalCreatedAt = "local_created_at";
+        public const string LocalUpdatedAt = "local_updated_at";
+        public const string GlobalCreatedAt = "global_created_at";
+        /// <summary>
+        /// This constant names the same column as GlobalCreatedAt, so writing the update time
+        /// overwrites the creation time.
+        /// </summary>
+        public const string GlobalUpdatedAt = "global_created_at";
+    }
+}

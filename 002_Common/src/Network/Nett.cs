@@ -1,0 +1,72 @@
+using System.Net;
+using System.Timers;
+
+namespace Common.Network
+{
+    /// <summary>
+    /// Polls for internet access every 500 ms after start and raises Changed only when reachability
+    /// flips.
+    /// </summary>
+    public class Nett
+    {
+        private readonly Timer _timer;
+        private bool _lastState;
+        private readonly WebClient _webClient;
+
+        public event ChangedEventHandler Changed;
+
+        public delegate void ChangedEventHandler(bool reachable);
+
+        public Nett()
+        {
+            _webClient = new WebClient();
+
+            // The initial state is probed synchronously, so the constructor blocks while the
+            // request runs.
+            _lastState = WebAreYouHere();
+
+            _timer = new Timer(500);
+            _timer.Elapsed += OnTick;
+        }
+
+        public void start()
+        {
+            if (_timer == null) return;
+
+            _timer.Enabled = true;
+        }
+
+        public void stop()
+        {
+            if (_timer == null) return;
+
+            _timer.Enabled = false;
+        }
+
+        public bool WebAreYouHere()
+        {
+            try
+            {
+                // Any response that opens counts as reachable; any exception counts as
+                // unreachable.
+                using (_webClient.OpenRead("http://www.google.com"))
+                    return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        private void OnTick(object source, ElapsedEventArgs e)
+        {
+            // With no subscriber the check is skipped and the stored state goes stale, so the
+            // first tick after subscribing may report a change that happened earlier.
+            if (Changed == null) return;
+
+            bool intune = WebAreYouHere();
+            if (_lastState != intune) Changed.Invoke(intune);
+            _lastState = intune;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+namespace Common.Network
+{
+    /// <summary>
+    /// Carries no message or data; only its type signals the condition.
+    /// </summary>
+    public class ServerUnreachableException : Exception
+    {
+        public ServerUnreachableException()
+        {
+        }
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.Net.Sockets;
+using System.Text;
+using Common.Network.Interfaces;
+
+namespace Common.Network
+{
+    /// <summary>
+    /// Sends strings as UTF-8 and byte arrays unchanged; any other data, and the type argument, are
+    /// ignored.
+    /// </summary>
+    public class SocketAdapter : ILocalCommunicationEndpoint
+    {
+        private readonly Socket _socket;
+
+        public SocketAdapter(Socket socket)
+        {
+            _socket = socket;
+        }
+
+        public Socket Socket
+        {
+            get { return _socket; }
+        }
+
+        public void Send(object data, string type = null)
+        {
+            byte[] dataToSend = null;
+            string text = data as string;
+            if (text != null)
+                dataToSend = Encoding.UTF8.GetBytes(text);
+            else if (data is byte[])
+                dataToSend = (byte[])data;
+
+            if (dataToSend != null)
+                _socket.BeginSend(dataToSend, 0, dataToSend.Length, 0,
+                    OnSend, _socket);
+        }
+
+        private static void OnSend(IAsyncResult ar)
+        {
+            var socket = (Socket)ar.AsyncState;
+            // EndSend errors surface on a thread-pool callback, not to the caller of Send.
+            socket.EndSend(ar);
+        }
+    }
+}

@@ -1,0 +1,73 @@
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
+using Common.Persistence.Interfaces;
+
+namespace Common.Persistence.Sqlite
+{
+    public class SqlitePersistenceBackend : IPersistenceBackend
+    {
+        private string _baseDataFolder;
+        private string _databaseExtension;
+        private string _sqliteConnectionPattern;
+        private string _databaseName;
+        /// <summary>
+        /// The cache is static and shared across all backends. It is keyed only by database name,
+        /// so a second backend with a different folder gets the first one's connection. Plain
+        /// Dictionary access is not synchronised.
+        /// </summary>
+        private static readonly Dictionary<string, SQLiteConnection> Connections = new Dictionary<string, SQLiteConnection>();
+
+        public SQLiteConnection GetSqLiteConnection(string value)
+        {
+            // The connection is created and opened once per name and then kept open for reuse. It
+            // is never closed or removed here.
+            if (!Connections.ContainsKey(value))
+            {
+                Connections[value] = new SQLiteConnection(string.Format(_sqliteConnectionPattern, Path.Combine(_baseDataFolder, value + _databaseExtension)));
+                Connections[value].Open();
+            }
+            return Connections[value];
+        }
+
+        public SqlitePersistenceBackend(string sqliteConnectionPattern, string baseDataFolder, string databaseExtension, string databaseName = null)
+        {
+            Initialize(sqliteConnectionPattern, baseDataFolder, databaseExtension, databaseName);
+        }
+
+        public void Initialize(string sqliteConnectionPattern, string baseDataFolder, string databaseExtension, string databaseName = null)
+        {
+            _sqliteConnectionPattern = sqliteConnectionPattern;
+            _baseDataFolder = baseDataFolder;
+            _databaseExtension = databaseExtension;
+            _databaseName = databaseName;
+        }
+
+        public string DatabaseExtension
+        {
+            get { return _databaseExtension; }
+        }
+
+        public ITransaction MakeTransaction(object connectionInfo)
+        {
+            return new SqliteTransaction(GetSqLiteConnection(connectionInfo.ToString()));
+        }
+
+        public IQueryExecutor MakeQueryExecutor(object connectionInfo)
+        {
+            return new SqliteQueryExecutor(GetSqLiteConnection(connectionInfo.ToString()));
+        }
+
+        public ITransaction MakeTransaction()
+        {
+            // Without a configured database name, the first cached connection is used. If none has
+            // been opened yet, First throws InvalidOperationException.
+            return !string.IsNullOrEmpty(_databaseName) ? new SqliteTransaction(GetSqLiteConnection(_databaseName)) : new SqliteTransaction(System.Linq.Enumerable.First(Connections).Value);
+        }
+
+        public IQueryExecutor MakeQueryExecutor()
+        {
+            return !string.IsNullOrEmpty(_databaseName) ? new SqliteQueryExecutor(GetSqLiteConnection(_databaseName)) : new SqliteQueryExecutor(System.Linq.Enumerable.First(Connections).Value);
+        }
+    }
+}

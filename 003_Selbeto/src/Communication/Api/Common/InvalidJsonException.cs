@@ -1,0 +1,10 @@
+using System;
+using Selbeto.Utility;
+
+namespace Selbeto.Communication.Api.Common {
+    /// <summary>
+    /// Carries no message or data; AbstractActiveUserMessageBody throws it for an empty email.
+    /// </summary>
+    public class InvalidJsonException : Exception {
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+using Selbeto.Utility;
+
+namespace Selbeto.Communication.Api.Common {
+    /// <summary>
+    /// Has no members of its own, so callers can tell this case apart only by its type.
+    /// </summary>
+    public class MissingSelbetoPropertiesException : Exception {
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using Newtonsoft.Json;
+using Selbeto.Communication.Serialization.Converters;
+
+namespace Selbeto.Communication.Api.Common {
+    /// <summary>
+    /// Only the local timestamp is required here.
+    /// </summary>
+    [System.Serializable]
+    public class Situation_LOCRES_DA : AbstractSituation {
+        [JsonProperty(Required = Required.Always)]
+        [JsonConverter(typeof(RequiredDateTimeConverter))]
+        public DateTime localDateTime;
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Selbeto.Communication.Api.MessageBodies
+{
+    /// <summary>
+    /// Sends the local request unchanged to the server.
+    /// </summary>
+    [System.SerializableAttribute()]
+    public class CreateUser_SYNREQ_DS : CreateUser_LOCREQ_AD
+    { }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Selbeto.Communication.Api.MessageBodies
+{
+    /// <summary>
+    /// Same fields as the SD body.
+    /// </summary>
+    [System.SerializableAttribute()]
+    public class CreateUser_SYNRES_DA : CreateUser_SYNRES_SD
+    { }
+}

@@ -1,0 +1,132 @@
+namespace SelbetoDaemon
+{
+    using System;
+    using System.Diagnostics;
+    using System.Net.Http;
+    using System.Reflection;
+    using System.Windows.Forms;
+
+    public class SysTrayContext : ApplicationContext
+    {
+        private readonly System.ComponentModel.Container _components;
+        private readonly NotifyIcon _notifyIcon;
+        private readonly DaemonProgram _dp;
+
+        public SysTrayContext(DaemonProgram dp)
+        {
+            this._dp = dp;
+
+            this._components = new System.ComponentModel.Container();
+
+            // This placeholder menu exists only so the Opening event can be subscribed; its items
+            // are rebuilt every time it opens.
+            this._notifyIcon = new NotifyIcon(this._components)
+            {
+                Text = "Lanroro Desktop Service",
+                Icon = Icons.YT_Logo_YellowTransparent_25,
+                Visible = true,
+                ContextMenuStrip = new ContextMenuStrip() // This will be replaced by the contextmenu opening event dynamically
+            };
+
+            this._notifyIcon.DoubleClick += new EventHandler(Program.StartApplication);
+            this._notifyIcon.ContextMenuStrip.Opening += new System.ComponentModel.CancelEventHandler(ContextMenuOpening);
+
+            Application.ApplicationExit += OnDaemonExit;
+        }
+
+        /// <summary>
+        /// The dashboard is stopped before the daemon is disposed so it is not left running against
+        /// a daemon that has shut down.
+        /// </summary>
+        private void OnDaemonExit(object sender, EventArgs e)
+        {
+            Program.StopApplication();
+
+            if (this._notifyIcon.ContextMenuStrip != null)
+            {
+                this._notifyIcon.ContextMenuStrip.Close();
+            }
+
+            if (this._notifyIcon != null)
+            {
+                this._notifyIcon.Dispose();
+            }
+
+            this._dp.Dispose();
+        }
+
+        private void RestartDaemon(Object sender, EventArgs e)
+        {
+            this._dp.ReStart();
+        }
+
+        private void ContextMenuOpening(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            e.Cancel = false;
+            // Items are cleared first so that repeated openings do not pile up duplicate entries.
+            this._notifyIcon.ContextMenuStrip.Items.Clear();
+            this._notifyIcon.ContextMenuStrip.Items.AddRange(new ToolStripItem[] {
+				new ToolStripMenuItem("Launch Lanroro Dashboard", Icons.YT_Logo_YellowTransparent_25.ToBitmap(), new EventHandler(Program.StartApplication)),
+				new ToolStripMenuItem("Check for updates", Icons.YT_Logo_YellowTransparent_25.ToBitmap(), new EventHandler(this.CheckForUpdates)),
+				new ToolStripMenuItem("Create a bug report", Icons.YT_Logo_YellowTransparent_25.ToBitmap(), new EventHandler(this._dp.HandleUnexpectedException)),
+				new ToolStripMenuItem("Exit Lanroro", Icons.YT_Logo_YellowTransparent_25.ToBitmap(), new EventHandler(this.Exit))});
+        }
+
+        private void ContextMenuMouseUp(object sender, MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Left)
+            {
+                MethodInfo MethodShowContextMenu = typeof(NotifyIcon).GetMethod("ShowContextMenu", BindingFlags.Instance | BindingFlags.NonPublic);
+                MethodShowContextMenu.Invoke(this._notifyIcon, null);
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && this._components != null)
+            {
+                this._components.Dispose();
+            }
+
+            if (this._notifyIcon != null)
+            {
+                this._notifyIcon.Dispose();
+            }
+        }
+
+        private void Exit(Object sender, EventArgs e)
+        {
+            this.ExitThread();
+        }
+
+        /// <summary>
+        /// As an async void handler, a network failure or malformed response ends up as an
+        /// unhandled exception instead of a message.
+        /// </summary>
+        private async void CheckForUpdates(Object sender, EventArgs e)
+        {
+            var version = await new HttpClient().GetStringAsync(new Uri("http://www.lanroro.example/latest.txt"));
+            // Expects the major and minor numbers separated by a single space, for example "0 13",
+            // which offers an update because 13 is greater than the installed 12.
+            var versionParts = version.Split(' ');
+            var major = int.Parse(versionParts[0]);
+            var minor = int.Parse(versionParts[1]);
+
+            // The installed version is fixed at 0.12 here; any reply with a major other than 0
+            // gets the up-to-date message.
+            if (major == 0 && minor > 12)
+            {
+                var dlg = MessageBox.Show(string.Format("You've got Lanroro v{0}r{1}. Would you like to update to the latest v{2}r{3}?", 0, 12, major, minor), "Update Lanroro?", MessageBoxButtons.YesNo);
+
+                if (dlg == DialogResult.Yes)
+                {
+                    Process.Start("http://www.lanroro.example/download/");
+                }
+            }
+            else
+            {
+                MessageBox.Show(string.Format("Congratulations, you have the latest version of Lanroro (v{0}r{1}).", 0, 12));
+            }
+        }
+    }
+}
