@@ -69,7 +69,7 @@ namespace Common.Network
             }
             catch (Exception e)
             {
-                _logger.Log(LoggerMessageTypes.Erro, null, null, null, e);
+                _logger.Log(LoggerMessageTypes.Error, null, null, null, e);
 
                 // A failed send drops the target emitter; a failed broadcast removes nothing and
                 // stops at the failing endpoint.

@@ -48,7 +48,7 @@ namespace Common.Network
             }
             catch (Exception e)
             {
-                _logger.Log(LoggerMessageTypes.Erro, null, null, null, e);
+                _logger.Log(LoggerMessageTypes.Error, null, null, null, e);
             }
         }
 
@@ -85,7 +85,7 @@ namespace Common.Network
                 }
                 catch (MessageUnreadableException e)
                 {
-                    _logger.Log(LoggerMessageTypes.Erro, null, null, null, e);
+                    _logger.Log(LoggerMessageTypes.Error, null, null, null, e);
                 }
                 catch (Exception)
                 {
@@ -99,7 +99,7 @@ namespace Common.Network
             }
             catch (Exception)
             {
-                _logger.Log(LoggerMessageTypes.Erro, null, null, null, new Exception("Error in ReadCallback"));
+                _logger.Log(LoggerMessageTypes.Error, null, null, null, new Exception("Error in ReadCallback"));
             }
         }
 
@@ -112,7 +112,7 @@ namespace Common.Network
             }
             catch (Exception e)
             {
-                _logger.Log(LoggerMessageTypes.Erro, null, null, null, e);
+                _logger.Log(LoggerMessageTypes.Error, null, null, null, e);
                 return false;
             }
         }

@@ -161,7 +161,7 @@ namespace Common.Network
             }
             catch (Exception e)
             {
-                _logger.Log(LoggerMessageTypes.Erro, null, null, null, e);
+                _logger.Log(LoggerMessageTypes.Error, null, null, null, e);
 
                 // Unlike the TCP registry, an empty emitter also reaches the removal, which is
                 // harmless because that key is never registered.

@@ -19,7 +19,7 @@ namespace Common.Persistence.Sqlite
             _connection = connection;
         }
 
-        public void Add(string query, Dictionary<string, object> parameters)
+        public void Add(string query, Dictionary<string, object> parameters = null)
         {
             Add(new Tuple<string, Dictionary<string, object>>(query, parameters));
         }

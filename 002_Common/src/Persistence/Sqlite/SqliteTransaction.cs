@@ -21,7 +21,7 @@ namespace Common.Persistence.Sqlite
                 new List<Tuple<string, Dictionary<string, object>>>();
         }
 
-        public void Add(string query, Dictionary<string, object> parameters)
+        public void Add(string query, Dictionary<string, object> parameters = null)
         {
             _queries.Add(new Tuple<string, Dictionary<string, object>>(query, parameters));
         }

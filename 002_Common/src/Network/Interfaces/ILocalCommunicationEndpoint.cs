@@ -1,0 +1,7 @@
+namespace Common.Network.Interfaces
+{
+    public interface ILocalCommunicationEndpoint
+    {
+        void Send(object data, string type = null);
+    }
+}

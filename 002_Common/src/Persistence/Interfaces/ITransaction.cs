@@ -1,0 +1,8 @@
+namespace Common.Persistence.Interfaces
+{
+    public interface ITransaction : IQueryExecutor
+    {
+        void DisableForeignKeyCheck();
+        void Execute();
+    }
+}
