@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Selbeto.Communication.Serialization.Converters;
 using Selbeto.Communication.Api.Common;
-using Selbeto.Utility;
 
 namespace Selbeto.Communication.Api.Common {
     public class AbstractActiveUserMessageBody {

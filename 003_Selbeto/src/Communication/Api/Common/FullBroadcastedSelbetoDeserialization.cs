@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Selbeto.Communication.Serialization.Converters;
 using Selbeto.Data.Enums;
-using Selbeto.Utility;
 
 namespace Selbeto.Communication.Api.Common {
     /// <summary>

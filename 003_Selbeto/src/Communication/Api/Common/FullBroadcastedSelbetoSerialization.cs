@@ -2,7 +2,6 @@ using System;
 using Newtonsoft.Json;
 using Selbeto.Communication.Serialization.Converters;
 using Selbeto.Data.Enums;
-using Selbeto.Utility;
 
 namespace Selbeto.Communication.Api.Common {
     /// <summary>

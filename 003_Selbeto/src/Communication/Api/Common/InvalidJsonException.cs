@@ -1,5 +1,4 @@
 using System;
-using Selbeto.Utility;
 
 namespace Selbeto.Communication.Api.Common {
     /// <summary>

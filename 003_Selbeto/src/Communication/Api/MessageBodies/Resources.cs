@@ -3,12 +3,9 @@ using System.Runtime.Serialization;
 
 using Newtonsoft.Json;
 
-using Selbeto.Data.Interfaces;
 using Selbeto.Data.Enums;
 using Selbeto.Communication.Api.Common;
-using Selbeto.Communication.Api.Common.Helpers;
 
-using Selbeto.Data.Helpers;
 using Selbeto.Communication.Serialization.Converters;
 
 

@@ -5,7 +5,7 @@ using Selbeto.Communication.Api.Common;
 using Selbeto.Communication.Serialization;
 using Selbeto.Communication.Serialization.Converters;
 using Selbeto.Data.Enums;
-using SD_FullServerSnapshotDeserialization;
+using static Selbeto.Communication.Api.MessageBodies.SD_FullServerSnapshotDeserialization;
 
 namespace Selbeto.Communication.Api.MessageBodies
 {

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Selbeto.Communication.Serialization.Converters;
 using Selbeto.Communication.Api.Common;
-using Selbeto.Utility;
 
 namespace Selbeto.Communication.Api.MessageBodies {
     /// <summary>
