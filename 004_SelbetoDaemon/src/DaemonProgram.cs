@@ -231,7 +231,7 @@ namespace SelbetoDaemon
                         new FileLogger(this._logFolderPath) 
                     });
                 _logger.Log(
-                    LoggerMessageTypes.Informational,
+                    LoggerMessageTypes.Info,
                     "Lanroro Daemon running on "
                     + Environment.MachineName
                     + " ID = " + FileManagement.OsIdentifier

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 
+// The SQLite backend keeps one process-wide connection cache, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Selbeto.Tests
 {
     /// <summary>

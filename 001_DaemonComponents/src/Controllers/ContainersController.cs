@@ -6,7 +6,7 @@ using Common.Logger;
 using Common.Persistence.Interfaces;
 using DaemonComponents.Controllers.Interfaces;
 using DaemonComponents.Persistence.Persisters.Interfaces.Business;
-using Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
+using static Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
 
 namespace DaemonComponents.Controllers
 {
@@ -47,7 +47,7 @@ namespace DaemonComponents.Controllers
             {
                 // Failures are logged and swallowed, so callers cannot tell an error from having
                 // no containers.
-                this.Logger.Log(LoggerMessageTypes.Exception, null, ex: ex);
+                this.Logger.Log(LoggerMessageTypes.Exception, null, exception: ex);
             }
 
             return containerSerializations;

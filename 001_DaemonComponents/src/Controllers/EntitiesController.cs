@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DaemonComponents.Communication.Exceptions;
-using DaemonComponents.Connections;
 using DaemonComponents.Controllers.Interfaces;
 using DaemonComponents.Persistence.Persisters.Interfaces.Business;
-using DaemonComponents.SynchronizationMessages;
 using Selbeto.Communication;
 using Selbeto.Communication.Api;
 using Common.Files;
@@ -25,6 +23,11 @@ namespace DaemonComponents.Controllers
         public Guid GetGlobalUrn(Guid localUrn, Guid activeUserUrn)
         {
             return localUrn == Guid.Empty ? Guid.Empty : UserDataPersister.EntitiesPersister.GetGlobalUrn(localUrn, UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
+        }
+
+        public List<Tuple<Guid, Guid>> GetLocalAndGlobalUrnList(List<Guid> localUrnList, Guid activeUserUrn)
+        {
+            return localUrnList.Select(localUrn => Tuple.Create(localUrn, GetGlobalUrn(localUrn, activeUserUrn))).ToList();
         }
 
         public Guid GetLocalUrn(Guid entityGlobalUrn, Guid activeUserUrn)
@@ -49,7 +52,7 @@ namespace DaemonComponents.Controllers
             // publishing-strategy timestamp, because an owner has no row in the rights table.
             if (entityStruct.Owner == shareeThemeLocalUrn)
             {
-                currentRights = RightsEnum.WRITER;
+                currentRights = RightsEnum.Owner;
                 currentLocalUpdatedAt = entityStruct.PublishingStrategyLocalUpdatedAt;
             }
             else
@@ -162,10 +165,10 @@ namespace DaemonComponents.Controllers
                 if (assocs.Any()) continue;
                 switch (resource.type)
                 {
-                    case ResourceTypeEnum.URL:
+                    case ResourceTypeEnum.Url:
                         UserDataPersister.UrlPersister.Delete(localUrn, transaction);
                         break;
-                    case ResourceTypeEnum.FILE:
+                    case ResourceTypeEnum.File:
                         UserDataPersister.FilePersister.Delete(localUrn, transaction);
                         break;
                 }
@@ -219,10 +222,10 @@ namespace DaemonComponents.Controllers
                     {
                         switch (resource.type)
                         {
-                            case ResourceTypeEnum.URL:
+                            case ResourceTypeEnum.Url:
                                 UserDataPersister.UrlPersister.Create(resourceLocalUrn, Guid.Empty, resource.accessor, transaction, resource.title);
                                 break;
-                            case ResourceTypeEnum.FILE:
+                            case ResourceTypeEnum.File:
                                 // The file is stored as a relative path: Item1 is passed as the
                                 // path and Item2 as the file name.
                                 Tuple<string, string> pathFileName = _fileManagement.GetRelativePath(resource.accessor);
@@ -277,7 +280,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
                 throw new PersistenceException(messageBody.ToString());
             }
 
@@ -326,7 +329,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
                 throw new PersistenceException(messageBody.ToString());
             }
 
@@ -379,7 +382,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
 
                 throw new PersistenceException(messageBody.ToString());
             }
@@ -408,7 +411,7 @@ namespace DaemonComponents.Controllers
         protected bool Publish(Guid publisher, PublishingStrategyEnum publishingStrategyEnum, Guid hostContainer, Guid hostedEntity, ContainerLayoutTypeEnum hostContainerLayoutType, Dictionary<string, int> layoutDataProperties,
             DateTime localDateTime, DateTime globalDateTime, Guid byUser, Guid inThemeLocalUrn, Guid activeUserUrn, ITransaction transaction)
         {
-            if (publishingStrategyEnum == PublishingStrategyEnum.PRIVATE)
+            if (publishingStrategyEnum == PublishingStrategyEnum.Private)
             {
                 Logger.Log(LoggerMessageTypes.SYNCERROR, "Publish message should not have a private publishing strategy");
                 return false;
@@ -416,9 +419,9 @@ namespace DaemonComponents.Controllers
             EntityStruct entityStruct = this.UserDataPersister.EntitiesPersister.Get(hostedEntity, this.UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
             // When a non-owner publishes as PUBLIC, this is an advertisement. The entity's own
             // strategy is left unchanged, and the entity must not be PRIVATE.
-            if (entityStruct.Owner != publisher && publishingStrategyEnum == PublishingStrategyEnum.PUBLIC)
+            if (entityStruct.Owner != publisher && publishingStrategyEnum == PublishingStrategyEnum.Icon)
             {
-                if (entityStruct.PublishingStrategy == PublishingStrategyEnum.PRIVATE)
+                if (entityStruct.PublishingStrategy == PublishingStrategyEnum.Private)
                 {
                     Logger.Log(LoggerMessageTypes.SYNCERROR,
                         "Can't advertise an EntityStruct with a private publishing strategy");
@@ -426,7 +429,7 @@ namespace DaemonComponents.Controllers
                 }
                 Logger.Log(LoggerMessageTypes.EVENT, "Advertise");
             }
-            else if (publishingStrategyEnum != PublishingStrategyEnum.PUBLIC)
+            else if (publishingStrategyEnum != PublishingStrategyEnum.Icon)
             {
                 this.UserDataPersister.EntitiesPersister.SetPublishingStrategy(hostedEntity, publishingStrategyEnum, localDateTime, transaction);
             }
@@ -482,7 +485,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
 
                 throw new PersistenceException(messageBody.ToString());
             }
@@ -536,7 +539,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
                 throw new PersistenceException(messageBody.ToString());
             }
 
@@ -584,7 +587,7 @@ namespace DaemonComponents.Controllers
                     messageBody.publishingStrategy, localDateTime, executor);
                 Logger.Log(LoggerMessageTypes.EVENT, "Update PublishingStrategy of EntityStruct " + messageBody.entity +
                                                      " to " + messageBody.publishingStrategy);
-                if (messageBody.publishingStrategy == PublishingStrategyEnum.PRIVATE)
+                if (messageBody.publishingStrategy == PublishingStrategyEnum.Private)
                 {
                     this.UserDataPersister.StructurePersister.DeleteEntityFromAllPublicSpaces(messageBody.entity, executor);
                     Logger.Log(LoggerMessageTypes.EVENT, "Remove EntityStruct " + messageBody.entity + " from all publicSpace");
@@ -613,7 +616,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
 
                 throw new PersistenceException(messageBody.ToString());
             }
@@ -656,7 +659,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
                 throw new PersistenceException(messageBody.ToString());
             }
 
@@ -700,7 +703,7 @@ namespace DaemonComponents.Controllers
 
                 var executor = this.PersistenceBackend.MakeTransaction(activeUserUrn);
 
-                if (messageBody.publishingStrategy == PublishingStrategyEnum.PRIVATE)
+                if (messageBody.publishingStrategy == PublishingStrategyEnum.Private)
                 {
                     //Remove entity from all public spaces
                     if (inThemeLocalUrn == Guid.Empty)
@@ -819,7 +822,7 @@ namespace DaemonComponents.Controllers
                                             this.UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
                             // Resources are removed only if none of the user's themes holds at
                             // least READER rights. An empty list counts as no rights.
-                            if (rightStructs.Count == 0 || rightStructs.All(r => r.Rights < RightsEnum.READER))
+                            if (rightStructs.Count == 0 || rightStructs.All(r => r.Rights < RightsEnum.Icon))
                             {
                                 //Remove resources
                                 HandleResourcesFromSocialBroadcast(messageBody.disappearedResources, entityLocalUrn,
@@ -833,7 +836,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
 
                 throw new PersistenceException(messageBody.ToString());
             }
@@ -883,21 +886,21 @@ namespace DaemonComponents.Controllers
                         executor);
                 }
                 // Transfert du sémiotag au partageur
-                if (messageBody.rights == RightsEnum.WRITER)
+                if (messageBody.rights == RightsEnum.Owner)
                 {
                     // Update ownership on EntityStruct table
                     this.UserDataPersister.EntitiesPersister.SetOwner(messageBody.entity, messageBody.shareeTheme, executor);
-                    this.UserDataPersister.EntitiesPersister.SetPublishingStrategy(messageBody.entity, PublishingStrategyEnum.PRIVATE,
+                    this.UserDataPersister.EntitiesPersister.SetPublishingStrategy(messageBody.entity, PublishingStrategyEnum.Private,
                         localdatetime, executor);
                     // Delete all rights on selbeto relative to Entity
                     this.UserDataPersister.ThemesRightsPersister.Delete(messageBody.shareeTheme, messageBody.entity, executor);
                     // Delete all references to that selbeto in the theme's public and private spaces
                     this.UserDataPersister.StructurePersister.Delete(
-                        this.UserDataPersister.ThemesPersister.GetSpaceLocalUrn(situationLocalUrn, ThemeSpaceVisibilityEnum.PUBLIC,
+                        this.UserDataPersister.ThemesPersister.GetSpaceLocalUrn(situationLocalUrn, ThemeSpaceVisibilityEnum.Public,
                             this.PersistenceBackend.MakeQueryExecutor(activeUserUrn)),
                         messageBody.entity, executor);
                     this.UserDataPersister.StructurePersister.Delete(
-                        this.UserDataPersister.ThemesPersister.GetSpaceLocalUrn(situationLocalUrn, ThemeSpaceVisibilityEnum.PRIVATE,
+                        this.UserDataPersister.ThemesPersister.GetSpaceLocalUrn(situationLocalUrn, ThemeSpaceVisibilityEnum.Private,
                             this.PersistenceBackend.MakeQueryExecutor(activeUserUrn)),
                         messageBody.entity, executor);
                     UserDataPersister.AssociationsPersister.ChangeAllAssociationsInThemeMadeWithSelbeto(messageBody.entity, messageBody.shareeTheme, executor);
@@ -912,7 +915,7 @@ namespace DaemonComponents.Controllers
                 this.UserDataPersister.StructurePersister.Create(messageBody.structure.hostContainer, messageBody.entity,
                     messageBody.structure.hostContainerLayoutType,
                     localdatetime, DateTime.MinValue, activeUserUrn, messageBody.shareeTheme,
-                    messageBody.rights == RightsEnum.WRITER ? "TRANSFERED" : "SHARE",
+                    messageBody.rights == RightsEnum.Owner ? "TRANSFERED" : "SHARE",
                     Guid.Empty, executor);
                 this.UserDataPersister.StructurePersister.UpdateLayoutData(messageBody.structure.hostContainer, messageBody.entity,
                     messageBody.structure.hostContainerLayoutType, messageBody.structure.hostedEntityLayoutData, localdatetime,
@@ -948,7 +951,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
 
                 throw new PersistenceException(messageBody.ToString());
             }
@@ -997,14 +1000,14 @@ namespace DaemonComponents.Controllers
                 var executor = this.UserDataPersister.PersistenceBackend.MakeTransaction(activeUserUrn);
                 this.UserDataPersister.StructurePersister.SetStructureGlobalCreatedAt(structureLocalUrn, entityLocalUrn, 
                     messageBody.situation.globalDateTime, executor);
-                if (shareeThemeRights.ThemeUrn != Guid.Empty && shareeThemeRights.Rights != RightsEnum.WRITER)
+                if (shareeThemeRights.ThemeUrn != Guid.Empty && shareeThemeRights.Rights != RightsEnum.Owner)
                     this.UserDataPersister.ThemesRightsPersister.SetGlobalCreatedAt(themeLocalDestinationUrn,
                         entityLocalUrn, messageBody.situation.globalDateTime, executor);
                 executor.Execute();
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
                 throw new PersistenceException(messageBody.ToString());
             }
 
@@ -1035,7 +1038,7 @@ namespace DaemonComponents.Controllers
                 UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
             if (!(currentShareeRights.Rights < messageBody.rights))
             {
-                Logger.Log(LoggerMessageTypes.SYNCERROR, "updateEntityShareRights from " + TargetOrSource.TARGET
+                Logger.Log(LoggerMessageTypes.SYNCERROR, "updateEntityShareRights from " + TargetOrSource.Application
                                                          + ": candidate rights (" + messageBody.rights +
                                                          ") are lower than the current ones (" +
                                                          currentShareeRights.Rights + ")");
@@ -1049,11 +1052,11 @@ namespace DaemonComponents.Controllers
             {
                 var executor = this.PersistenceBackend.MakeTransaction(activeUserUrn);
                 // Transfert du sémiotag au partageur
-                if (messageBody.rights == RightsEnum.WRITER)
+                if (messageBody.rights == RightsEnum.Owner)
                 {
                     // Update ownership on EntityStruct table
                     this.UserDataPersister.EntitiesPersister.SetOwner(messageBody.entity, messageBody.shareeTheme, executor);
-                    this.UserDataPersister.EntitiesPersister.SetPublishingStrategy(messageBody.entity, PublishingStrategyEnum.PRIVATE, localDateTime, executor);
+                    this.UserDataPersister.EntitiesPersister.SetPublishingStrategy(messageBody.entity, PublishingStrategyEnum.Private, localDateTime, executor);
                     // Unlike ShareFromApplication, the existing placement is relabelled TRANSFERED
                     // instead of being recreated.
                     this.UserDataPersister.StructurePersister.SetGesture(messageBody.structure.hostContainer, messageBody.entity, "TRANSFERED",
@@ -1063,11 +1066,11 @@ namespace DaemonComponents.Controllers
                     // Delete all references to that selbeto in the theme's public and private spaces
                     this.UserDataPersister.StructurePersister.Delete(
                         UserDataPersister.ThemesPersister.GetSpaceLocalUrn(situationLocalUrn,
-                            ThemeSpaceVisibilityEnum.PUBLIC, UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn)),
+                            ThemeSpaceVisibilityEnum.Public, UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn)),
                         messageBody.entity, executor);
                     UserDataPersister.StructurePersister.Delete(
                         UserDataPersister.ThemesPersister.GetSpaceLocalUrn(situationLocalUrn,
-                            ThemeSpaceVisibilityEnum.PRIVATE, UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn)),
+                            ThemeSpaceVisibilityEnum.Private, UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn)),
                         messageBody.entity, executor);
                     UserDataPersister.AssociationsPersister.ChangeAllAssociationsInThemeMadeWithSelbeto(messageBody.entity, messageBody.shareeTheme, executor);
                 }
@@ -1104,7 +1107,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
 
                 throw new PersistenceException(messageBody.ToString());
             }
@@ -1145,7 +1148,7 @@ namespace DaemonComponents.Controllers
                 shareeThemeRights = this.UserDataPersister.ThemesRightsPersister.Get(themeLocalDestinationUrn, entityLocalUrn,
                     this.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
                 // An empty ThemeUrn means no rights row exists, so there is nothing to stamp.
-                if (shareeThemeRights.ThemeUrn != Guid.Empty && shareeThemeRights.Rights != RightsEnum.NONE)
+                if (shareeThemeRights.ThemeUrn != Guid.Empty && shareeThemeRights.Rights != RightsEnum.Uninitialized)
                 {
                     this.UserDataPersister.ThemesRightsPersister.SetGlobalCreatedAt(themeLocalDestinationUrn,
                         entityLocalUrn, messageBody.situation.globalDateTime,
@@ -1154,7 +1157,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
 
                 throw new PersistenceException(messageBody.ToString());
             }
@@ -1203,22 +1206,22 @@ namespace DaemonComponents.Controllers
                 var executor = this.PersistenceBackend.MakeTransaction(activeUserUrn);
                 
                 // Transfert du sémiotag au partageur
-                if (messageBody.rights == RightsEnum.WRITER)
+                if (messageBody.rights == RightsEnum.Owner)
                 {
                     // Update ownership on EntityStruct table
                     this.UserDataPersister.EntitiesPersister.SetOwner(entityLocalUrn, shareeThemeLocalUrn, executor);
-                    this.UserDataPersister.EntitiesPersister.SetPublishingStrategy(entityLocalUrn, PublishingStrategyEnum.PRIVATE,
+                    this.UserDataPersister.EntitiesPersister.SetPublishingStrategy(entityLocalUrn, PublishingStrategyEnum.Private,
                         messageBody.situation.localDateTime, executor);
                     this.UserDataPersister.StructurePersister.SetGesture(structureLocalUrn, entityLocalUrn, "TRANSFERED", executor);
                     // Delete all rights on selbeto relative to Entity
                     this.UserDataPersister.ThemesRightsPersister.Delete(shareeThemeLocalUrn, entityLocalUrn, executor);
                     // Delete all references to that selbeto in the theme's public and private spaces
                     this.UserDataPersister.StructurePersister.Delete(
-                        UserDataPersister.ThemesPersister.GetSpaceLocalUrn(themeLocalDestinationUrn, ThemeSpaceVisibilityEnum.PUBLIC,
+                        UserDataPersister.ThemesPersister.GetSpaceLocalUrn(themeLocalDestinationUrn, ThemeSpaceVisibilityEnum.Public,
                             this.PersistenceBackend.MakeQueryExecutor(activeUserUrn)),
                         entityLocalUrn, executor);
                     UserDataPersister.StructurePersister.Delete(
-                        UserDataPersister.ThemesPersister.GetSpaceLocalUrn(themeLocalDestinationUrn, ThemeSpaceVisibilityEnum.PRIVATE,
+                        UserDataPersister.ThemesPersister.GetSpaceLocalUrn(themeLocalDestinationUrn, ThemeSpaceVisibilityEnum.Private,
                             this.PersistenceBackend.MakeQueryExecutor(activeUserUrn)),
                         entityLocalUrn, executor);
                     UserDataPersister.AssociationsPersister.ChangeAllAssociationsInThemeMadeWithSelbeto(entityLocalUrn, shareeThemeLocalUrn, executor);
@@ -1240,7 +1243,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
 
                 throw new PersistenceException(messageBody.ToString());
             }
@@ -1312,7 +1315,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
 
                 throw new PersistenceException(messageBody.ToString());
             }
@@ -1358,7 +1361,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
 
                 throw new PersistenceException(messageBody.ToString());
             }
@@ -1423,7 +1426,7 @@ namespace DaemonComponents.Controllers
                 if (currentEntityStruct.Owner == inThemeLocalUrn)
                 {
                     Guid privateSpace = this.UserDataPersister.ThemesPersister.GetSpaceLocalUrn(inThemeLocalUrn,
-                        ThemeSpaceVisibilityEnum.PRIVATE,
+                        ThemeSpaceVisibilityEnum.Private,
                         this.UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
                     // Ownership deletion must come from the owner's private space; any other
                     // container is rejected as inconsistent.
@@ -1500,7 +1503,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
 
                 throw new PersistenceException(messageBody.ToString());
             }
@@ -1540,7 +1543,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
                 throw new PersistenceException(messageBody.ToString());
             }
 
@@ -1594,7 +1597,7 @@ namespace DaemonComponents.Controllers
                 if (currentEntityStruct.Owner == inThemeLocalUrn)
                 {
                     Guid privateSpace = this.UserDataPersister.ThemesPersister.GetSpaceLocalUrn(inThemeLocalUrn, 
-                        ThemeSpaceVisibilityEnum.PRIVATE, this.UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
+                        ThemeSpaceVisibilityEnum.Private, this.UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
                     if (structureLocalUrn != privateSpace)
                          throw new InconsistentMessageException("hostContainer is not the private space of the deleter");
                     ITransaction transaction = this.UserDataPersister.PersistenceBackend.MakeTransaction(activeUserUrn);
@@ -1650,7 +1653,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.ERROR, exception: e);
+                Logger.Log(LoggerMessageTypes.Error, exception: e);
                 
                 throw new PersistenceException(messageBody.ToString());
             }

@@ -48,7 +48,7 @@ namespace DaemonComponents.Controllers
             transaction.DisableForeignKeyCheck();
             DateTime currentDateTime = LocalHub.GetCurrentDateTime();
 
-            iterationLogger(LoggerMessageTypes.d, "THEMES INTENDANTS", messageBody.intendants.Count);
+            iterationLogger(LoggerMessageTypes.Debug, "THEMES INTENDANTS", messageBody.intendants.Count);
 
             foreach (Intendant i in messageBody.intendants)
             {
@@ -63,7 +63,7 @@ namespace DaemonComponents.Controllers
                 UserDataPersister.IntendantsPersister.Create(localUrn, i.user, i.createdAt, transaction);
             }
 
-            iterationLogger(LoggerMessageTypes.d, "THEMES MEMBERS", messageBody.participants.Count);
+            iterationLogger(LoggerMessageTypes.Debug, "THEMES MEMBERS", messageBody.participants.Count);
 
             foreach (Participant p in messageBody.participants)
             {
@@ -78,7 +78,7 @@ namespace DaemonComponents.Controllers
                 UserDataPersister.ParticipantsPersister.Create(localUrn, p.user, p.createdAt, transaction);
             }
 
-            iterationLogger(LoggerMessageTypes.d, "SELBETOS", messageBody.selbetos.Count);
+            iterationLogger(LoggerMessageTypes.Debug, "SELBETOS", messageBody.selbetos.Count);
 
             foreach (SelbetoItem s in messageBody.selbetos)
             {
@@ -116,13 +116,13 @@ namespace DaemonComponents.Controllers
                     icon.Base64, // icon base 64
                     s.confidential, //confidential
                     origin, //origin
-                    EntityTypeEnum.container, // entity type
+                    EntityTypeEnum.Selbeto, // entity type
                     transaction,
                     s.firstNameLang,
                     s.creatorLangAtCreation);
             }
 
-            iterationLogger(LoggerMessageTypes.d, "CONTAINERS", messageBody.containers.Count);
+            iterationLogger(LoggerMessageTypes.Debug, "CONTAINERS", messageBody.containers.Count);
 
             foreach (Container c in messageBody.containers)
             {
@@ -153,7 +153,7 @@ namespace DaemonComponents.Controllers
                     c.creatorLangAtCreation);
             }
 
-            iterationLogger(LoggerMessageTypes.d, "STRUCTURES", messageBody.structures.Count);
+            iterationLogger(LoggerMessageTypes.Debug, "STRUCTURES", messageBody.structures.Count);
 
             foreach (StructureDeserialization s in messageBody.structures)
             {
@@ -195,7 +195,7 @@ namespace DaemonComponents.Controllers
 
             }
 
-            iterationLogger(LoggerMessageTypes.d, "RIGHTS", messageBody.rights.Count);
+            iterationLogger(LoggerMessageTypes.Debug, "RIGHTS", messageBody.rights.Count);
 
             foreach (RightsDeserialization r in messageBody.rights)
             {
@@ -217,7 +217,7 @@ namespace DaemonComponents.Controllers
                     transaction);
             }
 
-            iterationLogger(LoggerMessageTypes.d, "ME", 1);
+            iterationLogger(LoggerMessageTypes.Debug, "ME", 1);
 
             Icon myIcon = new Icon(DaemonParameters.IconCacheFolder)
             {
@@ -233,7 +233,7 @@ namespace DaemonComponents.Controllers
                 messageBody.me.updatedAt,
                 transaction);
 
-            iterationLogger(LoggerMessageTypes.d, "USERS", messageBody.users.Count);
+            iterationLogger(LoggerMessageTypes.Debug, "USERS", messageBody.users.Count);
 
             foreach (UserDeserialization u in messageBody.users)
             {
@@ -244,7 +244,7 @@ namespace DaemonComponents.Controllers
                 UserDataPersister.UsersPersister.Create(u.urn, u.name, userIcon.Sha1, userIcon.Base64, u.colour, transaction);
             }
 
-            iterationLogger(LoggerMessageTypes.d, "THEMES", messageBody.themes.Count);
+            iterationLogger(LoggerMessageTypes.Debug, "THEMES", messageBody.themes.Count);
 
             foreach (ThemeDeserialization t in messageBody.themes)
             {
@@ -282,7 +282,7 @@ namespace DaemonComponents.Controllers
                     transaction);
             }
 
-            iterationLogger(LoggerMessageTypes.d, "RESOURCES", messageBody.resources.Count);
+            iterationLogger(LoggerMessageTypes.Debug, "RESOURCES", messageBody.resources.Count);
 
             foreach (Resource r in messageBody.resources)
             {
@@ -290,13 +290,13 @@ namespace DaemonComponents.Controllers
 
                 switch (r.type)
                 {
-                    case ResourceTypeEnum.url:
+                    case ResourceTypeEnum.Url:
                         UserDataPersister.UrlPersister.Create(localUrn,
                             r.urn,
                             r.accessor,
                             transaction, r.title);
                         break;
-                    case ResourceTypeEnum.file:
+                    case ResourceTypeEnum.File:
                         UserDataPersister.FilePersister.Create(localUrn,
                             r.urn,
                             r.storageUnits.Values.First(),
@@ -332,7 +332,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception exc)
             {
-                Logger.Log(LoggerMessageTypes.e, null, null, null, exc);
+                Logger.Log(LoggerMessageTypes.Error, null, null, null, exc);
                 throw new PersistenceException("fullServerSnapshot");
             }
 

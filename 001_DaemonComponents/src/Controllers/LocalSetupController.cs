@@ -44,7 +44,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception exc)
             {
-                Logger.Log(LoggerMessageTypes.e, null, null, null, exc);
+                Logger.Log(LoggerMessageTypes.Error, null, null, null, exc);
             }
             return _activeUser;
         }
@@ -57,7 +57,7 @@ namespace DaemonComponents.Controllers
         public LangEnum GetActiveUserLang()
         {
             GetActiveUser();
-            return _activeUser.Parameters.ContainsKey(LangKey) ? LangEnumValues.ToEnum(_activeUser.Parameters[LangKey].ToString()) : LangEnum.none;
+            return _activeUser.Parameters.ContainsKey(LangKey) ? LangEnumValues.ToEnum(_activeUser.Parameters[LangKey].ToString()) : LangEnum.Uninitialized;
         }
 
         public LocalUserStruct SetActiveUser(LocalUserStruct value)
@@ -71,7 +71,7 @@ namespace DaemonComponents.Controllers
                 if (localUser.Password != value.Password) throw new WrongPasswordForSuppliedEmailException();
 
                 // fix language
-                string lang = LangEnum.fr.ToString();
+                string lang = LangEnum.fr_FR.ToString();
                 string langFromLocalUser = !localUser.Parameters.ContainsKey(LangKey) || localUser.Parameters[LangKey] == null ? "" : localUser.Parameters[LangKey].ToString();
                 string langFromValue = !value.Parameters.ContainsKey(LangKey) || value.Parameters[LangKey] == null ? "" : value.Parameters[LangKey].ToString();
 
@@ -97,7 +97,7 @@ namespace DaemonComponents.Controllers
                 {
                     //couldn't activate user
                     localUser = LocalUserStruct.MakeLocalUser();
-                    Logger.Log(LoggerMessageTypes.e, null, null, null, exc);
+                    Logger.Log(LoggerMessageTypes.Error, null, null, null, exc);
                 }
             }
             catch (UserUrnNotFoundException)
@@ -110,7 +110,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception exc)
             {
-                Logger.Log(LoggerMessageTypes.e, null, null, null, exc);
+                Logger.Log(LoggerMessageTypes.Error, null, null, null, exc);
             }
 
             return localUser;
@@ -138,7 +138,7 @@ namespace DaemonComponents.Controllers
                 _synchroDataPersister.ResetDatabase(messageBody.urn);
             } catch (Exception e)
             {
-                Logger.Log(LoggerMessageTypes.e, null, null, null, e);
+                Logger.Log(LoggerMessageTypes.Error, null, null, null, e);
                 throw new DaemonComponents.Communication.Exceptions.PersistenceException("authentication");
             }
         }

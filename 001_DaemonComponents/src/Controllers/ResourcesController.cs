@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DaemonComponents.Communication;
-using DaemonComponents.Communication.Model;
 using DaemonComponents.Controllers.Interfaces;
 using DaemonComponents.Persistence;
 using DaemonComponents.Persistence.Persisters;
 using DaemonComponents.Persistence.Persisters.Interfaces;
 using DaemonComponents.Persistence.Persisters.Interfaces.Business;
-using Common.Serializer;
 using Selbeto.Communication.Serialization;
 using Selbeto.Communication.Api.MessageBodies;
 using Selbeto.Communication.Api.Common;
@@ -137,6 +135,11 @@ namespace DaemonComponents.Controllers
                                                   PersistenceBackend.MakeQueryExecutor(activeUserUrn));
         }
 
+        public List<Tuple<Guid, Guid>> GetLocalAndGlobalUrnList(List<Guid> localUrnList, Guid activeUserUrn)
+        {
+            return localUrnList.Select(localUrn => Tuple.Create(localUrn, GetGlobalUrn(localUrn, activeUserUrn))).ToList();
+        }
+
         public Guid GetLocalUrn(Guid resourceGlobalUrn, Guid activeUserUrn)
         {
             return resourceGlobalUrn == Guid.Empty
@@ -246,7 +249,7 @@ namespace DaemonComponents.Controllers
                     List<Guid> ownedSpaceGuid = messageBody.inThemes
                         .Select(t => UserDataPersister.ThemesPersister.
                             GetSpaceLocalUrn(t, 
-                                ThemeSpaceVisibilityEnum.OwnedOnly, 
+                                ThemeSpaceVisibilityEnum.Private, 
                                 PersistenceBackend.MakeQueryExecutor(activeUserUrn))).ToList();
 
                     IEnumerable<Guid> allEntities = new List<Guid>();
@@ -270,7 +273,7 @@ namespace DaemonComponents.Controllers
                 {
                     switch (messageBody.authorFilter)
                     {
-                        case AssociationAuthorFilterEnum.OnlyMine:
+                        case AssociationAuthorFilterEnum.AssociationsCreatedByMe:
                             foundResourcesAndAssociationsList =
                                 UserDataPersister.AssociationsPersister.Find(PersistenceBackend.MakeQueryExecutor(activeUserUrn),
                                                            messageBody.selbetos,
@@ -281,7 +284,7 @@ namespace DaemonComponents.Controllers
                                                            ActorTypeEnum.User);
                             break;
 
-                        case AssociationAuthorFilterEnum.OnlyFromMyNetwork:
+                        case AssociationAuthorFilterEnum.AssociationsCreatedForMyThemes:
                             var networkList = UserDataPersister.ThemesPersister
                                 .GetRelatedThemesUrn(activeUserUrn, PersistenceBackend.MakeQueryExecutor(activeUserUrn));
 
@@ -294,7 +297,7 @@ namespace DaemonComponents.Controllers
                                                            activeUserUrn,
                                                            ActorTypeEnum.User);
                             break;
-                        case AssociationAuthorFilterEnum.FromAnyone:
+                        case AssociationAuthorFilterEnum.AssociationsCreatedByAnyone:
                             foundResourcesAndAssociationsList =
                                 UserDataPersister.AssociationsPersister.Find(PersistenceBackend.MakeQueryExecutor(activeUserUrn),
                                                            messageBody.selbetos,
@@ -304,7 +307,7 @@ namespace DaemonComponents.Controllers
                                                            Guid.Empty,
                                                            ActorTypeEnum.User);
                             break;
-                        case AssociationAuthorFilterEnum.None:
+                        case AssociationAuthorFilterEnum.Uninitialized:
                             // A request with neither a valid theme list nor an author filter is
                             // rejected. The outer catch turns the exception into a
                             // PersistenceException.
@@ -380,7 +383,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception ex)
             {
-                Logger.Log(LoggerMessageTypes.Error, null, ex: ex);
+                Logger.Log(LoggerMessageTypes.Error, null, exception: ex);
                 throw new PersistenceException(messageBody.ToString());
             }
             return ret;
@@ -741,7 +744,7 @@ namespace DaemonComponents.Controllers
                                     UserDataPersister.EntitiesPersister.Get(item.associations[blockIndex].selbeto,
                                                           PersistenceBackend.MakeQueryExecutor(activeUserUrn));
                                 if (entity.Owner == inThemeUserLocalUrn ||
-                                    entity.PublishingStrategy == PublishingStrategyEnum.PublishToBoth)
+                                    entity.PublishingStrategy == PublishingStrategyEnum.Classify)
                                     activeUserIsEntityOwnerOrInterestedIn++;
                                 else
                                 {
@@ -768,7 +771,7 @@ namespace DaemonComponents.Controllers
                                                                                               .MakeQueryExecutor(
                                                                                                   activeUserUrn));
 
-                                            if (allTK.Any(ar => ar.Rights == RightsEnum.Write))
+                                            if (allTK.Any(ar => ar.Rights == RightsEnum.Owner))
                                                 activeUserIsEntityOwnerOrInterestedIn++;
                                         }
                                     }
@@ -781,7 +784,7 @@ namespace DaemonComponents.Controllers
                                                 item.associations[blockIndex].selbeto,
                                                 PersistenceBackend.MakeQueryExecutor(activeUserUrn));
 
-                                        if (isOwnedByInTheme.Rights == RightsEnum.Write)
+                                        if (isOwnedByInTheme.Rights == RightsEnum.Owner)
                                             activeUserIsEntityOwnerOrInterestedIn++;
                                     }
                                 }
@@ -876,7 +879,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception ex)
             {
-                Logger.Log(LoggerMessageTypes.Error, null, ex: ex);
+                Logger.Log(LoggerMessageTypes.Error, null, exception: ex);
                 throw new PersistenceException(messageBody.ToString());
             }
             return Tuple.Create(retMsg, sentMsg, entityUserGlobalUrnUnavailableForDaemon, inThemeUserGlobalUrnUnavailableForDaemon, resourceUserGlobalUrnUnavailableForDaemon);
@@ -989,7 +992,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception ex)
             {
-                Logger.Log(LoggerMessageTypes.Error, null, ex: ex);
+                Logger.Log(LoggerMessageTypes.Error, null, exception: ex);
                 throw new PersistenceException(messageBody.ToString());
             }
             // The integer returned alongside the message is passed on to the caller without
@@ -1201,7 +1204,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception ex)
             {
-                Logger.Log(LoggerMessageTypes.Error, null, ex: ex);
+                Logger.Log(LoggerMessageTypes.Error, null, exception: ex);
                 throw new PersistenceException(messageBody.ToString());
             }
             return new Tuple<Classify_BRCAST_DA, int>(
@@ -1320,7 +1323,7 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception ex)
             {
-                Logger.Log(LoggerMessageTypes.Error, null, ex: ex);
+                Logger.Log(LoggerMessageTypes.Error, null, exception: ex);
                 throw new PersistenceException(messageBody.ToString());
             }
 

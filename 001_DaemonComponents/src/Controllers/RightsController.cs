@@ -5,7 +5,7 @@ using Common.Logger;
 using Common.Persistence.Interfaces;
 using DaemonComponents.Controllers.Interfaces;
 using DaemonComponents.Persistence.Persisters.Interfaces.Business;
-using Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
+using static Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
 
 namespace DaemonComponents.Controllers
 {

@@ -4,7 +4,7 @@ using Selbeto.Communication;
 using Selbeto.Communication.Api;
 using Selbeto.Communication.Api.Common;
 using Selbeto.Communication.Api.MessageBodies;
-using Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
+using static Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
 using DaemonComponents.Persistence.Persisters.Interfaces.Business;
 using DaemonComponents.LocalState.Persisters.Interfaces;
 using System;
@@ -88,7 +88,7 @@ namespace DaemonComponents.Controllers
             }            
             catch ( Exception e )
             {
-                Logger.Log( LoggerMessageTypes.ERROR, exception: e );
+                Logger.Log( LoggerMessageTypes.Error, exception: e );
 
             }
 
@@ -193,7 +193,7 @@ namespace DaemonComponents.Controllers
             }
             catch ( Exception e )
             {
-                Logger.Log( LoggerMessageTypes.ERROR, exception: e );
+                Logger.Log( LoggerMessageTypes.Error, exception: e );
                 throw new PersistenceException( messageBody.ToString() );
             }
 
@@ -321,7 +321,7 @@ namespace DaemonComponents.Controllers
                     UserDataPersister.SelbetosPersister.Create( SelbetoLocalUrn, messageBody.entity.urn, DateTime.MinValue,
                         messageBody.entity.globalCreatedAt, DateTime.MinValue,
                         messageBody.entity.globalUpdatedAt, messageBody.entity.names,
-                        ownerLocalUrn, PublishingStrategyEnum.none,
+                        ownerLocalUrn, PublishingStrategyEnum.Private,
                         DateTime.MinValue,
                         messageBody.entity.publishingStrategyGlobalUpdatedAt,
                         (Dictionary<string, object>)messageBody.entity.visualProperties, messageBody.entity.iconSha1,
@@ -345,12 +345,12 @@ namespace DaemonComponents.Controllers
                 // publishing strategy, drops the target's rights row, removes the tag from the
                 // theme's shared and public spaces, and moves associations made with it to the
                 // target.
-                if ( ((ShareEntity_LOCREQ_AD)messageBody).rights == RightsEnum.Transfer )
+                if ( ((ShareEntity_LOCREQ_AD)messageBody).rights == RightsEnum.Owner )
                 {
                     UserDataPersister.EntitiesPersister.SetOwner( SelbetoLocalUrn, sharingTargetLocalUrn, transaction );
-                    UserDataPersister.EntitiesPersister.SetPublishingStrategy( SelbetoLocalUrn, PublishingStrategyEnum.none, DateTime.MinValue, transaction );
+                    UserDataPersister.EntitiesPersister.SetPublishingStrategy( SelbetoLocalUrn, PublishingStrategyEnum.Private, DateTime.MinValue, transaction );
                     UserDataPersister.ThemesRightsPersister.Delete( sharingTargetLocalUrn, SelbetoLocalUrn, transaction );
-                    UserDataPersister.StructurePersister.Delete( UserDataPersister.ThemesPersister.GetSpaceLocalUrn( inThemeLocalUrn, ThemeSpaceVisibilityEnum.Shared, PersistenceBackend.MakeQueryExecutor( activeUserUrn ) ), SelbetoLocalUrn, transaction );
+                    UserDataPersister.StructurePersister.Delete( UserDataPersister.ThemesPersister.GetSpaceLocalUrn( inThemeLocalUrn, ThemeSpaceVisibilityEnum.Public, PersistenceBackend.MakeQueryExecutor( activeUserUrn ) ), SelbetoLocalUrn, transaction );
                     UserDataPersister.StructurePersister.Delete( UserDataPersister.ThemesPersister.GetSpaceLocalUrn( inThemeLocalUrn, ThemeSpaceVisibilityEnum.Public, PersistenceBackend.MakeQueryExecutor( activeUserUrn ) ), SelbetoLocalUrn, transaction );
                     UserDataPersister.AssociationsPersister.ChangeAllAssociationsInThemeMadeWithSelbeto( SelbetoLocalUrn, sharingTargetLocalUrn, transaction );
                 }
@@ -371,7 +371,7 @@ namespace DaemonComponents.Controllers
                     messageBody.situation.globalDateTime,
                     messageBody.situation.byUser,
                     sharingTargetLocalUrn,
-                    ((ShareEntity_LOCREQ_AD)messageBody).rights == RightsEnum.Transfer ? "TRANSFERED" : "SHARE",Guid.Empty, transaction );
+                    ((ShareEntity_LOCREQ_AD)messageBody).rights == RightsEnum.Owner ? "TRANSFERED" : "SHARE",Guid.Empty, transaction );
                 UserDataPersister.StructurePersister.UpdateLayoutData( hostContainerLocalUrn, SelbetoLocalUrn,
                     messageBody.structure.hostContainerLayoutType,
                     messageBody.structure.hostedEntityLayoutData,
@@ -391,7 +391,7 @@ namespace DaemonComponents.Controllers
             }
             catch ( Exception e )
             {
-                Logger.Log( LoggerMessageTypes.ERROR, exception: e );
+                Logger.Log( LoggerMessageTypes.Error, exception: e );
                 throw new PersistenceException( messageBody.ToString() );
             }
 
@@ -506,7 +506,7 @@ namespace DaemonComponents.Controllers
                     UserDataPersister.SelbetosPersister.Create( SelbetoLocalUrn, messageBody.entity.urn, DateTime.MinValue,
                         messageBody.entity.globalCreatedAt, DateTime.MinValue,
                         messageBody.entity.globalUpdatedAt, messageBody.entity.names,
-                        ownerLocalUrn, PublishingStrategyEnum.none,
+                        ownerLocalUrn, PublishingStrategyEnum.Private,
                         DateTime.MinValue,
                         messageBody.entity.publishingStrategyGlobalUpdatedAt,
                         (Dictionary<string, object>)messageBody.entity.visualProperties, messageBody.entity.iconSha1,
@@ -552,7 +552,7 @@ namespace DaemonComponents.Controllers
             }
             catch ( Exception e )
             {
-                Logger.Log( LoggerMessageTypes.ERROR, exception: e );
+                Logger.Log( LoggerMessageTypes.Error, exception: e );
                 throw new PersistenceException( messageBody.ToString() );
             }
 
@@ -648,7 +648,7 @@ namespace DaemonComponents.Controllers
                 object languageConfigured;
                 localActiveUser.Parameters.TryGetValue("lang",out languageConfigured);
                 // The creator language is the configured user language, or auto when none is set.
-                LangEnum activeUserLanguage = languageConfigured != null ? LangEnumValues.ToEnum( languageConfigured.ToString() ) : LangEnum.auto; 
+                LangEnum activeUserLanguage = languageConfigured != null ? LangEnumValues.ToEnum( languageConfigured.ToString() ) : LangEnum.Uninitialized; 
 
                 if (messageBody.selbeto.names != null && messageBody.selbeto.names.Count > 0)
                 {
@@ -668,7 +668,7 @@ namespace DaemonComponents.Controllers
                 UserDataPersister.SelbetosPersister.Create( SelbetoLocalUrn, Guid.Empty, CreationDate, DateTime.MinValue,
                     DateTime.MinValue, DateTime.MinValue,
                     messageBody.selbeto.names, messageBody.situation.inTheme,
-                    PublishingStrategyEnum.none, DateTime.MinValue, DateTime.MinValue,
+                    PublishingStrategyEnum.Private, DateTime.MinValue, DateTime.MinValue,
                     (Dictionary<string, object>)messageBody.selbeto.visualProperties, icon == null ? "": icon.Sha1,
                     icon == null ? "" : icon.Base64, messageBody.selbeto.confidential,
                     messageBody.selbeto.origin, EntityTypeEnum.Selbeto, transaction,
@@ -705,7 +705,7 @@ namespace DaemonComponents.Controllers
             }
             catch ( Exception e )
             {
-                Logger.Log( LoggerMessageTypes.ERROR, exception: e );
+                Logger.Log( LoggerMessageTypes.Error, exception: e );
                 throw new PersistenceException( messageBody.ToString() );
             }
 
@@ -793,7 +793,7 @@ namespace DaemonComponents.Controllers
             }
             catch ( Exception e )
             {
-                Logger.Log( LoggerMessageTypes.ERROR, "selbeto:created" + TargetOrSource.SOURCE, exception: e );
+                Logger.Log( LoggerMessageTypes.Error, "selbeto:created" + TargetOrSource.Server, exception: e );
                 throw new PersistenceException( messageBody.ToString() );
             }
 
@@ -847,7 +847,7 @@ namespace DaemonComponents.Controllers
                 inThemeLocalUrn  = UserDataPersister.ThemesPersister.GetLocalUrn( messageBody.situation.inTheme, UserDataPersister.PersistenceBackend.MakeQueryExecutor( activeUserUrn ) );
                 object languageConfigured;
                 localActiveUser.Parameters.TryGetValue("lang",out languageConfigured);
-                LangEnum activeUserLanguage = languageConfigured != null ? LangEnumValues.ToEnum( languageConfigured.ToString() ) : LangEnum.auto; 
+                LangEnum activeUserLanguage = languageConfigured != null ? LangEnumValues.ToEnum( languageConfigured.ToString() ) : LangEnum.Uninitialized; 
 
 
                 if (messageBody.selbeto.names != null && messageBody.selbeto.names.Count > 0)
@@ -871,7 +871,7 @@ namespace DaemonComponents.Controllers
                     messageBody.situation.globalDateTime,
                     DateTime.MinValue, DateTime.MinValue,
                     messageBody.selbeto.names, inThemeLocalUrn,
-                    PublishingStrategyEnum.none, DateTime.MinValue, DateTime.MinValue,
+                    PublishingStrategyEnum.Private, DateTime.MinValue, DateTime.MinValue,
                     (Dictionary<string, object>)messageBody.selbeto.visualProperties, icon == null ? "": icon.Sha1,
                     icon == null ? "" : icon.Base64, messageBody.selbeto.confidential,
                     originLocalUrn, EntityTypeEnum.Selbeto, transaction,
@@ -896,7 +896,7 @@ namespace DaemonComponents.Controllers
             }
             catch ( Exception e )
             {
-                Logger.Log( LoggerMessageTypes.ERROR, exception: e );
+                Logger.Log( LoggerMessageTypes.Error, exception: e );
                 throw new PersistenceException( messageBody.ToString() );
             }
 
@@ -979,7 +979,7 @@ namespace DaemonComponents.Controllers
             }
             catch ( Exception e )
             {
-                Logger.Log( LoggerMessageTypes.ERROR, exception: e );
+                Logger.Log( LoggerMessageTypes.Error, exception: e );
                 throw new PersistenceException( messageBody.ToString() );
             }
 
@@ -1034,7 +1034,7 @@ namespace DaemonComponents.Controllers
             }
             catch( Exception e )
             {
-                Logger.Log( LoggerMessageTypes.ERROR, exception: e );
+                Logger.Log( LoggerMessageTypes.Error, exception: e );
                 throw new PersistenceException( messageBody.ToString() );
             }
 
@@ -1101,7 +1101,7 @@ namespace DaemonComponents.Controllers
             }
             catch ( Exception e )
             {
-                Logger.Log( LoggerMessageTypes.ERROR, exception: e );
+                Logger.Log( LoggerMessageTypes.Error, exception: e );
                 throw new PersistenceException( messageBody.ToString() );
             }
 

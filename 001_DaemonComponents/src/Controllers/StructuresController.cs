@@ -7,7 +7,7 @@ using Common.Serialization;
 using DaemonComponents.Controllers.Interfaces;
 using DaemonComponents.Persistence.Persisters.Interfaces.Business;
 using Selbeto.Communication.Api.MessageBodies;
-using Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
+using static Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
 using Selbeto.Data.Enums;
 
 namespace DaemonComponents.Controllers
@@ -51,7 +51,7 @@ namespace DaemonComponents.Controllers
 
           // Only freespace layout data is kept. If several freespace entries exist, each one
           // overwrites layoutData, so the last one wins; with none, layoutData stays unset.
-          foreach (LayoutDataStruct layoutData in structure.HostedEntityLayoutData.Where(ld => ld.HostContainerLayoutType == ContainerLayoutTypeEnum.Freespace))
+          foreach (LayoutDataStruct layoutData in structure.HostedEntityLayoutData.Where(ld => ld.HostContainerLayoutType == ContainerLayoutTypeEnum.freespace))
           {
             structureData.layoutData = new StructureDeserialization.LayoutData
             {

@@ -5,14 +5,11 @@ using System.Linq;
 using Selbeto.Communication.Api.MessageBodies;
 using DaemonComponents.Controllers.Interfaces;
 using Selbeto.Communication.Api;
-using Selbeto.Communication.Api.MessageBodies.DA_WorkAreaDataSerialization;
 using Common.Files;
-using DaemonComponents.Persistence.Persisters.Interfaces.Helpers;
-using Selbeto.Data.LayoutData;
 using DaemonComponents.Persistence.Persisters.Interfaces.Business;
 using System.IO;
 using DaemonComponents.LocalState.Persisters.Interfaces;
-using Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
+using static Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
 using Common.Persistence.Interfaces;
 using Selbeto.Data;
 using Selbeto.Data.Enums;
@@ -150,7 +147,7 @@ namespace DaemonComponents.Controllers
 			// Get lang preference from database
 			object lang;
 			localActiveUser.Parameters.TryGetValue("lang", out lang);
-			LangEnum localActiveUserLang = lang == null ? LangEnum.Original : LangEnumValues.ToEnum(lang.ToString());
+			LangEnum localActiveUserLang = lang == null ? LangEnum.Uninitialized : LangEnumValues.ToEnum(lang.ToString());
 
 			// Shorten name if necessary
 			if (!string.IsNullOrEmpty(messageBody.name)) messageBody.name = messageBody.name.Length > 64 ? messageBody.name.Substring(0, 64) : messageBody.name;
@@ -163,8 +160,8 @@ namespace DaemonComponents.Controllers
 				var transaction = PersistenceBackend.MakeTransaction(localActiveUser.Urn);
 
 				UserDataPersister.ThemesPersister.Create(themeLocalUrn, Guid.Empty, localActiveUser.Urn, Guid.Empty, localDateTime, DateTime.MinValue, DateTime.MinValue, DateTime.MinValue, publicSpaceLocalUrn, privateSpaceLocalUrn, icon == null ? "" : icon.Sha1, icon == null ? "" : icon.Base64, messageBody.colour, messageBody.name, transaction);
-				UserDataPersister.ContainersPersister.Create(privateSpaceLocalUrn, Guid.Empty, localDateTime, DateTime.MinValue, DateTime.MinValue, DateTime.MinValue, new Dictionary<LangEnum, string>(), themeLocalUrn, PublishingStrategyEnum.Immediate, DateTime.MinValue, DateTime.MinValue, new Dictionary<string, object>(), ContainerLayoutTypeEnum.Painting, ThemeSpaceVisibilityEnum.Private, transaction, localActiveUserLang, localActiveUserLang);
-				UserDataPersister.ContainersPersister.Create(publicSpaceLocalUrn, Guid.Empty, localDateTime, DateTime.MinValue, DateTime.MinValue, DateTime.MinValue, new Dictionary<LangEnum, string>(), themeLocalUrn, PublishingStrategyEnum.Immediate, DateTime.MinValue, DateTime.MinValue, new Dictionary<string, object>(), ContainerLayoutTypeEnum.Painting, ThemeSpaceVisibilityEnum.Public, transaction, localActiveUserLang, localActiveUserLang);
+				UserDataPersister.ContainersPersister.Create(privateSpaceLocalUrn, Guid.Empty, localDateTime, DateTime.MinValue, DateTime.MinValue, DateTime.MinValue, new Dictionary<LangEnum, string>(), themeLocalUrn, PublishingStrategyEnum.Private, DateTime.MinValue, DateTime.MinValue, new Dictionary<string, object>(), ContainerLayoutTypeEnum.freespace, ThemeSpaceVisibilityEnum.Private, transaction, localActiveUserLang, localActiveUserLang);
+				UserDataPersister.ContainersPersister.Create(publicSpaceLocalUrn, Guid.Empty, localDateTime, DateTime.MinValue, DateTime.MinValue, DateTime.MinValue, new Dictionary<LangEnum, string>(), themeLocalUrn, PublishingStrategyEnum.Private, DateTime.MinValue, DateTime.MinValue, new Dictionary<string, object>(), ContainerLayoutTypeEnum.freespace, ThemeSpaceVisibilityEnum.Public, transaction, localActiveUserLang, localActiveUserLang);
 				UserDataPersister.IntendantsPersister.Create(themeLocalUrn, localActiveUser.Urn, localDateTime, transaction);
 
 				transaction.Execute();
@@ -190,12 +187,12 @@ namespace DaemonComponents.Controllers
 				privateSpace = new CreateTheme_SYNREQ_DS.Container
 				{
 					localUrn = privateSpaceLocalUrn,
-					themeSpaceLayoutType = ContainerLayoutTypeEnum.Painting
+					themeSpaceLayoutType = ContainerLayoutTypeEnum.freespace
 				},
 				publicSpace = new CreateTheme_SYNREQ_DS.Container
 				{
 					localUrn = publicSpaceLocalUrn,
-					themeSpaceLayoutType = ContainerLayoutTypeEnum.Painting
+					themeSpaceLayoutType = ContainerLayoutTypeEnum.freespace
 				},
 			};
 
@@ -214,12 +211,12 @@ namespace DaemonComponents.Controllers
 				privateSpace = new CreateTheme_LOCRES_DA.Container
 				{
 					localUrn = privateSpaceLocalUrn,
-					themeSpaceLayoutType = ContainerLayoutTypeEnum.Painting
+					themeSpaceLayoutType = ContainerLayoutTypeEnum.freespace
 				},
 				publicSpace = new CreateTheme_LOCRES_DA.Container
 				{
 					localUrn = publicSpaceLocalUrn,
-					themeSpaceLayoutType = ContainerLayoutTypeEnum.Painting
+					themeSpaceLayoutType = ContainerLayoutTypeEnum.freespace
 				},
 			};
 
@@ -280,7 +277,7 @@ namespace DaemonComponents.Controllers
 			// Get lang preference from database
 			object lang;
 			localActiveUser.Parameters.TryGetValue("lang", out lang);
-			LangEnum localActiveUserLang = lang == null ? LangEnum.Original : LangEnumValues.ToEnum(lang.ToString());
+			LangEnum localActiveUserLang = lang == null ? LangEnum.Uninitialized : LangEnumValues.ToEnum(lang.ToString());
 
 			// Shorten name if necessary
 			if (!string.IsNullOrEmpty(messageBody.name)) messageBody.name = messageBody.name.Length > 64 ? messageBody.name.Substring(0, 64) : messageBody.name;
@@ -298,8 +295,8 @@ namespace DaemonComponents.Controllers
 				var transaction = PersistenceBackend.MakeTransaction(localActiveUser.Urn);
 
 				UserDataPersister.ThemesPersister.Create(themeLocalUrn, messageBody.urn, localActiveUser.Urn, Guid.Empty, DateTime.MinValue, messageBody.situation.globalDateTime, DateTime.MinValue, DateTime.MinValue, publicSpaceLocalUrn, privateSpaceLocalUrn, icon == null ? "" : icon.Sha1, icon == null ? "" : icon.Base64, messageBody.colour, messageBody.name, transaction);
-				UserDataPersister.ContainersPersister.Create(publicSpaceLocalUrn, messageBody.publicSpace.urn, DateTime.MinValue, messageBody.situation.globalDateTime, DateTime.MinValue, DateTime.MinValue, new Dictionary<LangEnum, string>(), themeLocalUrn, PublishingStrategyEnum.Immediate, DateTime.MinValue, DateTime.MinValue, new Dictionary<string, object>(), ContainerLayoutTypeEnum.Painting, ThemeSpaceVisibilityEnum.Public, transaction, localActiveUserLang, localActiveUserLang);
-    			if (messageBody.privateSpace != null && messageBody.privateSpace.urn != Guid.Empty) UserDataPersister.ContainersPersister.Create(privateSpaceLocalUrn, messageBody.privateSpace.urn, DateTime.MinValue, messageBody.situation.globalDateTime, DateTime.MinValue, DateTime.MinValue, new Dictionary<LangEnum, string>(), themeLocalUrn, PublishingStrategyEnum.Immediate, DateTime.MinValue, DateTime.MinValue, new Dictionary<string, object>(), ContainerLayoutTypeEnum.Painting, ThemeSpaceVisibilityEnum.Private, transaction, localActiveUserLang, localActiveUserLang);
+				UserDataPersister.ContainersPersister.Create(publicSpaceLocalUrn, messageBody.publicSpace.urn, DateTime.MinValue, messageBody.situation.globalDateTime, DateTime.MinValue, DateTime.MinValue, new Dictionary<LangEnum, string>(), themeLocalUrn, PublishingStrategyEnum.Private, DateTime.MinValue, DateTime.MinValue, new Dictionary<string, object>(), ContainerLayoutTypeEnum.freespace, ThemeSpaceVisibilityEnum.Public, transaction, localActiveUserLang, localActiveUserLang);
+    			if (messageBody.privateSpace != null && messageBody.privateSpace.urn != Guid.Empty) UserDataPersister.ContainersPersister.Create(privateSpaceLocalUrn, messageBody.privateSpace.urn, DateTime.MinValue, messageBody.situation.globalDateTime, DateTime.MinValue, DateTime.MinValue, new Dictionary<LangEnum, string>(), themeLocalUrn, PublishingStrategyEnum.Private, DateTime.MinValue, DateTime.MinValue, new Dictionary<string, object>(), ContainerLayoutTypeEnum.freespace, ThemeSpaceVisibilityEnum.Private, transaction, localActiveUserLang, localActiveUserLang);
 				UserDataPersister.IntendantsPersister.Create(themeLocalUrn, localActiveUser.Urn, messageBody.situation.globalDateTime, transaction);
 
 				transaction.Execute();
@@ -851,6 +848,11 @@ namespace DaemonComponents.Controllers
 
 			return Tuple.Create(returnAppMessage, returnSyncMessage, false, themeUrn == Guid.Empty);
 		}
+		// Neither hub dispatches invitations yet, so like InvitedFromServer this has nothing to apply.
+		public Tuple<Invite_BRCAST_DA, int> InviteFromServer(Invite_BRCAST_SD messageBody, LocalUserStruct localActiveUser)
+		{
+			return null;
+		}
 		public Tuple<Invite_SYNRES_DA, int> InvitedFromServer(Invite_SYNRES_SD messageBody, Guid activeUserUrn)
 		{
 			return null;
@@ -862,6 +864,11 @@ namespace DaemonComponents.Controllers
 			if(localUrn == Guid.Empty) return Guid.Empty;
 
 			return UserDataPersister.ThemesPersister.GetGlobalUrn(localUrn, UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
+		}
+
+		public List<Tuple<Guid, Guid>> GetLocalAndGlobalUrnList(List<Guid> localUrnList, Guid activeUserUrn)
+		{
+			return localUrnList.Select(localUrn => Tuple.Create(localUrn, GetGlobalUrn(localUrn, activeUserUrn))).ToList();
 		}
 	}
 }

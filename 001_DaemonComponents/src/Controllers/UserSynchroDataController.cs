@@ -11,7 +11,6 @@ using DaemonComponents.Persistence.Persisters.Interfaces.Synchro;
 using Selbeto.Communication.Api;
 using Selbeto.Communication.Api.Interfaces;
 using Selbeto.Communication.Api.MessageBodies;
-using Selbeto.Communication.Api.MessageBodies.Auth_CNXREQ_INIT;
 
 namespace DaemonComponents.Controllers
 {
@@ -310,7 +309,7 @@ namespace DaemonComponents.Controllers
         sendMessageToApplication("error", StatusFactory.SendboxError.ToMessage(), sendboxMessage.MessageUrn, null, null);
       else
       {
-        _logger.Log(LoggerMessageTypes.Information,
+        _logger.Log(LoggerMessageTypes.Info,
           "Type: " + sendboxMessage.MessageType + " sendboxMessageId: " + sendboxMessage.SendboxMessageId +
           " sendCount: " + SendboxMessageIdSentToServerCount[sendboxMessage.SendboxMessageId]);
 

@@ -8,7 +8,7 @@ using Common.Serialization;
 using DaemonComponents.Controllers.Interfaces;
 using DaemonComponents.Persistence.Persisters.Interfaces.Business;
 using Selbeto.Communication.Api.MessageBodies;
-using Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
+using static Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
 
 namespace DaemonComponents.Controllers
 {

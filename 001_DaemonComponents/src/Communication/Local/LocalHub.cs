@@ -195,7 +195,7 @@ namespace DaemonComponents.Communication.Local
                 {
                     case MessageTypes.Logout:
                         _localSetupController.UnsetActiveUser();
-                        RemoteHub.SendMessageToServer(MessageType.Logout, null);
+                        RemoteHub.SendMessageToServer(MessageTypes.Logout, null);
                         break;
 
                     case MessageTypes.RequestActiveUser:
@@ -205,7 +205,7 @@ namespace DaemonComponents.Communication.Local
                             var localUser = _localSetupController.GetActiveUser();
                             if (localUser.Urn != Guid.Empty)
                             {
-                                _logger.Log(LoggerMessageTypes.Information, "Reset after RAU");
+                                _logger.Log(LoggerMessageTypes.Info, "Reset after RAU");
                                 if (RemoteHub != null)
                                 {
                                     if (!RemoteHub.IsConnected())
@@ -291,7 +291,7 @@ namespace DaemonComponents.Communication.Local
                                 {
                                     if (RemoteHub.IsConnected())
                                     {
-                                        _logger.Log(LoggerMessageTypes.Information, "Reset after RSAU");
+                                        _logger.Log(LoggerMessageTypes.Info, "Reset after RSAU");
                                         if (RemoteHub != null)
                                             RemoteHub.ResetTasksAfterLogin();
                                         ResetTasksAfterLogin();
@@ -313,7 +313,7 @@ namespace DaemonComponents.Communication.Local
                                             {
                                                 string lang = newActiveUser.Parameters["lang"] as string;
                                                 if (string.IsNullOrEmpty(lang))
-                                                    lang = LangEnum.en.ToString();
+                                                    lang = LangEnum.en_US.ToString();
                                                 _remoteHub.Login(newActiveUser.Email, newActiveUser.Password, LangEnumValues.ToEnum(lang));
 
                                             }
@@ -531,7 +531,7 @@ namespace DaemonComponents.Communication.Local
             }
         }
 
-        public void SendMessageToApplications(string messageType, object messageBody, Guid? id, string emitter = null, Dictionary<string, object> otherRootProperties = null)
+        public void SendMessageToApplications(string messageType, object messageBody, Guid? id = null, string emitter = null, Dictionary<string, object> otherRootProperties = null)
         {
             var message = new Dictionary<string, object>
                                {
@@ -590,7 +590,7 @@ namespace DaemonComponents.Communication.Local
             InitDataTask = new Task(delegate
             {
                 InitDataTaskInProgress = true;
-                _logger.Log(LoggerMessageTypes.Information, "InitData Starting");
+                _logger.Log(LoggerMessageTypes.Info, "InitData Starting");
                 SendInitData();
             });
             InitDataContinuationStrategy(InitDataTask);
@@ -604,7 +604,7 @@ namespace DaemonComponents.Communication.Local
                 InitDataTaskCompleted = true;
                 InitDataTaskInProgress = false;
                 InitDataTaskRequested = false;
-                _logger.Log(LoggerMessageTypes.Information, "InitDataContinuationStrategy");
+                _logger.Log(LoggerMessageTypes.Info, "InitDataContinuationStrategy");
                 if (RemoteHub != null && RemoteHub.InboxTask != null && RemoteHub.InboxTask.Status == TaskStatus.Created)
                     RemoteHub.InboxTask.Start();
                 else if (RemoteHub != null)

@@ -67,7 +67,7 @@ namespace DaemonComponents.Communication.Reporting
             }
 
 
-            Emailer.SendEmail(zipFilePath, "Crash Report for " + activeUserEmail + " on " + OSVersionInfo.Name + " " + OSVersionInfo.Edition, activeUserUrn + "\n" + OSVersionInfo.Name + " " + OSVersionInfo.Edition + (String.IsNullOrEmpty(OSVersionInfo.ServicePack) ? "" : OSVersionInfo.ServicePack) + " (" + OSVersionInfo.VersionString + ") " + OSVersionInfo.ProcessorArchitecture.Bit64);
+            Emailer.SendEmail(zipFilePath, "Crash Report for " + activeUserEmail + " on " + OSVersionInfo.Name + " " + OSVersionInfo.Edition, activeUserUrn + "\n" + OSVersionInfo.Name + " " + OSVersionInfo.Edition + (String.IsNullOrEmpty(OSVersionInfo.ServicePack) ? "" : OSVersionInfo.ServicePack) + " (" + OSVersionInfo.VersionString + ") " + OSVersionInfo.ProcessorArchitecture);
 
             // The zip is deleted only after sending; if sending throws, it stays in the folder.
             File.Delete(zipFilePath);

@@ -20,7 +20,7 @@ namespace DaemonComponents.Controllers.Interfaces
       {
         ThemeUrn = System.Guid.Empty,
         EntityLocalUrn = System.Guid.Empty,
-        Rights = RightsEnum.Read,
+        Rights = RightsEnum.Icon,
         GlobalCreatedAt = System.DateTime.MinValue,
         LocalCreatedAt = System.DateTime.MinValue
       };

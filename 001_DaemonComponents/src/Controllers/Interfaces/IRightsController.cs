@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Common.Persistence.Interfaces;
-using Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
+using static Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
 
 namespace DaemonComponents.Controllers.Interfaces
 {

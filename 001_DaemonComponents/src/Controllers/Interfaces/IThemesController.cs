@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Common.Persistence.Interfaces;
 using Selbeto.Communication.Api.MessageBodies;
-using Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
+using static Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
 using DaemonComponents.LocalState.Persisters.Interfaces;
 using Tuple = System.Tuple;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Common.Persistence.Interfaces;
-using Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
+using static Selbeto.Communication.Api.MessageBodies.DA_InitDataSerialization;
 
 namespace DaemonComponents.Controllers.Interfaces
 {

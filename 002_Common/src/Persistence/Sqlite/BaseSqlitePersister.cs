@@ -332,7 +332,7 @@ namespace Common.Persistence.Sqlite
         /// Add throws. A null whereClause updates every row.
         /// </summary>
         protected Tuple<string, Dictionary<string, object>> BuildUpdateQuery(string tableName,
-            Dictionary<string, object> fields, Dictionary<string, object> whereClause)
+            Dictionary<string, object> fields, Dictionary<string, object> whereClause = null)
         {
             var fieldsReplacing = string.Join(",",
                 fields.Select(pair => pair.Key + "=$" + pair.Key).ToList());
@@ -356,7 +356,7 @@ namespace Common.Persistence.Sqlite
         /// <param name="whereClause">Where conditions (optional).
         /// All criteria will be AND-ed together.</param>
         protected Tuple<string, Dictionary<string, object>> BuildDeleteQuery(string tableName,
-            Dictionary<string, object> whereClause)
+            Dictionary<string, object> whereClause = null)
         {
             string whereQueryPart = null;
             var queryArguments = new Dictionary<string, object>();

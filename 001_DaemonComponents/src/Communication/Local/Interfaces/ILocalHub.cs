@@ -30,7 +30,7 @@ namespace DaemonComponents.Communication.Local.Interfaces
         /// top-level fields beside the body.
         /// </summary>
         void SendMessageToApplications(string messageType, object messageBody,
-                                       Guid? id, string emitter = null,
+                                       Guid? id = null, string emitter = null,
                                        Dictionary<string, object> otherRootProperties = null);
 
         Dictionary<string, object> LocalUserToMessageDictionary(LocalUserStruct localUserStruct, bool isFromLocalDb);

@@ -25,8 +25,8 @@ namespace DaemonComponents.Persistence.Persisters.Interfaces.Business
 			var ret = new ContainerStruct
 			{
 				EntityStruct = EntityStruct.MakeEntityStruct(),
-				LayoutType = ContainerLayoutTypeEnum.None,
-				ThemeSpaceVisibility = ThemeSpaceVisibilityEnum.None
+				LayoutType = ContainerLayoutTypeEnum.Uninitialized,
+				ThemeSpaceVisibility = ThemeSpaceVisibilityEnum.Uninitialized
 			};
 
             return ret;

@@ -19,7 +19,7 @@ namespace DaemonComponents.Persistence.Persisters.Interfaces.Business
         void Create(Guid localUrn, Guid globalUrn, DateTime localCreatedAt, DateTime globalCreatedAt, DateTime localUpdatedAt,
             DateTime globalUpdatedAt, Dictionary<LangEnum, string> names, Guid owner, PublishingStrategyEnum publishingStrategy,
             DateTime publishingStrategyLocalUpdatedAt, DateTime publishingStrategyGlobalUpdatedAt, Dictionary<string, object> visualProperties,
-            ContainerLayoutTypeEnum layoutType, ThemeSpaceVisibilityEnum spaceVisibility, ITransaction transaction, LangEnum firstNameLang = LangEnum.EN, LangEnum creatorLangAtCreation = LangEnum.EN);
+            ContainerLayoutTypeEnum layoutType, ThemeSpaceVisibilityEnum spaceVisibility, ITransaction transaction, LangEnum firstNameLang = LangEnum.en_US, LangEnum creatorLangAtCreation = LangEnum.en_US);
 
         void Delete(Guid localUrn, ITransaction transaction);
 
@@ -30,7 +30,7 @@ namespace DaemonComponents.Persistence.Persisters.Interfaces.Business
         void Update(Guid localUrn, Guid globalUrn, DateTime localCreatedAt, DateTime globalCreatedAt, DateTime localUpdatedAt,
             DateTime globalUpdatedAt, Dictionary<LangEnum, string> names, Guid owner, PublishingStrategyEnum publishingStrategy,
             DateTime publishingStrategyLocalUpdatedAt, DateTime publishingStrategyGlobalUpdatedAt, Dictionary<string, object> visualProperties, EntityTypeEnum type,
-            ContainerLayoutTypeEnum layoutType, ThemeSpaceVisibilityEnum spaceVisibility, ITransaction transaction, LangEnum firstNameLang = LangEnum.EN, LangEnum creatorLangAtCreation = LangEnum.EN);
+            ContainerLayoutTypeEnum layoutType, ThemeSpaceVisibilityEnum spaceVisibility, ITransaction transaction, LangEnum firstNameLang = LangEnum.en_US, LangEnum creatorLangAtCreation = LangEnum.en_US);
 
         void SetGlobalUrn(Guid localUrn, Guid globalUrn, ITransaction transaction);
 

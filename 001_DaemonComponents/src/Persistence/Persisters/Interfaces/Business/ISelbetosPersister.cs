@@ -14,7 +14,7 @@ namespace DaemonComponents.Persistence.Persisters.Interfaces.Business
     {
         void Create(Guid localUrn, Guid globalUrn, DateTime localCreatedAt, DateTime globalCreatedAt, DateTime localUpdatedAt, DateTime globalUpdatedAt, Dictionary<LangEnum, string> names, Guid owner,
             PublishingStrategyEnum publishingStrategy, DateTime publishingStrategyLocalUpdatedAt, DateTime publishingStrategyGlobalUpdatedAt,
-            Dictionary<string, object> visualProperties, string sha1, string base64, bool confidential, Guid originLocalUrn, EntityTypeEnum type, ITransaction transaction, LangEnum firstNameLang = LangEnum.EN, LangEnum creatorLangAtCreation = LangEnum.EN);
+            Dictionary<string, object> visualProperties, string sha1, string base64, bool confidential, Guid originLocalUrn, EntityTypeEnum type, ITransaction transaction, LangEnum firstNameLang = LangEnum.en_US, LangEnum creatorLangAtCreation = LangEnum.en_US);
 
         void Delete(Guid localUrn, ITransaction transaction);
 

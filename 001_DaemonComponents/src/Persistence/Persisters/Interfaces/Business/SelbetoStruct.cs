@@ -1,8 +1,5 @@
 using System;
 using Selbeto.Data.Enums;
-using Selbeto.Data.Model;
-using Selbeto.DataLayer.Interfaces.Business.Models;
-using Common.Misc;
 
 namespace DaemonComponents.Persistence.Persisters.Interfaces.Business
 {

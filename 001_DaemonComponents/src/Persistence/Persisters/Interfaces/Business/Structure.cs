@@ -26,7 +26,7 @@ namespace DaemonComponents.Persistence.Persisters.Interfaces.Business
 			{
 				HostContainer = Guid.Empty,    
 				HostedEntity = Guid.Empty,
-				HostedEntityLayoutType = ContainerLayoutTypeEnum.Single,
+				HostedEntityLayoutType = ContainerLayoutTypeEnum.Uninitialized,
 				HostedEntityLayoutData = new List<LayoutDataStruct>() { LayoutDataStruct.MakeLayoutData() },
 				CreatedByUser = Guid.Empty,
 				Gesture = string.Empty,
@@ -52,7 +52,7 @@ namespace DaemonComponents.Persistence.Persisters.Interfaces.Business
 		{
 			return new LayoutDataStruct
 			{
-				HostContainerLayoutType = ContainerLayoutTypeEnum.None,
+				HostContainerLayoutType = ContainerLayoutTypeEnum.Uninitialized,
 				LocalUpdatedAt = DateTime.MinValue,
 				GlobalUpdatedAt = DateTime.MinValue,
 				LayoutDataProperties = new Dictionary<string, int>()

@@ -237,7 +237,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
 
             
 
-            Logger.Log(LoggerMessageTypes.Infos, "Gather Resource Set\n" + q);
+            Logger.Log(LoggerMessageTypes.Info, "Gather Resource Set\n" + q);
 
            
 

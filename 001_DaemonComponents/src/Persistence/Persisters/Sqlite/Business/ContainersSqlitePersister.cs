@@ -16,7 +16,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
         public ContainersSqlitePersister(ILogger logger, IGluPersister gluPersister) : base(logger, gluPersister) { }
 
 
-        public void Create(Guid localUrn, Guid globalUrn, DateTime localCreatedAt, DateTime globalCreatedAt, DateTime localUpdatedAt, DateTime globalUpdatedAt, Dictionary<LangEnum, string> names, Guid owner, PublishingStrategyEnum publishingStrategy, DateTime publishingStrategyLocalUpdatedAt, DateTime publishingStrategyGlobalUpdatedAt, Dictionary<string, dynamic> visualProperties, ContainerLayoutTypeEnum layoutType, ThemeSpaceVisibilityEnum spaceVisibility, ITransaction transaction, LangEnum firstNameLang = LangEnum.NotLocalized, LangEnum creatorLangAtCreation = LangEnum.NotLocalized)
+        public void Create(Guid localUrn, Guid globalUrn, DateTime localCreatedAt, DateTime globalCreatedAt, DateTime localUpdatedAt, DateTime globalUpdatedAt, Dictionary<LangEnum, string> names, Guid owner, PublishingStrategyEnum publishingStrategy, DateTime publishingStrategyLocalUpdatedAt, DateTime publishingStrategyGlobalUpdatedAt, Dictionary<string, dynamic> visualProperties, ContainerLayoutTypeEnum layoutType, ThemeSpaceVisibilityEnum spaceVisibility, ITransaction transaction, LangEnum firstNameLang = LangEnum.Uninitialized, LangEnum creatorLangAtCreation = LangEnum.Uninitialized)
         {
             // The shared entity row is queued first, with the type fixed to Container, so the
             // container row extends an existing entity within the same transaction.
@@ -41,7 +41,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
 
         public void Update(Guid localUrn, Guid globalUrn, DateTime localCreatedAt, DateTime globalCreatedAt, DateTime localUpdatedAt, DateTime globalUpdatedAt, Dictionary<LangEnum, string> names, 
             Guid owner, PublishingStrategyEnum publishingStrategy, DateTime publishingStrategyLocalUpdatedAt, DateTime publishingStrategyGlobalUpdatedAt, Dictionary<string, dynamic> visualProperties, EntityTypeEnum type, ContainerLayoutTypeEnum layoutType, ThemeSpaceVisibilityEnum spaceVisibility, ITransaction transaction, LangEnum firstNameLang = 
-                LangEnum.NotLocalized, LangEnum creatorLangAtCreation = LangEnum.NotLocalized)
+                LangEnum.Uninitialized, LangEnum creatorLangAtCreation = LangEnum.Uninitialized)
         {            
             // The shared entity fields are updated through the base overload; the type argument of
             // this method is not passed on, so the entity type is left unchanged.
@@ -93,7 +93,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
             // Lists containers joined to structure rows whose host container is this container and
             // whose hosted entity is the given URN; the entity part of each result holds only the
             // two URNs.
-            return queryExecutor.AddWithResult(BuildSelectJoinQuery("structures", "containers", "structures.host_container", "containers.local_urn", true, whereStrictEquals: new Dictionary<string, dynamic>() { { "hosted_entity", entityLocalUrn } })).Select(DbDicToStruct).ToList();
+            return queryExecutor.AddWithResult(BuildSelectJoinQuery("structures", "containers", "structures.host_container", "containers.local_urn", true, whereClause: new Dictionary<string, dynamic>() { { "hosted_entity", entityLocalUrn } })).Select(DbDicToStruct).ToList();
         }
 
         public ContainerStruct Get(Guid localUrn, IQueryExecutor queryExecutor)
@@ -101,7 +101,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
             var entityStruct = base.Get(localUrn, queryExecutor);
             // First throws when no container row matches, so a missing row surfaces as an
             // exception rather than the empty container DbDicToStruct would build.
-            var containerStruct = DbDicToStruct(queryExecutor.AddWithResult(BuildSelectQuery("containers", whereEquals: new Dictionary<string, dynamic>() { { "local_urn", FormatGuid(localUrn) } })).First());
+            var containerStruct = DbDicToStruct(queryExecutor.AddWithResult(BuildSelectQuery("containers", whereClause: new Dictionary<string, dynamic>() { { "local_urn", FormatGuid(localUrn) } })).First());
             // The entity row and container row must agree on both URNs before they are merged into
             // one struct.
             CheckInheritanceConsistency(entityStruct.LocalUrn, containerStruct.LocalUrn, entityStruct.GlobalUrn, containerStruct.GlobalUrn);

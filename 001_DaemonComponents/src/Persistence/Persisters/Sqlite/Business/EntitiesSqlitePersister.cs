@@ -133,7 +133,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
         #endregion 
 
         #region Protected Methods
-        protected void Create(Guid localUrn, Guid globalUrn, DateTime localCreatedAt, DateTime globalCreatedAt, DateTime localUpdatedAt, DateTime globalUpdatedAt, Dictionary<LangEnum, string> names, Guid owner, PublishingStrategyEnum publishingStrategy, DateTime publishingStrategyLocalUpdatedAt, DateTime publishingStrategyGlobalUpdatedAt, Dictionary<string, dynamic> visualProperties, EntityTypeEnum type, ITransaction transaction, LangEnum firstNameLang = LangEnum.eng, LangEnum creatorLangAtCreation = LangEnum.eng)
+        protected void Create(Guid localUrn, Guid globalUrn, DateTime localCreatedAt, DateTime globalCreatedAt, DateTime localUpdatedAt, DateTime globalUpdatedAt, Dictionary<LangEnum, string> names, Guid owner, PublishingStrategyEnum publishingStrategy, DateTime publishingStrategyLocalUpdatedAt, DateTime publishingStrategyGlobalUpdatedAt, Dictionary<string, dynamic> visualProperties, EntityTypeEnum type, ITransaction transaction, LangEnum firstNameLang = LangEnum.en_US, LangEnum creatorLangAtCreation = LangEnum.en_US)
         {
             // Names are replaced first: CreateNames removes every existing name row for this urn
             // before inserting, so leftover rows from an earlier entity with the same urn are

@@ -88,7 +88,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
 		{
 			// None yields null rather than an empty list, so callers must test for null before
 			// iterating.
-			if (type == ResourceTypeEnum.None) return null;
+			if (type == ResourceTypeEnum.Uninitialized) return null;
 
 			return queryExecutor.AddWithResult(BuildSelectQuery("resources", null, new Dictionary<string, object> { { "type", type } },
 					new List<string> { "local_urn" }))

@@ -58,7 +58,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
             DateTime localUpdatedAt, DateTime globalUpdatedAt, Dictionary<LangEnum, string> names, Guid owner,
             PublishingStrategyEnum publishingStrategy, DateTime publishingStrategyLocalUpdatedAt, DateTime publishingStrategyGlobalUpdatedAt, Dictionary<string, object> visualProperties,
             string sha1, string base64, bool confidential, Guid originLocalUrn,
-            EntityTypeEnum type, ITransaction transaction, LangEnum firstNameLang = LangEnum.en, LangEnum creatorLangAtCreation = LangEnum.en)
+            EntityTypeEnum type, ITransaction transaction, LangEnum firstNameLang = LangEnum.en_US, LangEnum creatorLangAtCreation = LangEnum.en_US)
         {
             // The entities row is queued first through the base overload, always with type
             // Selbeto. The type parameter is ignored.

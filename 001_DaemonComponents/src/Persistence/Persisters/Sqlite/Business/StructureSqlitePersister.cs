@@ -34,13 +34,13 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
             Guid actingInTheNameOf,
             IQueryExecutor queryExecutor)
         {
-            // ContainerLayoutTypeEnum.None is written as NULL instead of its name. DbDicToStruct
+            // ContainerLayoutTypeEnum.Uninitialized is written as NULL instead of its name. DbDicToStruct
             // turns NULL back into None.
             var insertDic = new Dictionary<string, object>
             {
                 {"host_container", FormatGuid(hostContainerUrn)},
                 {"hosted_entity", FormatGuid(hostedEntityUrn)},
-                {"hosted_entity_layout_type", hostedEntityLayoutType == ContainerLayoutTypeEnum.None ? (object)null : hostedEntityLayoutType.ToString()},
+                {"hosted_entity_layout_type", hostedEntityLayoutType == ContainerLayoutTypeEnum.Uninitialized ? (object)null : hostedEntityLayoutType.ToString()},
                 {"local_created_at", FormatDateTime(localDateTime)},
                 {"global_created_at", FormatDateTime(globalDateTime)},
                 {"created_by_user", FormatGuid(byUser)},
@@ -152,7 +152,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
                     HostedEntity = MakeGuid(dic["hosted_entity"], "structures::hosted_entity"),
                     HostedEntityLayoutType =
                         dic["hosted_entity_layout_type"] == null
-                            ? ContainerLayoutTypeEnum.None
+                            ? ContainerLayoutTypeEnum.Uninitialized
                             : ContainerLayoutTypeEnumValues.ToEnum(dic["hosted_entity_layout_type"].ToString()),
                     LocalCreatedAt = MakeDateTimeFromDb(dic["local_created_at"]),
                     GlobalCreatedAt = MakeDateTimeFromDb(dic["global_created_at"]),
@@ -185,6 +185,11 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
         /// A struct is built only when exactly one row matches. Zero rows, or more than one, give
         /// the default struct.
         /// </summary>
+        public ContainerLayoutTypeEnum GetLayoutType(Guid hostContainerUrn, Guid hostedEntityUrn, IQueryExecutor queryExecutor)
+        {
+            return GetStructure(hostContainerUrn, hostedEntityUrn, queryExecutor).HostedEntityLayoutType;
+        }
+
         public StructureStruct GetStructure(Guid hostContainerUrn, Guid hostedEntityUrn, IQueryExecutor queryExecutor)
         {
             const string table = "structures";
@@ -280,15 +285,15 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
             var dic = new Dictionary<string, int>();
             var tmpLayoutData = LayoutDataStruct.MakeLayoutData();
             var prevHostContainer = Guid.Empty;
-            var prevHostContainerLayoutType = ContainerLayoutTypeEnum.None;
+            var prevHostContainerLayoutType = ContainerLayoutTypeEnum.Uninitialized;
 
             var hostContainer = Guid.Empty;
-            var hostContainerLayoutType = ContainerLayoutTypeEnum.None;
+            var hostContainerLayoutType = ContainerLayoutTypeEnum.Uninitialized;
             foreach (var dbDic in tmp)
             {
                 hostContainer = MakeGuid(dbDic["host_container"], "GetAllLayoutData", true);
                 hostContainerLayoutType = dbDic["host_container_layout_type"] == null
-                    ? ContainerLayoutTypeEnum.None
+                    ? ContainerLayoutTypeEnum.Uninitialized
                     : ContainerLayoutTypeEnumValues.ToEnum(dbDic["host_container_layout_type"].ToString());
                 if ((hostContainer == prevHostContainer) &&
                     (hostContainerLayoutType == prevHostContainerLayoutType))
@@ -463,17 +468,17 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
             // Example: rows (A,x=1), (A,y=2), (B,x=5) give two structs, A {x:1, y:2} and B {x:5}.
             // The timestamps of each struct come from the first row of its group.
             var tmpLayoutData = LayoutDataStruct.MakeLayoutData();
-            var prevObject = ContainerLayoutTypeEnum.None;
+            var prevObject = ContainerLayoutTypeEnum.Uninitialized;
             foreach (var dic in tmp)
             {
                 var currObject = dic["host_container_layout_type"] == null
-                    ? ContainerLayoutTypeEnum.None
+                    ? ContainerLayoutTypeEnum.Uninitialized
                     : ContainerLayoutTypeEnumValues.ToEnum(dic["host_container_layout_type"].ToString());
                 // A change of layout type closes the group that was being built and starts a new
                 // one from the current row.
                 if (currObject != prevObject)
                 {
-                    if (prevObject != ContainerLayoutTypeEnum.None)
+                    if (prevObject != ContainerLayoutTypeEnum.Uninitialized)
                             list.Add(tmpLayoutData);
                     prevObject = currObject;
                     tmpLayoutData = LayoutDataStruct.MakeLayoutData();
@@ -514,7 +519,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
                 {
                     {"host_container", FormatGuid(hostContainerUrn)},
                     {"hosted_entity", FormatGuid(hostedEntityUrn)},
-                    {"host_container_layout_type", layoutType == ContainerLayoutTypeEnum.None ? (object)null : layoutType.ToString()},
+                    {"host_container_layout_type", layoutType == ContainerLayoutTypeEnum.Uninitialized ? (object)null : layoutType.ToString()},
                     {"property", pair.Key},
                     {"value", pair.Value},
                     {"local_updated_at", FormatDateTime(localUpdatedAt)}

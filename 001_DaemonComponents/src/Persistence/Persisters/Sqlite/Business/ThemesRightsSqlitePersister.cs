@@ -132,7 +132,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
             var r = queryExecutor.AddWithResult(BuildSelectQuery("themes_rights", null, new Dictionary<string, object>
             {
                 {"entity", FormatGuid(entityLocalUrn)}
-            }, new List<string> {"theme"}, new Tuple<string, List<object>>("theme", themeUrns.Select(i => FormatGuid(i)).ToList())));
+            }, new List<string> {"theme"}, new Tuple<string, List<object>>("theme", themeUrns.Select(i => (object)FormatGuid(i)).ToList())));
             return r.Count == 0 ? new List<ActorRightStruct>() : r.Select(DbDicToStruct).ToList();
         }
 
@@ -142,7 +142,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
         /// </summary>
         public List<ActorRightStruct> GetAllFromThemeList(IEnumerable<Guid> themeUrns, IQueryExecutor queryExecutor)
         {
-            var r = queryExecutor.AddWithResult(BuildSelectQuery("themes_rights", null, null, new List<string> { "global_created_at" }, new Tuple<string, List<object>>("theme", themeUrns.Select(i => FormatGuid(i)).ToList()), null, true));
+            var r = queryExecutor.AddWithResult(BuildSelectQuery("themes_rights", null, null, new List<string> { "global_created_at" }, new Tuple<string, List<object>>("theme", themeUrns.Select(i => (object)FormatGuid(i)).ToList()), null, true));
             return r.Count == 0 ? new List<ActorRightStruct>() : r.Select(DbDicToStruct).ToList();
         }
 

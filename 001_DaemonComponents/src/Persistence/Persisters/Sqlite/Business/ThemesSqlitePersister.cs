@@ -259,7 +259,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
             {
                 { "local_urn", FormatGuid(themeLocalUrn) }
             };
-            var results = queryExecutor.AddWithResult(BuildSelectQuery(tableName, conditions: conditions));
+            var results = queryExecutor.AddWithResult(BuildSelectQuery(tableName, whereClause: conditions));
             return DbDicToStruct(results.FirstOrDefault(), queryExecutor);
         }
 
@@ -274,7 +274,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
                 { "name", name }
             };
 
-            var result = queryExecutor.AddWithResult(BuildSelectQuery(tableName, conditions: conditions));
+            var result = queryExecutor.AddWithResult(BuildSelectQuery(tableName, whereClause: conditions));
             return DbDicToStruct(result.FirstOrDefault(), queryExecutor);
         }
 
@@ -338,7 +338,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
                 { "local_urn", FormatGuid(themeLocalUrn) }
             };
 
-            var results = queryExecutor.AddWithResult(BuildSelectQuery(tableName, conditions: conditions));
+            var results = queryExecutor.AddWithResult(BuildSelectQuery(tableName, whereClause: conditions));
             var dic = results.FirstOrDefault();
             var theme = DbDicToStruct(dic, queryExecutor);
 

@@ -28,7 +28,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
             // The base resource row is queued before the urls row, so the base record comes first
             // when the transaction runs. Nothing runs here; both are only added to the caller's
             // transaction.
-            base.Create(localUrn, globalUrn, ResourceTypeEnum.UrlResource, transaction, title);
+            base.Create(localUrn, globalUrn, ResourceTypeEnum.Url, transaction, title);
 
             // Only the local URN links the two rows; the global URN and the title are stored on
             // the base row alone.
@@ -69,7 +69,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
         {
             // Both lists are sorted by local URN so that Zip pairs each urls row with its own base
             // row. Without the matching sort, Zip would join unrelated records.
-            var urls = GetAllByType(ResourceTypeEnum.UrlResource, queryExecutor).OrderBy(r => r.LocalUrn);
+            var urls = GetAllByType(ResourceTypeEnum.Url, queryExecutor).OrderBy(r => r.LocalUrn);
 
             var urlsResources = ((List<Dictionary<string, object>>)queryExecutor.AddWithResult(BuildSelectQuery("urls")))
                 .Select(DbDicToStruct)

@@ -250,7 +250,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
                 local_created_at DATETIME NULL,
                 global_created_at DATETIME,
                 PRIMARY KEY(theme, entity),
-                FOREIGN KEY (theme) REFERENCES theme(local_urn),
+                FOREIGN KEY (theme) REFERENCES themes(local_urn),
                 FOREIGN KEY (entity) REFERENCES entities(local_urn)
             );
             

@@ -6,10 +6,6 @@ using Common.Persistence.Interfaces;
 using Common.Persistence.Sqlite;
 using DaemonComponents.Persistence.Persisters.Interfaces.Business;
 using Newtonsoft.Json;
-using Selbeto.Command.Command;
-using Selbeto.Data.Model;
-using Selbeto.DataLayer.Interfaces.Business.Models;
-using Selbeto.Web.Command.Command;
 
 namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
 {
