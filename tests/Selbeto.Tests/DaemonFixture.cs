@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Net.WebSockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Selbeto.Tests
+{
+    /// <summary>
+    /// One throwaway HOME for every daemon test (the SQLite connection cache is process-wide), and a
+    /// working folder holding the config.xml the daemon reads.
+    /// </summary>
+    public sealed class DaemonFixture : IDisposable
+    {
+        public readonly TempFolder Home = new TempFolder();
+        public readonly TempFolder WorkingFolder = new TempFolder();
+        private readonly string _previousFolder = Directory.GetCurrentDirectory();
+
+        public DaemonFixture()
+        {
+            Environment.SetEnvironmentVariable("HOME", Home.Path);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home.Path, ".config"));
+            Directory.SetCurrentDirectory(WorkingFolder.Path);
+        }
+
+        public string DataFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lanroro Desktop Service");
+
+        public void WriteConfig(int daemonPort, int serverPort, string fullLog = "true") =>
+            File.WriteAllText(Path.Combine(WorkingFolder.Path, "config.xml"),
+                $"<cfg><daemon><fulllog>{fullLog}</fulllog><port>{daemonPort}</port></daemon>" +
+                $"<server><hostname>127.0.0.1</hostname><port>{serverPort}</port></server></cfg>");
+
+        public void Dispose()
+        {
+            Directory.SetCurrentDirectory(_previousFolder);
+            WorkingFolder.Dispose();
+            Home.Dispose();
+        }
+    }
+
+    [CollectionDefinition("daemon")]
+    public class DaemonCollection : ICollectionFixture<DaemonFixture>
+    {
+    }
+
+    /// <summary>
+    /// A dashboard as the real one joins the daemon: a local WebSocket client sending and reading
+    /// JSON envelopes.
+    /// </summary>
+    public sealed class DashboardClient : IDisposable
+    {
+        private readonly ClientWebSocket _socket = new ClientWebSocket();
+
+        public DashboardClient(int port)
+        {
+            _socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), CancellationToken.None).Wait();
+        }
+
+        public void Send(string type, object body = null) =>
+            CommonTests.Send(_socket, new JObject { ["type"] = type, ["body"] = body == null ? null : JToken.FromObject(body) }.ToString()).Wait();
+
+        /// <summary>
+        /// Reads messages until one of the given type arrives.
+        /// </summary>
+        public JObject WaitFor(string type, int timeoutMs = 15000)
+        {
+            DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (true)
+            {
+                int left = (int)(end - DateTime.UtcNow).TotalMilliseconds;
+                if (left <= 0) throw new TimeoutException("No " + type + " message");
+                var message = JObject.Parse(CommonTests.Receive(_socket, left).Result);
+                if ((string)message["type"] == type) return message;
+            }
+        }
+
+        public void Dispose() => _socket.Dispose();
+    }
+}

@@ -1,0 +1,57 @@
+using System;
+using System.Reflection;
+using SelbetoDaemon;
+using Xunit;
+
+namespace Selbeto.Tests
+{
+    [Collection("daemon")]
+    public class SelbetoDaemonTests
+    {
+        private readonly DaemonFixture _fixture;
+
+        public SelbetoDaemonTests(DaemonFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        private static object Field(DaemonProgram program, string name) =>
+            typeof(DaemonProgram).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(program);
+
+        [Fact]
+        public void Start_AnswersTheDashboardOnTheLocalWebSocket()
+        {
+            int port = CommonTests.FreePort();
+            _fixture.WriteConfig(port, CommonTests.FreePort());
+            var program = new DaemonProgram();
+            program.Start();
+            try
+            {
+                using (var dashboard = new DashboardClient(port))
+                {
+                    dashboard.Send("requestActiveUser");
+                    Assert.Equal("activeUser", (string)dashboard.WaitFor("activeUser")["type"]);
+                }
+            }
+            finally
+            {
+                program.Dispose();
+            }
+        }
+
+        [Fact]
+        public void ReadXmlParameters_ReadsAllFourValuesOrKeepsAllDefaults()
+        {
+            var program = new DaemonProgram();
+            _fixture.WriteConfig(14001, 14002, "false");
+            program.ReadXmlParameters();
+            Assert.Equal(new object[] { false, "127.0.0.1", 14002, 14001 },
+                new[] { Field(program, "_fullLog"), Field(program, "_serverHostName"), Field(program, "_serverPort"), Field(program, "_daemonPort") });
+
+            _fixture.WriteConfig(14001, 14002, "not-a-bool");
+            program.ReadXmlParameters();
+            Assert.Equal(new object[] { true, ConfigParameters.SERVER_HOSTNAME, ConfigParameters.SERVER_PORT, ConfigParameters.DAEMON_PORT },
+                new[] { Field(program, "_fullLog"), Field(program, "_serverHostName"), Field(program, "_serverPort"), Field(program, "_daemonPort") });
+        }
+    }
+}
