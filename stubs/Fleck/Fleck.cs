@@ -38,14 +38,20 @@ namespace Fleck
 
         public void Start(Action<IWebSocketConnection> config)
         {
-            _server.AddWebSocketService("/", () => new Behavior(config));
+            _server.AddWebSocketService("/", () => new Behavior(this, config));
             _server.Start();
         }
 
+        /// <summary>
+        /// Stops listening; as with Fleck, the connections' own callbacks do not fire for it.
+        /// </summary>
         public void Dispose()
         {
+            _disposed = true;
             if (_server.IsListening) _server.Stop();
         }
+
+        private bool _disposed;
 
         private class Connection : IWebSocketConnection, IWebSocketConnectionInfo
         {
@@ -65,11 +71,13 @@ namespace Fleck
 
         private class Behavior : WebSocketBehavior
         {
+            private readonly WebSocketServer _owner;
             private readonly Action<IWebSocketConnection> _config;
             private readonly Connection _connection = new Connection();
 
-            public Behavior(Action<IWebSocketConnection> config)
+            public Behavior(WebSocketServer owner, Action<IWebSocketConnection> config)
             {
+                _owner = owner;
                 _config = config;
             }
 
@@ -87,7 +95,10 @@ namespace Fleck
                 if (e.IsText) _connection.OnMessage(e.Data);
             }
 
-            protected override void OnClose(CloseEventArgs e) => _connection.OnClose();
+            protected override void OnClose(CloseEventArgs e)
+            {
+                if (!_owner._disposed) _connection.OnClose();
+            }
         }
     }
 }

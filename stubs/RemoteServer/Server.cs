@@ -32,6 +32,8 @@ namespace RemoteServer
 
         public int Port => _server.Port;
 
+        public int SessionCount => _server.WebSocketServices.SessionCount;
+
         public void Dispose()
         {
             if (_server.IsListening) _server.Stop();

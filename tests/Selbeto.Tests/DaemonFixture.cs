@@ -16,6 +16,7 @@ namespace Selbeto.Tests
     {
         public readonly TempFolder Home = new TempFolder();
         public readonly TempFolder WorkingFolder = new TempFolder();
+        public readonly RemoteServer.Server Server = new RemoteServer.Server(CommonTests.FreePort());
         private readonly string _previousFolder = Directory.GetCurrentDirectory();
 
         public DaemonFixture()
@@ -34,9 +35,45 @@ namespace Selbeto.Tests
 
         public void Dispose()
         {
+            Server.Dispose();
             Directory.SetCurrentDirectory(_previousFolder);
             WorkingFolder.Dispose();
             Home.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The daemon started as Program starts it (without the tray), connected to the fixture's
+    /// remote server stand-in, with a dashboard connected to its local WebSocket.
+    /// </summary>
+    public sealed class RunningDaemon : IDisposable
+    {
+        public readonly SelbetoDaemon.DaemonProgram Program = new SelbetoDaemon.DaemonProgram();
+        public readonly DashboardClient Dashboard;
+        public readonly int Port = CommonTests.FreePort();
+
+        public RunningDaemon(DaemonFixture fixture)
+        {
+            int sessions = fixture.Server.SessionCount;
+            fixture.WriteConfig(Port, fixture.Server.Port);
+            Program.Start();
+            Dashboard = new DashboardClient(Port);
+            for (int i = 0; i < 100 && fixture.Server.SessionCount == sessions; i++) Thread.Sleep(100);
+        }
+
+        /// <summary>
+        /// Signs in as the dashboard does and returns the initData that follows.
+        /// </summary>
+        public JObject SignIn(string email, string password = "secret")
+        {
+            Dashboard.Send("requestSetActiveUser", new { email, password, parameters = new { lang = "en_US" } });
+            return Dashboard.WaitFor("initData");
+        }
+
+        public void Dispose()
+        {
+            Dashboard.Dispose();
+            Program.Dispose();
         }
     }
 

@@ -319,6 +319,8 @@ namespace DaemonComponents.Communication.Local
                                             }
                                         }
                                     }
+                                    else if (newUserStruct.Urn != Guid.Empty)
+                                        SendMessageToApplications(MessageTypes.ActiveUser, LocalUserToMessageDictionary(newUserStruct, true), requestGuid, emitter);
                                 }
                             }
                             catch (Exception e)
