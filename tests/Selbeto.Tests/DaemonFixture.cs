@@ -70,8 +70,20 @@ namespace Selbeto.Tests
             return Dashboard.WaitFor("initData");
         }
 
+        /// <summary>
+        /// Left false, the user is signed out before the daemon stops, so that the next daemon
+        /// does not sign in again by itself.
+        /// </summary>
+        public bool KeepSignedIn { get; set; }
+
         public void Dispose()
         {
+            if (!KeepSignedIn)
+            {
+                Dashboard.Send("logout");
+                Dashboard.Send("requestActiveUser");
+                Dashboard.WaitFor("activeUser");
+            }
             Dashboard.Dispose();
             Program.Dispose();
         }

@@ -102,7 +102,7 @@ namespace Selbeto.Tests
         public void Restart_SignsInAgainAndAppliesTheInbox()
         {
             string email = NewEmail();
-            using (var daemon = new RunningDaemon(_fixture))
+            using (var daemon = new RunningDaemon(_fixture) { KeepSignedIn = true })
                 daemon.SignIn(email);
 
             // A theme made on another device while this daemon was stopped.

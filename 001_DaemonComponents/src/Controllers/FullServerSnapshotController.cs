@@ -42,6 +42,7 @@ namespace DaemonComponents.Controllers
             };
 
             if (activeUserUrn.Equals(Guid.Empty)) return false;
+            _globalLocalRegistry.Clear();
 
             UserDataPersister.DeleteData(activeUserUrn);
             ITransaction transaction = PersistenceBackend.MakeTransaction(activeUserUrn);
@@ -80,13 +81,13 @@ namespace DaemonComponents.Controllers
 
             iterationLogger(LoggerMessageTypes.Debug, "SELBETOS", messageBody.selbetos.Count);
 
+            messageBody.selbetos.ForEach(s => _globalLocalRegistry.Add(s.urn, Guid.NewGuid()));
             foreach (SelbetoItem s in messageBody.selbetos)
             {
-                Guid localUrn = Guid.NewGuid();
-                _globalLocalRegistry.Add(s.urn, localUrn);
+                Guid localUrn = _globalLocalRegistry[s.urn];
 
-                Guid origin = UserDataPersister.EntitiesPersister.GetLocalUrn(s.origin,
-                                  UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
+                // The origin's row is only queued in this transaction, so it is found in the registry.
+                Guid origin = _globalLocalRegistry.ContainsKey(s.origin) ? _globalLocalRegistry[s.origin] : Guid.Empty;
 
                 Icon icon = new Icon(DaemonParameters.IconCacheFolder)
                 {
@@ -309,7 +310,7 @@ namespace DaemonComponents.Controllers
                 foreach (Resource.Association a in r.associations)
                 {
                     Guid localUrnSelbeto = GetLocalFromUrnRegistry(a.selbeto);
-                    Guid localUrnThemeToBeHostedInFinal = GetLocalFromUrnRegistry(a.inTheme);
+                    Guid localUrnThemeToBeHostedInFinal = a.inTheme == Guid.Empty ? Guid.Empty : GetLocalFromUrnRegistry(a.inTheme);
 
                     UserDataPersister.AssociationsPersister.Create(localUrn,
                         localUrnSelbeto,

@@ -522,7 +522,8 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
                     {"host_container_layout_type", layoutType == ContainerLayoutTypeEnum.Uninitialized ? (object)null : layoutType.ToString()},
                     {"property", pair.Key},
                     {"value", pair.Value},
-                    {"local_updated_at", FormatDateTime(localUpdatedAt)}
+                    {"local_updated_at", FormatDateTime(localUpdatedAt)},
+                    {"global_updated_at", FormatDateTime(globalUpdatedAt)}
                 };
                 queryExecutor.Add(BuildInsertQuery(table, insertDic));
             }
