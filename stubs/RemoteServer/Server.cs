@@ -32,8 +32,6 @@ namespace RemoteServer
 
         public int Port => _server.Port;
 
-        public int SessionCount => _server.WebSocketServices.SessionCount;
-
         public void Dispose()
         {
             if (_server.IsListening) _server.Stop();

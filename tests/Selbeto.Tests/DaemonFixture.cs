@@ -54,11 +54,11 @@ namespace Selbeto.Tests
 
         public RunningDaemon(DaemonFixture fixture)
         {
-            int sessions = fixture.Server.SessionCount;
             fixture.WriteConfig(Port, fixture.Server.Port);
             Program.Start();
             Dashboard = new DashboardClient(Port);
-            for (int i = 0; i < 100 && fixture.Server.SessionCount == sessions; i++) Thread.Sleep(100);
+            // The daemon tells the dashboards when it is connected to the server.
+            while (!(bool)Dashboard.WaitFor("service")["body"]["status"]) { }
         }
 
         /// <summary>
