@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net.WebSockets;
 using System.Threading;
@@ -111,18 +112,36 @@ namespace Selbeto.Tests
             CommonTests.Send(_socket, new JObject { ["type"] = type, ["body"] = body == null ? null : JToken.FromObject(body) }.ToString()).Wait();
 
         /// <summary>
+        /// The messages that the last WaitFor read and passed over.
+        /// </summary>
+        public readonly List<JObject> Skipped = new List<JObject>();
+
+        /// <summary>
         /// Reads messages until one of the given type arrives.
         /// </summary>
         public JObject WaitFor(string type, int timeoutMs = 15000)
         {
             DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            Skipped.Clear();
             while (true)
             {
                 int left = (int)(end - DateTime.UtcNow).TotalMilliseconds;
                 if (left <= 0) throw new TimeoutException("No " + type + " message");
                 var message = JObject.Parse(CommonTests.Receive(_socket, left).Result);
                 if ((string)message["type"] == type) return message;
+                Skipped.Add(message);
             }
+        }
+
+        /// <summary>
+        /// Asserts that the daemon answered nothing of the given type before it answers a later
+        /// request (it handles a dashboard's requests in order).
+        /// </summary>
+        public void AssertNoAnswer(string type)
+        {
+            Send("requestActiveUser");
+            WaitFor("activeUser");
+            Assert.DoesNotContain(Skipped, message => (string)message["type"] == type);
         }
 
         public void Dispose() => _socket.Dispose();

@@ -595,7 +595,7 @@ namespace DaemonComponents.Communication.Remote
                             break;
                         case "entity:publish":
                             var selbetosResult20 = SelbetosController.PublishFromServer(JsonConvert.DeserializeObject<PublishEntity_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
-                            if (selbetosResult20.Item3 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult20.Item3 + " in broadcast entity:publish");
+                            if (selbetosResult20?.Item3 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult20?.Item3 + " in broadcast entity:publish");
                             else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, (object)selbetosResult20.Item1 ?? selbetosResult20.Item2, "entityPublished", id, 0);
                             break;
                         case "entityPublishingStrategy:update":
@@ -630,7 +630,7 @@ namespace DaemonComponents.Communication.Remote
                             break;
                         case "resource:update":
                             var selbetosResult29 = ResourcesController.UpdateFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateResource_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            if (selbetosResult29.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult29.Item2 + " in broadcast resource:update");
+                            if (selbetosResult29?.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult29?.Item2 + " in broadcast resource:update");
                             else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult29.Item1,"resourceUpdated", id, 0);
                             break;
                         case "theme:create":
