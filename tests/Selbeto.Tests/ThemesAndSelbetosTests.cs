@@ -62,7 +62,23 @@ namespace Selbeto.Tests
                 structure = new { hostContainer = theme["privateSpace"]["localUrn"], hostContainerLayoutType = "freespace", hostedEntityLayoutData = new { x = 10, y = 20 } }
             }, "selbetoCreated");
             Assert.Equal(0, (int)created.Item2["sendboxCount"]);
-            return (JObject)created.Item1["body"]["selbeto"];
+            var selbeto = (JObject)created.Item1["body"]["selbeto"];
+            selbeto["urn"] = created.Item2["body"]["selbeto"]["urn"];
+            return selbeto;
+        }
+
+        /// <summary>
+        /// Waits until the server has answered everything in the sendbox.
+        /// </summary>
+        public static void WaitForEmptySendbox(RunningDaemon daemon)
+        {
+            for (int attempt = 0; attempt < 50; attempt++)
+            {
+                daemon.Dashboard.Send("requestActiveUser");
+                if ((int)daemon.Dashboard.WaitFor("activeUser")["sendboxCount"] == 0) return;
+                System.Threading.Thread.Sleep(200);
+            }
+            Assert.Fail("The sendbox was not emptied");
         }
 
         public static JObject InitData(RunningDaemon daemon)

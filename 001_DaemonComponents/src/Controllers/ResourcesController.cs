@@ -1251,6 +1251,7 @@ namespace DaemonComponents.Controllers
                     return null;
 
                 ret.accessor = messageBody.accessor;
+                ret.type = messageBody.type;
                 ret.title = resource.Title;
                 ret.localUrn = resource.LocalUrn;
                 ret.globalUrn = resource.GlobalUrn;

@@ -422,7 +422,7 @@ namespace DaemonComponents.Communication.Local
                             _resourcesController.ClassifyFromApplication(_localSetupController.GetActiveUser().Urn, JsonConvert.DeserializeObject<Classify_LOCREQ_AD>(body, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
                         if (clsTup != null)
                         {
-                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.ResourceClassifySyncRequest, clsTup.Item2, requestGuid, clsTup.Item3, clsTup.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
+                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.ResourceClassifySyncRequest, clsTup.Item2, requestGuid, clsTup.Item3, clsTup.Item4, clsTup.Item5, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
                             SendMessageToApplications(MessageTypes.Classified, clsTup.Item1, requestGuid, emitter);
                         }
                         break;

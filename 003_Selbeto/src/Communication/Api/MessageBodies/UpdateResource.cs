@@ -16,7 +16,7 @@ namespace Selbeto.Communication.Api.MessageBodies
     /// entity ids are ever reported.
     /// </summary>
     [Serializable]
-    public class UpdateResource_SYNREQ_DS : IEntitiesMissingGlobalUrns, IThemesMissingGlobalUrns
+    public class UpdateResource_SYNREQ_DS : IEntitiesMissingGlobalUrns, IThemesMissingGlobalUrns, IResourceMissingGlobalUrns
     {
         /// <summary>
         /// With AllowNull, Json.NET requires the key to be present but accepts null. Always also
@@ -56,6 +56,24 @@ namespace Selbeto.Communication.Api.MessageBodies
             if (!localAndGlobalUrns.ContainsKey(situation.inTheme)) { return false; }
 
             if (localAndGlobalUrns[situation.inTheme] != Guid.Empty) { situation.inTheme = localAndGlobalUrns[situation.inTheme]; } else { return false; }
+
+            return true;
+        }
+
+        /// <summary>
+        /// An unpublished resource is sent under its local urn, swapped for its global urn once
+        /// the server has given one.
+        /// </summary>
+        public IEnumerable<Guid> GetResourcesMissingGlobalUrns()
+        {
+            return new List<Guid> { globalUrn };
+        }
+
+        public bool FixResourcesMissingGlobalUrns(Dictionary<Guid, Guid> localAndGlobalUrns)
+        {
+            if (!localAndGlobalUrns.ContainsKey(globalUrn)) { return false; }
+
+            if (localAndGlobalUrns[globalUrn] != Guid.Empty) { globalUrn = localAndGlobalUrns[globalUrn]; }
 
             return true;
         }
