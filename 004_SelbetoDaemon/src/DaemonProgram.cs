@@ -214,6 +214,7 @@ namespace SelbetoDaemon
 
             this._localWebSocketCommunication.Initialize(
                 this._daemonParameters.LocalTcpSocketPort);
+            this._localWebSocketCommunication.Listen(this._daemonParameters.LocalTcpSocketPort);
         }
 
         public void Start()

@@ -69,6 +69,7 @@ namespace SelbetoDaemon
 				new ToolStripMenuItem("Launch Lanroro Dashboard", Icons.YT_Logo_YellowTransparent_25.ToBitmap(), new EventHandler(Program.StartApplication)),
 				new ToolStripMenuItem("Check for updates", Icons.YT_Logo_YellowTransparent_25.ToBitmap(), new EventHandler(this.CheckForUpdates)),
 				new ToolStripMenuItem("Create a bug report", Icons.YT_Logo_YellowTransparent_25.ToBitmap(), new EventHandler(this._dp.HandleUnexpectedException)),
+				new ToolStripMenuItem("Restart Lanroro", Icons.YT_Logo_YellowTransparent_25.ToBitmap(), new EventHandler(this.RestartDaemon)),
 				new ToolStripMenuItem("Exit Lanroro", Icons.YT_Logo_YellowTransparent_25.ToBitmap(), new EventHandler(this.Exit))});
         }
 

@@ -34,6 +34,8 @@ namespace Fleck
         {
             Uri uri = new Uri(location);
             _server = new SharpServer(IPAddress.Parse(uri.Host), uri.Port);
+            // A client that drops its connection is not worth a stack trace on the console.
+            _server.Log.Output = (data, path) => { };
         }
 
         public void Start(Action<IWebSocketConnection> config)

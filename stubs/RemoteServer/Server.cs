@@ -26,6 +26,7 @@ namespace RemoteServer
         public Server(int port)
         {
             _server = new WebSocketServer(IPAddress.Loopback, port);
+            _server.Log.Output = (data, path) => { };
             _server.AddWebSocketService("/", () => new Session(this));
             _server.Start();
         }

@@ -40,6 +40,41 @@ namespace Selbeto.Tests
         }
 
         [Fact]
+        public void ReStart_ListensOnTheNewPortFromConfigXml()
+        {
+            _fixture.WriteConfig(CommonTests.FreePort(), CommonTests.FreePort());
+            var program = new DaemonProgram();
+            program.Start();
+            try
+            {
+                int port = CommonTests.FreePort();
+                _fixture.WriteConfig(port, CommonTests.FreePort());
+                program.ReStart();
+                using (var dashboard = new DashboardClient(port))
+                {
+                    dashboard.Send("requestActiveUser");
+                    dashboard.WaitFor("activeUser");
+                }
+            }
+            finally
+            {
+                program.Dispose();
+            }
+        }
+
+        [Fact]
+        public void Dispose_RemovesTheRunningMarker()
+        {
+            _fixture.WriteConfig(CommonTests.FreePort(), CommonTests.FreePort());
+            var program = new DaemonProgram();
+            program.Start();
+            string marker = System.IO.Path.Combine(_fixture.DataFolder, "running");
+            Assert.True(System.IO.File.Exists(marker));
+            program.Dispose();
+            Assert.False(System.IO.File.Exists(marker));
+        }
+
+        [Fact]
         public void ReadXmlParameters_ReadsAllFourValuesOrKeepsAllDefaults()
         {
             var program = new DaemonProgram();
