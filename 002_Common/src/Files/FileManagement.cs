@@ -21,7 +21,7 @@ namespace Common.Files
             get { return Environment.MachineName; }
         }
 
-        public string LocalRootPath { get; private set; }
+        private string LocalRootPath { get; set; }
         public string DropboxFolderPath { get; private set; }
         public string GoogleDriveFolderPath { get; private set; }
 
