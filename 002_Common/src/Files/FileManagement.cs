@@ -21,7 +21,7 @@ namespace Common.Files
             get { return Environment.MachineName; }
         }
 
-        private string LocalRootPath { get; set; }
+        private string _localRootPath;
         public string DropboxFolderPath { get; private set; }
         public string GoogleDriveFolderPath { get; private set; }
 
@@ -37,7 +37,7 @@ namespace Common.Files
         public void Initialize(string localRootPath, string dropboxFolderPath, string googleDriveFolderPath)
         {
             string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            LocalRootPath = localRootPath ?? Path.GetPathRoot(home);
+            _localRootPath = localRootPath ?? Path.GetPathRoot(home);
             DropboxFolderPath = dropboxFolderPath ?? ExistingFolder(Path.Combine(home, "Dropbox"));
             GoogleDriveFolderPath = googleDriveFolderPath ?? ExistingFolder(Path.Combine(home, "Google Drive"));
         }
@@ -72,7 +72,7 @@ namespace Common.Files
         /// </summary>
         public string GetStorageUnitPathByName(string storageUnitName)
         {
-            if (storageUnitName == OsIdentifier) return LocalRootPath;
+            if (storageUnitName == OsIdentifier) return _localRootPath;
             if (storageUnitName == DropboxStorageUnitName) return DropboxFolderPath;
             if (storageUnitName == GoogleDriveStorageUnitName) return GoogleDriveFolderPath;
             return null;
