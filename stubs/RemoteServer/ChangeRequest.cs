@@ -93,11 +93,14 @@ namespace RemoteServer
 
         private JObject UpdateTheme()
         {
-            JObject theme;
+            JObject theme, applied = new JObject();
             if (_account.Themes.TryGetValue(InTheme, out theme))
                 foreach (var field in new[] { "name", "colour", "icon" })
+                {
                     if (_body[field] != null) theme[field] = _body[field];
-            return Reply(new JObject());
+                    applied[field] = theme[field];
+                }
+            return Reply(applied);
         }
 
         private JObject DeleteTheme()

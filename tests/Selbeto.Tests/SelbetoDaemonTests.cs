@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Reflection;
 using SelbetoDaemon;
 using Xunit;
@@ -72,6 +73,30 @@ namespace Selbeto.Tests
             Assert.True(System.IO.File.Exists(marker));
             program.Dispose();
             Assert.False(System.IO.File.Exists(marker));
+        }
+
+        [Fact]
+        public void StartApplication_StartsTheDashboardAndASecondCallRestartsIt()
+        {
+            // A dashboard that keeps running until it is killed.
+            string dashboard = System.IO.Path.Combine(_fixture.WorkingFolder.Path, "dashboard.sh");
+            System.IO.File.WriteAllText(dashboard, "#!/bin/sh\nexec sleep 600\n");
+            Process.Start("chmod", "+x " + dashboard).WaitForExit();
+            System.IO.File.WriteAllText(System.IO.Path.Combine(_fixture.WorkingFolder.Path, "config.xml"),
+                $"<cfg><application><path>{dashboard}</path></application></cfg>");
+            var app = typeof(Program).GetField("_app", BindingFlags.Static | BindingFlags.NonPublic);
+
+            Program.StartApplication(null, null);
+            var first = (Process)app.GetValue(null);
+            Assert.False(first.HasExited);
+
+            Program.StartApplication(null, null);
+            var second = (Process)app.GetValue(null);
+            Assert.True(first.WaitForExit(5000));
+            Assert.False(second.HasExited);
+
+            Program.StopApplication();
+            Assert.True(second.WaitForExit(5000));
         }
 
         [Fact]

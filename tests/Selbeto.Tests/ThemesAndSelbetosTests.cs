@@ -100,6 +100,7 @@ namespace Selbeto.Tests
 
                 var updated = Change(daemon, "updateTheme", new { situation = new { inTheme = theme["localUrn"] }, name = "Renamed", colour = 255 }, "themeUpdated");
                 Assert.Equal("Renamed", (string)updated.Item1["body"]["name"]);
+                Assert.Equal("Renamed", (string)updated.Item2["body"]["name"]);
                 Assert.Equal(0, (int)updated.Item2["sendboxCount"]);
                 Assert.Equal("Renamed", (string)InitData(daemon)["themes"].Single()["name"]);
 
