@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using DaemonComponents.Communication.Remote;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -24,7 +25,9 @@ namespace Selbeto.Tests
         public static Tuple<JObject, JObject> Change(RunningDaemon daemon, string request, object body, string answer)
         {
             daemon.Dashboard.Send(request, body);
-            return Tuple.Create(daemon.Dashboard.WaitFor(answer), daemon.Dashboard.WaitFor(answer));
+            JObject first = daemon.Dashboard.WaitFor(answer), second = daemon.Dashboard.WaitFor(answer);
+            // Either may arrive first; only the one after the server's reply carries synchronizationCount.
+            return first[RemoteHub.KeySynchronizationCount] == null ? Tuple.Create(first, second) : Tuple.Create(second, first);
         }
 
         /// <summary>
