@@ -101,5 +101,100 @@ namespace Selbeto.Tests
                 Assert.Equal("b", rows[1]["name"]);
             }
         }
+
+        [Fact]
+        public void SqliteQueryExecutor_ReadsRealColumnsAndNamesRepeatedByAJoin()
+        {
+            using (var folder = new TempFolder())
+            {
+                IPersistenceBackend backend = MakeBackend(folder.Path);
+                backend.MakeQueryExecutor().Add("CREATE TABLE a (id TEXT, size REAL); CREATE TABLE b (id TEXT, a_id TEXT);");
+                backend.MakeQueryExecutor().Add("INSERT INTO a VALUES ('x', 1.5); INSERT INTO b VALUES ('y', 'x');");
+
+                var rows = backend.MakeQueryExecutor().AddWithResult("SELECT a.id, a.size, b.id FROM a JOIN b ON a.id = b.a_id;", null);
+                Assert.Equal("1.5", rows[0]["size"]);
+                Assert.Equal("x", rows[0]["id"]);
+            }
+        }
+
+        [Fact]
+        public void SqlitePersistenceBackend_KeepsDatabasesOfOneNameInTwoFoldersApart()
+        {
+            using (var first = new TempFolder())
+            using (var second = new TempFolder())
+            {
+                string name = "test-" + Guid.NewGuid();
+                new SqlitePersistenceBackend("Data Source={0}; Version=3;", first.Path, ".db", name).MakeQueryExecutor().Add("CREATE TABLE t (id INTEGER);");
+                var secondBackend = new SqlitePersistenceBackend("Data Source={0}; Version=3;", second.Path, ".db", name);
+                Assert.Empty(secondBackend.MakeQueryExecutor().AddWithResult("SELECT name FROM sqlite_master WHERE type = 'table';", null));
+            }
+        }
+
+        [Fact]
+        public void LocalTcpSocketListener_JoinsACharacterSplitAcrossReadsAndClosesAFinishedConnection()
+        {
+            using (var folder = new TempFolder())
+            {
+                int port = FreePort();
+                var listener = new LocalTcpSocketListener(port, new FileLogger(folder.Path));
+                var received = new TaskCompletionSource<string>();
+                listener.IncomingMessageHandler = (message, endpoint) =>
+                {
+                    // An incomplete message stays buffered until the next read completes it.
+                    if (!message.EndsWith("}")) throw new MessageUnreadableException(null);
+                    received.TrySetResult(message);
+                };
+                listener.Listen(port);
+
+                using (var client = new TcpClient("127.0.0.1", port))
+                {
+                    byte[] bytes = Encoding.UTF8.GetBytes("{\"name\":\"\u00e9t\u00e9\"}");
+                    NetworkStream stream = client.GetStream();
+                    stream.Write(bytes, 0, 10);
+                    stream.Flush();
+                    Thread.Sleep(300);
+                    stream.Write(bytes, 10, bytes.Length - 10);
+                    Assert.True(received.Task.Wait(10000));
+                    Assert.Equal("{\"name\":\"\u00e9t\u00e9\"}", received.Task.Result);
+
+                    client.Client.Shutdown(SocketShutdown.Send);
+                    client.Client.ReceiveTimeout = 10000;
+                    Assert.Equal(0, client.Client.Receive(new byte[1]));
+                }
+            }
+        }
+
+        [Fact]
+        public void LocalCommunicationEndpointsRegistry_BroadcastDropsADeadEndpointAndReachesTheOthers()
+        {
+            using (var folder = new TempFolder())
+            {
+                var registry = new LocalCommunicationEndpointsRegistry(new FileLogger(folder.Path));
+                var server = new TcpListener(System.Net.IPAddress.Loopback, 0);
+                server.Start();
+                try
+                {
+                    var dead = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    dead.Close();
+                    registry.Register("dead", new SocketAdapter(dead));
+                    using (var client = new TcpClient("127.0.0.1", ((System.Net.IPEndPoint)server.LocalEndpoint).Port))
+                    using (Socket live = server.AcceptSocket())
+                    {
+                        registry.Register("live", new SocketAdapter(live));
+                        registry.Send("message", "hello");
+
+                        var buffer = new byte[5];
+                        client.Client.ReceiveTimeout = 10000;
+                        Assert.Equal(5, client.Client.Receive(buffer));
+                        Assert.Equal("hello", Encoding.UTF8.GetString(buffer));
+                        Assert.Throws<KeyNotFoundException>(() => registry.GetEndpointHolder("dead"));
+                    }
+                }
+                finally
+                {
+                    server.Stop();
+                }
+            }
+        }
     }
 }

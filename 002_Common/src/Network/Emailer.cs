@@ -10,7 +10,8 @@ namespace Common.Network
     {
         /// <summary>
         /// Sends a crash report; all arguments are optional, and a missing or nonexistent
-        /// attachment path just sends the mail without a file.
+        /// attachment path just sends the mail without a file. The account's password is read from
+        /// the LANRORO_SMTP_PASSWORD environment variable.
         /// </summary>
         public static void SendEmail(string attachmentPath = null, string subject = null, string body = null)
         {
@@ -18,7 +19,7 @@ namespace Common.Network
                    {
                        Host = "mail.gandi.net", Port = 587, DeliveryMethod = SmtpDeliveryMethod.Network,
                        UseDefaultCredentials = false,
-                       Credentials = new NetworkCredential("bugs@crashreports.example", "<SMTP_PASSWORD>"), EnableSsl = true
+                       Credentials = new NetworkCredential("bugs@crashreports.example", Environment.GetEnvironmentVariable("LANRORO_SMTP_PASSWORD")), EnableSsl = true
                    })
                 using (MailMessage message = new MailMessage())
                 {

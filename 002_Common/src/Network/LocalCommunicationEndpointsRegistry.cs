@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Common.Logger;
 using Common.Network.Interfaces;
 
@@ -59,9 +60,19 @@ namespace Common.Network
                 {
                     if (_registry.Count > 0)
                     {
-                        foreach (var endpoint in _registry)
+                        foreach (var endpoint in _registry.ToList())
                         {
-                            endpoint.Value.Endpoint.Send(data, type);
+                            try
+                            {
+                                endpoint.Value.Endpoint.Send(data, type);
+                            }
+                            catch (Exception e)
+                            {
+                                // A dead endpoint is logged and dropped; the others still get the
+                                // message.
+                                _logger.Log(LoggerMessageTypes.Error, null, null, null, e);
+                                _registry.Remove(endpoint.Key);
+                            }
                         }
                     }
                 }
@@ -71,8 +82,7 @@ namespace Common.Network
             {
                 _logger.Log(LoggerMessageTypes.Error, null, null, null, e);
 
-                // A failed send drops the target emitter; a failed broadcast removes nothing and
-                // stops at the failing endpoint.
+                // A failed send drops the target emitter.
                 if (!string.IsNullOrEmpty(emitter) && _registry.ContainsKey(emitter))
                     _registry.Remove(emitter);
             }

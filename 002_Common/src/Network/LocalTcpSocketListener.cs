@@ -16,6 +16,8 @@ namespace Common.Network
         public const int BufferSize = 32768;
         public byte[] Buffer = new byte[BufferSize];
         public StringBuilder MessageSb = new StringBuilder();
+        // Keeps the bytes of a character split across two reads until the rest arrives.
+        public Decoder Utf8Decoder = Encoding.UTF8.GetDecoder();
     }
 
     public class LocalTcpSocketListener : ILocalCommunicationListener
@@ -55,9 +57,16 @@ namespace Common.Network
         public void AcceptCallback(IAsyncResult ar)
         {
             Socket server = (Socket)ar.AsyncState;
-            Socket handler = server.EndAccept(ar);
-            StateObject state = new StateObject { WorkSocket = handler };
-            handler.BeginReceive(state.Buffer, 0, StateObject.BufferSize, 0, ReadCallback, state);
+            try
+            {
+                Socket handler = server.EndAccept(ar);
+                StateObject state = new StateObject { WorkSocket = handler };
+                handler.BeginReceive(state.Buffer, 0, StateObject.BufferSize, 0, ReadCallback, state);
+            }
+            catch (Exception e)
+            {
+                _logger.Log(LoggerMessageTypes.Error, null, null, null, e);
+            }
             // Accepting again after each connection keeps the listener open for further clients.
             server.BeginAccept(AcceptCallback, server);
         }
@@ -72,9 +81,15 @@ namespace Common.Network
                 int bytesRead = handler.EndReceive(ar);
 
                 // Zero bytes means the peer closed; no further receive is posted, so the
-                // connection ends here.
-                if (bytesRead <= 0) return;
-                state.MessageSb.Append(Encoding.UTF8.GetString(state.Buffer, 0, bytesRead));
+                // connection ends here and its socket is closed.
+                if (bytesRead <= 0)
+                {
+                    handler.Close();
+                    return;
+                }
+                char[] chars = new char[state.Utf8Decoder.GetCharCount(state.Buffer, 0, bytesRead)];
+                state.Utf8Decoder.GetChars(state.Buffer, 0, bytesRead, chars, 0);
+                state.MessageSb.Append(chars);
 
                 try
                 {
@@ -87,9 +102,10 @@ namespace Common.Network
                 {
                     _logger.Log(LoggerMessageTypes.Error, null, null, null, e);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                    // Any other handler failure discards the buffered text.
+                    // Any other handler failure is logged and discards the buffered text.
+                    _logger.Log(LoggerMessageTypes.Error, null, null, null, e);
                     state.MessageSb.Clear();
                 }
                 finally

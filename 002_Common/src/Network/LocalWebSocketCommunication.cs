@@ -15,6 +15,8 @@ namespace Common.Network
         #region Private members
 
         Dictionary<string, WebSocketAdapter> _registryApplicationConnections = null;
+        // Connections open, close and send on the server's threads, so the registry is locked.
+        readonly object _registryLock = new object();
         WebSocketServer _localWebSocketServer = null;
         readonly MultiLogger _logger;
 
@@ -35,14 +37,15 @@ namespace Common.Network
                 _localWebSocketServer.Dispose();
                 _localWebSocketServer = null;
             }
-            if (_registryApplicationConnections != null)
-            {
-                // ToList copies the entries first, because closing a socket can fire OnClose,
-                // which removes entries from this dictionary.
-                _registryApplicationConnections.ToList().ForEach(kv => kv.Value.WebSocket.Close());
-                _registryApplicationConnections.Clear();
-                _registryApplicationConnections = null;
-            }
+            lock (_registryLock)
+                if (_registryApplicationConnections != null)
+                {
+                    // ToList copies the entries first, because closing a socket can fire OnClose,
+                    // which removes entries from this dictionary.
+                    _registryApplicationConnections.ToList().ForEach(kv => kv.Value.WebSocket.Close());
+                    _registryApplicationConnections.Clear();
+                    _registryApplicationConnections = null;
+                }
         }
 
         /// <summary>
@@ -56,7 +59,8 @@ namespace Common.Network
             Dispose();
 
             _localWebSocketServer = new WebSocketServer($"ws://127.0.0.1:{port}");
-            _registryApplicationConnections = new Dictionary<string, WebSocketAdapter>();
+            lock (_registryLock)
+                _registryApplicationConnections = new Dictionary<string, WebSocketAdapter>();
         }
 
         #endregion
@@ -109,7 +113,8 @@ namespace Common.Network
             EndpointHolder eh = new EndpointHolder();
             // Unlike the TCP registry, each call returns a new holder, so replacing its endpoint
             // does not change the registry. Unknown ids throw.
-            eh.Endpoint = _registryApplicationConnections[emitter];
+            lock (_registryLock)
+                eh.Endpoint = _registryApplicationConnections[emitter];
             return eh;
         }
 
@@ -120,7 +125,8 @@ namespace Common.Network
         /// <returns>The WebSocketAdapter</returns>
         private WebSocketAdapter GetWebSocketAdapter(string emitter)
         {
-            return _registryApplicationConnections.ContainsKey(emitter) ? _registryApplicationConnections[emitter] : null;
+            lock (_registryLock)
+                return _registryApplicationConnections.ContainsKey(emitter) ? _registryApplicationConnections[emitter] : null;
         }
 
         /// <summary>
@@ -132,10 +138,11 @@ namespace Common.Network
         {
             if (string.IsNullOrEmpty(emitter)) return;
 
-            if (_registryApplicationConnections.ContainsKey(emitter))
-                _registryApplicationConnections[emitter] = lastEndpoint as WebSocketAdapter;
-            else
-                _registryApplicationConnections.Add(emitter, lastEndpoint as WebSocketAdapter);
+            lock (_registryLock)
+                if (_registryApplicationConnections.ContainsKey(emitter))
+                    _registryApplicationConnections[emitter] = lastEndpoint as WebSocketAdapter;
+                else
+                    _registryApplicationConnections.Add(emitter, lastEndpoint as WebSocketAdapter);
         }
 
         /// <summary>
@@ -146,28 +153,39 @@ namespace Common.Network
         /// <param name="emitter">If this parameter is set to a non-empty value, the data will be sent to the corresponding connection otherwise the data will be broadcasted to all</param>
         public void Send(string type, object data, string emitter = null)
         {
-            try
-            {
-                if (!string.IsNullOrEmpty(emitter))
+            lock (_registryLock)
+                try
                 {
-                    if (_registryApplicationConnections.ContainsKey(emitter))
-                        _registryApplicationConnections[emitter].Send(data, type);
+                    if (!string.IsNullOrEmpty(emitter))
+                    {
+                        if (_registryApplicationConnections.ContainsKey(emitter))
+                            _registryApplicationConnections[emitter].Send(data, type);
+                    }
+                    else
+                    {
+                        foreach (var kv in _registryApplicationConnections.ToList())
+                            try
+                            {
+                                kv.Value.Send(data, type);
+                            }
+                            catch (Exception e)
+                            {
+                                // A dead connection is logged and dropped; the others still get
+                                // the message.
+                                _logger.Log(LoggerMessageTypes.Error, null, null, null, e);
+                                _registryApplicationConnections.Remove(kv.Key);
+                            }
+                    }
                 }
-                else
+                catch (Exception e)
                 {
-                    foreach (var kv in _registryApplicationConnections)
-                        kv.Value.Send(data, type);
-                }
-            }
-            catch (Exception e)
-            {
-                _logger.Log(LoggerMessageTypes.Error, null, null, null, e);
+                    _logger.Log(LoggerMessageTypes.Error, null, null, null, e);
 
-                // Unlike the TCP registry, an empty emitter also reaches the removal, which is
-                // harmless because that key is never registered.
-                if (emitter != null)
-                    _registryApplicationConnections.Remove(emitter);
-            }
+                    // Unlike the TCP registry, an empty emitter also reaches the removal, which is
+                    // harmless because that key is never registered.
+                    if (emitter != null)
+                        _registryApplicationConnections.Remove(emitter);
+                }
         }
 
         /// <summary>
@@ -176,9 +194,10 @@ namespace Common.Network
         /// <param name="emitter">id of connection</param>
         public void Remove(string emitter)
         {
-            if (_registryApplicationConnections != null)
-                if (_registryApplicationConnections.ContainsKey(emitter))
-                    _registryApplicationConnections.Remove(emitter);
+            lock (_registryLock)
+                if (_registryApplicationConnections != null)
+                    if (_registryApplicationConnections.ContainsKey(emitter))
+                        _registryApplicationConnections.Remove(emitter);
         }
 
         #endregion

@@ -1,5 +1,7 @@
 using System.Net;
+using System.Threading;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace Common.Network
 {
@@ -45,16 +47,20 @@ namespace Common.Network
 
         public bool WebAreYouHere()
         {
-            try
+            // The shared client takes one request at a time, so probes are serialized on it.
+            lock (_webClient)
             {
-                // Any response that opens counts as reachable; any exception counts as
-                // unreachable.
-                using (_webClient.OpenRead("http://www.google.com"))
-                    return true;
-            }
-            catch
-            {
-                return false;
+                try
+                {
+                    // Any response that opens counts as reachable; any exception counts as
+                    // unreachable.
+                    using (_webClient.OpenRead("http://www.google.com"))
+                        return true;
+                }
+                catch
+                {
+                    return false;
+                }
             }
         }
 
@@ -64,9 +70,18 @@ namespace Common.Network
             // first tick after subscribing may report a change that happened earlier.
             if (Changed == null) return;
 
-            bool intune = WebAreYouHere();
-            if (_lastState != intune) Changed.Invoke(intune);
-            _lastState = intune;
+            // A tick that comes while the previous probe still runs is skipped.
+            if (!Monitor.TryEnter(_webClient)) return;
+            try
+            {
+                bool intune = WebAreYouHere();
+                if (_lastState != intune) Changed.Invoke(intune);
+                _lastState = intune;
+            }
+            finally
+            {
+                Monitor.Exit(_webClient);
+            }
         }
     }
 }

@@ -40,8 +40,15 @@ namespace Common.Network
         private static void OnSend(IAsyncResult ar)
         {
             var socket = (Socket)ar.AsyncState;
-            // EndSend errors surface on a thread-pool callback, not to the caller of Send.
-            socket.EndSend(ar);
+            try
+            {
+                socket.EndSend(ar);
+            }
+            catch (Exception)
+            {
+                // A peer that left or a closed socket ends the send here, on the thread-pool
+                // callback; the receive side ends the connection.
+            }
         }
     }
 }

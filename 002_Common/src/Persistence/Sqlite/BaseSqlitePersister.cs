@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Common.Logger;
 
@@ -256,9 +257,9 @@ namespace Common.Persistence.Sqlite
                 orderClause = string.Join(", ", orderByClause);
             }
 
-            // WHERE is always emitted. With no where part and no compound list, the text ends in a
-            // bare "WHERE".
-            var partialQuery = "SELECT " + fields + " FROM " + fromTableName + " WHERE " +
+            // WHERE is emitted only when a where part or a compound list follows it.
+            var partialQuery = "SELECT " + fields + " FROM " + fromTableName +
+                               (string.IsNullOrEmpty(whereQueryPart) && whereClauseCompound == null ? "" : " WHERE ") +
                                (string.IsNullOrEmpty(whereQueryPart) ? "" : whereQueryPart);
 
             if (whereClauseCompound != null)
@@ -380,7 +381,7 @@ namespace Common.Persistence.Sqlite
             // MinValue and MaxValue act as "no date" and are stored as an empty string. The value
             // is formatted with a literal Z without converting it to UTC first, so callers must
             // pass UTC.
-            return date == DateTime.MinValue || date == DateTime.MaxValue ? "" : date.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            return date == DateTime.MinValue || date == DateTime.MaxValue ? "" : date.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
         }
 
         protected static string FormatGuid(Guid guid)

@@ -12,22 +12,26 @@ namespace Common.Persistence.Sqlite
         private string _sqliteConnectionPattern;
         private string _databaseName;
         /// <summary>
-        /// The cache is static and shared across all backends. It is keyed only by database name,
-        /// so a second backend with a different folder gets the first one's connection. Plain
-        /// Dictionary access is not synchronised.
+        /// The cache is static and shared across all backends. It is keyed by the database file's
+        /// path, so backends with different folders keep apart; access is locked on the cache.
         /// </summary>
         private static readonly Dictionary<string, SQLiteConnection> Connections = new Dictionary<string, SQLiteConnection>();
 
         public SQLiteConnection GetSqLiteConnection(string value)
         {
-            // The connection is created and opened once per name and then kept open for reuse. It
-            // is never closed or removed here.
-            if (!Connections.ContainsKey(value))
+            // The connection is created and opened once per file and then kept open for reuse. It
+            // is never closed or removed here; one that fails to open is not kept.
+            string path = Path.Combine(_baseDataFolder, value + _databaseExtension);
+            lock (Connections)
             {
-                Connections[value] = new SQLiteConnection(string.Format(_sqliteConnectionPattern, Path.Combine(_baseDataFolder, value + _databaseExtension)));
-                Connections[value].Open();
+                if (!Connections.ContainsKey(path))
+                {
+                    SQLiteConnection connection = new SQLiteConnection(string.Format(_sqliteConnectionPattern, path));
+                    connection.Open();
+                    Connections[path] = connection;
+                }
+                return Connections[path];
             }
-            return Connections[value];
         }
 
         public SqlitePersistenceBackend(string sqliteConnectionPattern, string baseDataFolder, string databaseExtension, string databaseName = null)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.Globalization;
 using System.Linq;
 using Common.Persistence.Interfaces;
 
@@ -71,8 +72,8 @@ namespace Common.Persistence.Sqlite
 
                             Dictionary<string, object> row = GetDictionaryFromRow(reader);
                             // Rebuilds each row in column order from the names captured on the
-                            // first row.
-                            resultSet.Add(resultFields.ToDictionary(item => item, item => row[item]));
+                            // first row; a name repeated by a join keeps its first column.
+                            resultSet.Add(resultFields.Distinct().ToDictionary(item => item, item => row[item]));
                         }
                     }
                 }
@@ -138,13 +139,14 @@ namespace Common.Persistence.Sqlite
                                 break;
                             default:
                                 // Any type not listed above, including doubles and decimals, is
-                                // returned as its string form.
-                                value = reader.GetString(i);
+                                // returned as its invariant string form.
+                                value = Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture);
                                 break;
                         }
                 }
 
-                row.Add(reader.GetName(i), value);
+                if (!row.ContainsKey(reader.GetName(i)))
+                    row.Add(reader.GetName(i), value);
             }
 
             return row;
