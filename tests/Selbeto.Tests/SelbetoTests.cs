@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using Newtonsoft.Json;
+using Selbeto.Communication.Api.Common;
 using Selbeto.Communication.Api.FullMessage;
+using Selbeto.Communication.Api.MessageBodies;
 using Selbeto.Communication.Serialization;
 using Selbeto.Communication.Serialization.Converters;
 using Selbeto.Data.Enums;
@@ -71,6 +74,46 @@ namespace Selbeto.Tests
         {
             Assert.Throws<UninitializedGuidFieldException>(() => JsonConvert.SerializeObject(new Required()));
             Assert.ThrowsAny<Exception>(() => JsonConvert.DeserializeObject<Required>($"{{\"guid\":\"{Guid.Empty}\"}}"));
+        }
+
+        [Fact]
+        public void StorageUnitAndRequiredDateConverters_ReadBackWhatIsWritten()
+        {
+            var unit = new OptionalStorageUnitTypeConverter();
+            Assert.Equal(StorageUnitTypeEnum.Dropbox, JsonConvert.DeserializeObject<StorageUnitTypeEnum>(JsonConvert.SerializeObject(StorageUnitTypeEnum.Dropbox, unit), unit));
+
+            var situation = JsonConvert.DeserializeObject<Situation_BRCAST_SD>(
+                $"{{\"byUser\":\"{Guid.NewGuid()}\",\"localDateTime\":\"2024-01-02T03:04:05.678Z\",\"globalDateTime\":\"2024-01-02T03:04:05.678Z\"}}",
+                DeserializerSettings.GetSettingsForOptionalEnumDeserialization());
+            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5, 678, DateTimeKind.Utc), situation.localDateTime);
+            Assert.Equal(DateTimeKind.Utc, situation.localDateTime.Kind);
+        }
+
+        [Fact]
+        public void FixMissingGlobalUrns_LeaveAnAbsentOrNotYetIssuedUrnAsItIs()
+        {
+            Guid entity = Guid.NewGuid(), container = Guid.NewGuid(), theme = Guid.NewGuid(), global = Guid.NewGuid();
+
+            // A theme deletion in which no entity changes owner.
+            var deleteTheme = new DeleteTheme_SYNREQ_DS { situation = new Situation_SYNREQ_DS { inTheme = theme } };
+            Assert.Equal(new[] { theme }, deleteTheme.GetThemesMissingGlobalUrns());
+            Assert.False(deleteTheme.FixEntitiesMissingGlobalUrns(new Dictionary<Guid, Guid> { { entity, global } }));
+            Assert.True(deleteTheme.FixThemesMissingGlobalUrns(new Dictionary<Guid, Guid> { { theme, global } }));
+            Assert.Equal(global, deleteTheme.situation.inTheme);
+
+            // Only the entity is in the map.
+            var deleteEntity = new DeleteEntity_SYNREQ_DS { entity = entity, hostContainer = container };
+            Assert.True(deleteEntity.FixEntitiesMissingGlobalUrns(new Dictionary<Guid, Guid> { { entity, global } }));
+            Assert.Equal(global, deleteEntity.entity);
+            Assert.Equal(container, deleteEntity.hostContainer);
+            var link = new Link_SYNREQ_DS { entity = entity, structure = new CreateSelbeto_LOCRES_DA.Structure { hostContainer = container } };
+            Assert.False(link.FixEntitiesMissingGlobalUrns(new Dictionary<Guid, Guid> { { entity, global } }));
+
+            // The host container has no global urn yet, so nothing is swapped and a later try
+            // finds both urns again.
+            var rights = new UpdateShareRights_SYNREQ_DS { entity = entity, structure = new UpdateShareRights_LOCREQ_AD.Structure { hostContainer = container } };
+            Assert.False(rights.FixEntitiesMissingGlobalUrns(new Dictionary<Guid, Guid> { { entity, global }, { container, Guid.Empty } }));
+            Assert.Equal(entity, rights.entity);
         }
 
         [Fact]

@@ -205,7 +205,7 @@ namespace Selbeto.Communication.Api {
 
         public const string Refuse_SYNREQ_DS = "invitation:refuse";
         public const string Refuse_SYNRES_SD = "invitation:refused";
-        public const string Refuse_SYNRES_DA = "invitationRefuse";
+        public const string Refuse_SYNRES_DA = "invitationRefused";
 
         public const string Refuse_BRCAST_SD = "invitation:refuse";
         public const string Refuse_BRCAST_DA = "invitationRefused";

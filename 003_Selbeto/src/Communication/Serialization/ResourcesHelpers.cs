@@ -84,8 +84,9 @@ namespace Selbeto.Communication.Serialization
         /// </summary>
         public static string MakeSha1(string source)
         {
-            SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
-            byte[] hash = sha1.ComputeHash(Encoding.UTF8.GetBytes(source));
+            byte[] hash;
+            using (SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider())
+                hash = sha1.ComputeHash(Encoding.UTF8.GetBytes(source));
             string hex = BitConverter.ToString(hash);
             return hex.Replace("-", "");
         }

@@ -56,15 +56,14 @@ namespace Selbeto.Communication.Api.MessageBodies {
       if(!localAndGlobalUrns.ContainsKey(this.entity) || !localAndGlobalUrns.ContainsKey(this.structure.hostContainer))
         return false;
 
-      // The entity is rewritten before hostContainer is checked, so a false result can leave
-      // entity already global and hostContainer still local. A second call then looks up the
-      // global entity ID as a key.
+      // Both IDs must have been assigned before either is rewritten.
+      if(localAndGlobalUrns[this.entity] == Guid.Empty || localAndGlobalUrns[this.structure.hostContainer] == Guid.Empty)
+        return false;
       if(localAndGlobalUrns[this.entity] != Guid.Empty)
         this.entity = localAndGlobalUrns[this.entity];
       else
         return false;
 
-      // With the map {E→G1, H→Empty}, entity becomes G1 and the method returns false.
       if(localAndGlobalUrns[this.structure.hostContainer] != Guid.Empty)
         this.structure.hostContainer = localAndGlobalUrns[this.structure.hostContainer];
       else

@@ -36,8 +36,7 @@ namespace Selbeto.Communication.Api.MessageBodies
 
 
         /// <summary>
-        /// Empty Guid arguments are replaced with fresh Guids. privateSpace is left null, although
-        /// its property is Required.Always.
+        /// Empty Guid arguments are replaced with fresh Guids.
         /// </summary>
         public static CreateTheme_LOCRES_DA MakeTestData(Guid userUrn = default(Guid), Guid themeLocalUrn = default(Guid), Guid publicSpaceLocalUrn = default(Guid), Guid privateSpaceLocalUrn = default(Guid), string name=null, uint colour=0)
         {
@@ -47,6 +46,10 @@ namespace Selbeto.Communication.Api.MessageBodies
                 publicSpace = new Container()
                 {
                     localUrn = publicSpaceLocalUrn == Guid.Empty ? Guid.NewGuid() : publicSpaceLocalUrn
+                },
+                privateSpace = new Container()
+                {
+                    localUrn = privateSpaceLocalUrn == Guid.Empty ? Guid.NewGuid() : privateSpaceLocalUrn
                 },
                 situation = new Situation_LOCRES_DA
                 {

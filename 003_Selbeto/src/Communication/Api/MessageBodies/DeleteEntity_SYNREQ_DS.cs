@@ -36,8 +36,9 @@ namespace Selbeto.Communication.Api.MessageBodies
         }
 
         /// <summary>
-        /// Returns true only when both entity and hostContainer were rewritten. A map value of
-        /// Guid.Empty means "not yet issued".
+        /// Rewrites entity and hostContainer where the map holds them; one that is not in the map
+        /// is left as it is. A map value of Guid.Empty means "not yet issued": then nothing is
+        /// rewritten and false is returned.
         /// </summary>
         public bool FixEntitiesMissingGlobalUrns(Dictionary<Guid, Guid> localAndGlobalUrns)
         {
@@ -45,18 +46,17 @@ namespace Selbeto.Communication.Api.MessageBodies
                 //nothing to do
                 return false;
 
-            // If entity is replaced and hostContainer then maps to Empty, entity stays rewritten
-            // while the method returns false.
-            if (localAndGlobalUrns[entity] != Guid.Empty)
-                entity = localAndGlobalUrns[entity];
+            Guid entityGlobalUrn, hostContainerGlobalUrn;
+            bool hasEntity = localAndGlobalUrns.TryGetValue(entity, out entityGlobalUrn);
+            bool hasHostContainer = localAndGlobalUrns.TryGetValue(hostContainer, out hostContainerGlobalUrn);
             //otherwise the entity has not been created in the DB yet, and it will be stamped with a globalUrn at its creation
-            else
+            if ((hasEntity && entityGlobalUrn == Guid.Empty) || (hasHostContainer && hostContainerGlobalUrn == Guid.Empty))
                 return false;
 
-            if (localAndGlobalUrns[hostContainer] != Guid.Empty)
-                hostContainer = localAndGlobalUrns[hostContainer];
-            else
-                return false;
+            if (hasEntity)
+                entity = entityGlobalUrn;
+            if (hasHostContainer)
+                hostContainer = hostContainerGlobalUrn;
 
             return true;
         }

@@ -25,23 +25,30 @@ namespace Selbeto.Communication.Api.MessageBodies
         public Guid themeLocalUrn;
 
         /// <summary>
-        /// Throws if entitiesNewOwners is null, because the property is optional in JSON.
+        /// entitiesNewOwners is optional in JSON; without it no entity is listed.
         /// </summary>
         public IEnumerable<Guid> GetEntitiesMissingGlobalUrns()
         {
-            return entitiesNewOwners.Keys.ToList();
+            return entitiesNewOwners == null ? new List<Guid>() : entitiesNewOwners.Keys.ToList();
         }
 
         public bool FixEntitiesMissingGlobalUrns(Dictionary<Guid, Guid> localAndGlobalUrns)
         {
             // The method returns early only when no key of entitiesNewOwners appears in the map.
-            if (localAndGlobalUrns.Keys.Intersect(entitiesNewOwners.Keys).ToList().Count == 0)
+            if (entitiesNewOwners == null || localAndGlobalUrns.Keys.Intersect(entitiesNewOwners.Keys).ToList().Count == 0)
                 //nothing to do
                 return false;
 
-            // we process the entries globalUrns which must be fixed
+            // Nothing is swapped while an entity in the map has no global urn yet.
+            if (entitiesNewOwners.Keys.Any(key => localAndGlobalUrns.ContainsKey(key) && localAndGlobalUrns[key] == Guid.Empty))
+                return false;
+
+            // we process the entries globalUrns which must be fixed; an entity that is not in the
+            // map is left as it is
             foreach (var pair in entitiesNewOwners.ToList())
             {
+                if (!localAndGlobalUrns.ContainsKey(pair.Key))
+                    continue;
                 if (localAndGlobalUrns[pair.Key] != Guid.Empty)
                 {
                     // The global key is added before the local key is removed. Add throws if that
@@ -60,7 +67,7 @@ namespace Selbeto.Communication.Api.MessageBodies
         {
             // The owner themes and the situation theme may all still be local. Duplicates are not
             // removed.
-            var res = entitiesNewOwners.Values.ToList();
+            var res = entitiesNewOwners == null ? new List<Guid>() : entitiesNewOwners.Values.ToList();
             res.Add(situation.inTheme);
             return res;
         }
@@ -69,18 +76,25 @@ namespace Selbeto.Communication.Api.MessageBodies
         {
             // The method continues if either the situation theme or any owner value appears in the
             // map.
+            var owners = entitiesNewOwners ?? new Dictionary<Guid, Guid>();
             if (!localAndGlobalUrns.ContainsKey(situation.inTheme) &&
-                localAndGlobalUrns.Keys.Intersect(entitiesNewOwners.Values).ToList().Count == 0)
+                localAndGlobalUrns.Keys.Intersect(owners.Values).ToList().Count == 0)
                 //nothing to do
                 return false;
 
-            if (localAndGlobalUrns[situation.inTheme] != Guid.Empty)
+            // Nothing is swapped while an owner theme in the map has no global urn yet.
+            if (owners.Values.Any(value => localAndGlobalUrns.ContainsKey(value) && localAndGlobalUrns[value] == Guid.Empty))
+                return false;
+
+            if (localAndGlobalUrns.ContainsKey(situation.inTheme) && localAndGlobalUrns[situation.inTheme] != Guid.Empty)
                 situation.inTheme = localAndGlobalUrns[situation.inTheme];
             //otherwise the theme has not been created in the DB yet, and the situation.inTheme will be stamped with a globalUrn at its creation
 
-            foreach (var pair in entitiesNewOwners.ToList())
+            foreach (var pair in owners.ToList())
             {
-                //we leave the keys as they are
+                //we leave the keys as they are, and an owner theme that is not in the map too
+                if (!localAndGlobalUrns.ContainsKey(pair.Value))
+                    continue;
                 if (localAndGlobalUrns[pair.Value] != Guid.Empty)
                 {
                     // Only the values are rewritten. The keys are handled by

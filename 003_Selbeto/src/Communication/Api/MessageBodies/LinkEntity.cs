@@ -56,13 +56,14 @@ namespace Selbeto.Communication.Api.MessageBodies
             return new List<Guid> { entity, structure.hostContainer };
         }
         /// <summary>
-        /// Returns true only when both urns were replaced. An empty global urn in the map returns
-        /// false, and entity may already be replaced at that point.
+        /// Returns true only when both urns were replaced. A missing or empty global urn in the map
+        /// returns false with nothing replaced.
         /// </summary>
         public bool FixEntitiesMissingGlobalUrns(Dictionary<Guid, Guid> localAndGlobalUrns)
         {
             if (!localAndGlobalUrns.ContainsKey(entity)
-                && !localAndGlobalUrns.ContainsKey(structure.hostContainer)) return false;
+                || !localAndGlobalUrns.ContainsKey(structure.hostContainer)) return false;
+            if (localAndGlobalUrns[entity] == Guid.Empty || localAndGlobalUrns[structure.hostContainer] == Guid.Empty) return false;
             if (localAndGlobalUrns[entity] != Guid.Empty)
                 entity = localAndGlobalUrns[entity];
             else

@@ -75,9 +75,10 @@ namespace Selbeto.Communication.Api.MessageBodies
             if (!localAndGlobalUrns.ContainsKey(entity) || !localAndGlobalUrns.ContainsKey(structure.hostContainer))
                 return false;
 
-            // An empty global urn counts as not yet issued. If the entity maps but the host
-            // container does not, entity has already been replaced when false is returned, so the
-            // message is then half-fixed.
+            // An empty global urn counts as not yet issued; both must have been issued before
+            // either is replaced.
+            if (localAndGlobalUrns[entity] == Guid.Empty || localAndGlobalUrns[structure.hostContainer] == Guid.Empty)
+                return false;
             if (localAndGlobalUrns[entity] != Guid.Empty)
                 entity = localAndGlobalUrns[entity];
             else

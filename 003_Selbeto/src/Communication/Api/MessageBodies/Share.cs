@@ -127,7 +127,9 @@ namespace Selbeto.Communication.Api.MessageBodies
             if (!localAndGlobalUrns.ContainsKey(entity) || !localAndGlobalUrns.ContainsKey(structure.hostContainer))
                 return false;
 
-            // On a later false return, entity stays replaced while hostContainer is still local.
+            // Both must have been issued before either is replaced.
+            if (localAndGlobalUrns[entity] == Guid.Empty || localAndGlobalUrns[structure.hostContainer] == Guid.Empty)
+                return false;
             if (localAndGlobalUrns[entity] != Guid.Empty)
                 entity = localAndGlobalUrns[entity];
             else
@@ -164,8 +166,9 @@ namespace Selbeto.Communication.Api.MessageBodies
             if (!localAndGlobalUrns.ContainsKey(shareeTheme) || !localAndGlobalUrns.ContainsKey(situation.inTheme))
                 return false;
 
-            // The sharee theme is replaced before the situation theme is checked, so a false
-            // result can leave the sharee theme global and the situation theme local.
+            // Both must have been issued before either is replaced.
+            if (localAndGlobalUrns[shareeTheme] == Guid.Empty || localAndGlobalUrns[situation.inTheme] == Guid.Empty)
+                return false;
             if (localAndGlobalUrns[shareeTheme] != Guid.Empty)
                 shareeTheme = localAndGlobalUrns[shareeTheme];
             else

@@ -116,8 +116,9 @@ namespace Selbeto.Communication.Api.MessageBodies
             if (!localAndGlobalUrns.ContainsKey(hostedEntity) || !localAndGlobalUrns.ContainsKey(hostContainer))
                 return false;
 
-            // If the entity maps but the container fails, false is returned with the hosted entity
-            // already global.
+            // Both must have been issued before either is replaced.
+            if (localAndGlobalUrns[hostedEntity] == Guid.Empty || localAndGlobalUrns[hostContainer] == Guid.Empty)
+                return false;
             if (localAndGlobalUrns[hostedEntity] != Guid.Empty)
                 hostedEntity = localAndGlobalUrns[hostedEntity];
             else

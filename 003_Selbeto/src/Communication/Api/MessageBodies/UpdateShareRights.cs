@@ -81,7 +81,9 @@ namespace Selbeto.Communication.Api.MessageBodies
             // changed.
             if (!localAndGlobalUrns.ContainsKey(entity) || !localAndGlobalUrns.ContainsKey(structure.hostContainer)) { return false; }
 
-            // A key mapped to Guid.Empty counts as not yet known and makes the fix return false.
+            // A key mapped to Guid.Empty counts as not yet known and makes the fix return false,
+            // before anything is swapped.
+            if (localAndGlobalUrns[entity] == Guid.Empty || localAndGlobalUrns[structure.hostContainer] == Guid.Empty) { return false; }
             if (localAndGlobalUrns[entity] != Guid.Empty) { entity = localAndGlobalUrns[entity]; } else { return false; }
             if (localAndGlobalUrns[structure.hostContainer] != Guid.Empty) { structure.hostContainer = localAndGlobalUrns[structure.hostContainer]; } else { return false; }
 
@@ -97,8 +99,9 @@ namespace Selbeto.Communication.Api.MessageBodies
         public bool FixThemesMissingGlobalUrns(Dictionary<Guid, Guid> localAndGlobalUrns)
         {
             // Same order as for entities: both keys must be present first, then each must map to a
-            // non-empty id.
+            // non-empty id before anything is swapped.
             if (!localAndGlobalUrns.ContainsKey(shareeTheme) || !localAndGlobalUrns.ContainsKey(situation.inTheme)) { return false; }
+            if (localAndGlobalUrns[shareeTheme] == Guid.Empty || localAndGlobalUrns[situation.inTheme] == Guid.Empty) { return false; }
 
             if (localAndGlobalUrns[shareeTheme] != Guid.Empty) { shareeTheme = localAndGlobalUrns[shareeTheme]; } else { return false; }
             if (localAndGlobalUrns[situation.inTheme] != Guid.Empty) { situation.inTheme = localAndGlobalUrns[situation.inTheme]; } else { return false; }

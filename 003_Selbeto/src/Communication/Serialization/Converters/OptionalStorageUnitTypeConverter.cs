@@ -24,10 +24,13 @@ namespace Selbeto.Communication.Serialization.Converters
                 return StorageUnitTypeEnum.Uninitialized;
 
             int intValue;
-            // A member name written by WriteJson is not numeric, so reading it back yields
-            // Uninitialized; numbers outside 1 to 4 throw in ToEnum.
+            // A member name, as WriteJson writes it, is read back by name; other text yields
+            // Uninitialized, and numbers outside 1 to 4 throw in ToEnum.
             if (!int.TryParse(value.ToString(), out intValue))
-                return StorageUnitTypeEnum.Uninitialized;
+            {
+                StorageUnitTypeEnum named;
+                return Enum.TryParse(value.ToString(), out named) ? named : StorageUnitTypeEnum.Uninitialized;
+            }
 
             return StorageUnitTypeEnumValue.ToEnum(intValue);
         }

@@ -32,6 +32,11 @@ namespace Selbeto.Communication.Serialization.Converters
             if (value == null || string.IsNullOrEmpty(value.ToString()))
                 throw new UninitializedDateTimeFieldException(reader.Path);
 
+            // Date strings usually arrive already parsed by the reader, with their fraction and
+            // kind.
+            if (value is DateTime)
+                return value;
+
             DateTime objectValue;
 
             // TryParse uses the current culture, so how ambiguous day and month strings parse
