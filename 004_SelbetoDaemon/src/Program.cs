@@ -121,6 +121,7 @@ namespace SelbetoDaemon
                 else
                 {
                     _app.Kill();
+                    _app.Dispose();
                 }
                 _app = null;
             }

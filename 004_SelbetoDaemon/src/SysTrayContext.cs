@@ -2,6 +2,7 @@ namespace SelbetoDaemon
 {
     using System;
     using System.Diagnostics;
+    using System.Linq;
     using System.Net.Http;
     using System.Reflection;
     using System.Windows.Forms;
@@ -63,7 +64,13 @@ namespace SelbetoDaemon
         private void ContextMenuOpening(object sender, System.ComponentModel.CancelEventArgs e)
         {
             e.Cancel = false;
-            // Items are cleared first so that repeated openings do not pile up duplicate entries.
+            // Items are cleared first so that repeated openings do not pile up duplicate entries;
+            // the old items and their bitmaps are disposed.
+            foreach (var item in this._notifyIcon.ContextMenuStrip.Items.OfType<ToolStripItem>().ToList())
+            {
+                item.Image?.Dispose();
+                item.Dispose();
+            }
             this._notifyIcon.ContextMenuStrip.Items.Clear();
             this._notifyIcon.ContextMenuStrip.Items.AddRange(new ToolStripItem[] {
 				new ToolStripMenuItem("Launch Lanroro Dashboard", Icons.YT_Logo_YellowTransparent_25.ToBitmap(), new EventHandler(Program.StartApplication)),
@@ -101,27 +108,37 @@ namespace SelbetoDaemon
         }
 
         /// <summary>
-        /// As an async void handler, a network failure or malformed response ends up as an
-        /// unhandled exception instead of a message.
+        /// A network failure or malformed response is shown as a message.
         /// </summary>
         private async void CheckForUpdates(Object sender, EventArgs e)
         {
-            var version = await new HttpClient().GetStringAsync(new Uri("http://www.lanroro.example/latest.txt"));
-            // Expects the major and minor numbers separated by a single space, for example "0 13",
-            // which offers an update because 13 is greater than the installed 12.
-            var versionParts = version.Split(' ');
-            var major = int.Parse(versionParts[0]);
-            var minor = int.Parse(versionParts[1]);
+            int major, minor;
+            try
+            {
+                string version;
+                using (var client = new HttpClient())
+                    version = await client.GetStringAsync(new Uri("https://www.lanroro.example/latest.txt"));
+                // Expects the major and minor numbers separated by a single space, for example "0 13",
+                // which offers an update because 13 is greater than the installed 12.
+                var versionParts = version.Split(' ');
+                major = int.Parse(versionParts[0]);
+                minor = int.Parse(versionParts[1]);
+            }
+            catch (Exception exc)
+            {
+                MessageBox.Show("Lanroro could not check for updates: " + exc.Message);
+                return;
+            }
 
-            // The installed version is fixed at 0.12 here; any reply with a major other than 0
-            // gets the up-to-date message.
-            if (major == 0 && minor > 12)
+            // The installed version is fixed at 0.12 here; a later major or a later minor of 0
+            // offers the update.
+            if (major > 0 || (major == 0 && minor > 12))
             {
                 var dlg = MessageBox.Show(string.Format("You've got Lanroro v{0}r{1}. Would you like to update to the latest v{2}r{3}?", 0, 12, major, minor), "Update Lanroro?", MessageBoxButtons.YesNo);
 
                 if (dlg == DialogResult.Yes)
                 {
-                    Process.Start("http://www.lanroro.example/download/");
+                    Process.Start("https://www.lanroro.example/download/");
                 }
             }
             else

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Reflection;
 using SelbetoDaemon;
 using Xunit;
@@ -90,13 +91,17 @@ namespace Selbeto.Tests
             var first = (Process)app.GetValue(null);
             Assert.False(first.HasExited);
 
+            // Stopping disposes the program's handle, so an ended process is looked for by its id.
+            Func<int, bool> ends = id => System.Threading.SpinWait.SpinUntil(() => Process.GetProcesses().All(p => p.Id != id), 5000);
+            int firstId = first.Id;
             Program.StartApplication(null, null);
             var second = (Process)app.GetValue(null);
-            Assert.True(first.WaitForExit(5000));
+            Assert.True(ends(firstId));
             Assert.False(second.HasExited);
 
+            int secondId = second.Id;
             Program.StopApplication();
-            Assert.True(second.WaitForExit(5000));
+            Assert.True(ends(secondId));
         }
 
         [Fact]
