@@ -65,6 +65,10 @@ namespace Selbeto.Tests
                 var initData = setup.InitData();
                 Assert.Equal("PUBLISH", (string)setup.Structure(initData, Setup.Space(setup.One, "public"))["gesture"]);
                 Assert.Equal(3, (int)initData["selbetos"].Single()["publishingStrategy"]);
+
+                // The owner publishing as PUBLIC sets that strategy too.
+                setup.Change("publishEntity", new { situation = setup.Situation(setup.One), entity = setup.Entity, publishingStrategy = 2, structure = Setup.Layout(setup.One, "public") }, "entityPublished");
+                Assert.Equal(2, (int)setup.InitData()["selbetos"].Single()["publishingStrategy"]);
             }
         }
 
@@ -177,6 +181,19 @@ namespace Selbeto.Tests
 
                 Assert.Equal(selbeto.ToString(), (string)setup.Daemon.Dashboard.WaitFor("entityPublished")["body"]["entity"]["urn"]);
                 Assert.Contains(setup.InitData()["selbetos"], s => (string)s["names"]["en_US"] == "remote");
+
+                // A link of a tag not held here names its owner theme by the local urn.
+                Broadcast(_fixture, "entity:link", new JObject
+                {
+                    ["situation"] = new JObject { ["inTheme"] = setup.One["urn"] }, ["entityType"] = 1,
+                    ["entity"] = new JObject
+                    {
+                        ["urn"] = Guid.NewGuid(), ["globalCreatedAt"] = "2024-01-01T10:00:00Z", ["globalUpdatedAt"] = null, ["owner"] = setup.One["urn"],
+                        ["publishingStrategy"] = 3, ["publishingStrategyGlobalUpdatedAt"] = null, ["confidential"] = false, ["names"] = new JObject { ["en_US"] = "linked" }
+                    },
+                    ["structure"] = new JObject { ["hostContainer"] = setup.One["publicSpaceUrn"], ["hostContainerLayoutType"] = "freespace", ["hostedEntityLayoutData"] = new JObject { ["x"] = 0, ["y"] = 0 } }
+                }, DateTime.UtcNow);
+                Assert.Equal((string)setup.One["localUrn"], (string)setup.Daemon.Dashboard.WaitFor("entityLinked")["body"]["entity"]["owner"]);
             }
         }
     }

@@ -132,6 +132,7 @@ namespace Selbeto.Tests
                 var selbetos = new[] { setup.Selbeto["localUrn"] };
                 Func<JArray, string[]> accessors = found => found.Select(r => (string)r["accessor"]).OrderBy(a => a).ToArray();
                 Assert.Equal(new[] { Url }, accessors(setup.Find(new { authorFilter = 3, selbetos })));
+                Assert.Equal(new[] { Url }, accessors(setup.Find(new { authorFilter = 3, selbetos, inThemes = new string[0] })));
                 Assert.Equal(new[] { "https://example.net/", Url }, accessors(setup.Find(new { authorFilter = 2, selbetos })));
                 Assert.Equal(new[] { "https://example.net/", Url }, accessors(setup.Find(new { authorFilter = 1, selbetos })));
                 Assert.Equal(new[] { "https://example.net/", Url }, accessors(setup.Find(new { authorFilter = (object)null, inThemes = new[] { setup.Theme["localUrn"] } })));
@@ -156,6 +157,32 @@ namespace Selbeto.Tests
                 setup.Daemon.Dashboard.WaitFor("resourceUpdated");
                 WaitForEmptySendbox(setup.Daemon);
                 Assert.Equal("Later", (string)setup.Request("https://example.com/", 1)["title"]);
+            }
+        }
+
+        [Fact]
+        public void Broadcast_UpdateOfAFileElsewhereNamesItsAuthorAndKeepsTheRelativePath()
+        {
+            using (var setup = new Setup(_fixture))
+            {
+                // A file on a storage unit that this machine does not have, classified by someone else.
+                Guid file = Guid.NewGuid();
+                Broadcast(_fixture, "resource:classify", new JObject
+                {
+                    ["situation"] = new JObject(),
+                    ["add"] = new JArray(new JObject
+                    {
+                        ["accessor"] = "notes.txt", ["type"] = 3, ["globalUrn"] = file, ["storageUnits"] = new JObject { ["ELSEWHERE"] = "notes.txt" },
+                        ["associations"] = new JArray(new JObject { ["selbeto"] = setup.Selbeto["urn"], ["inTheme"] = setup.Theme["urn"] })
+                    })
+                }, DateTime.UtcNow);
+                setup.Daemon.Dashboard.WaitFor("classified");
+
+                var situation = new JObject();
+                Broadcast(_fixture, "resource:update", new JObject { ["situation"] = situation, ["globalUrn"] = file, ["title"] = "Notes", ["type"] = 3 }, DateTime.UtcNow);
+                var updated = setup.Daemon.Dashboard.WaitFor("resourceUpdated")["body"];
+                Assert.Equal("notes.txt", (string)updated["accessor"]);
+                Assert.Equal((string)situation["byUser"], (string)updated["situation"]["byUser"]);
             }
         }
     }

@@ -27,6 +27,7 @@ namespace Selbeto.Tests
                 daemon.Dashboard.Send("requestSetActiveUser", new { email, password = "secret", parameters = new { lang = "en_US" } });
                 var activeUser = daemon.Dashboard.WaitFor("activeUser");
                 Assert.Equal(email, (string)activeUser["body"]["email"]);
+                Assert.Null(activeUser["body"]["password"]);
                 var initData = daemon.Dashboard.WaitFor("initData");
                 Assert.Equal(email, (string)initData["body"]["me"]["email"]);
 
@@ -88,6 +89,8 @@ namespace Selbeto.Tests
             {
                 using (var dashboard = new DashboardClient(int.Parse(System.Xml.Linq.XDocument.Load("config.xml").Root.Element("daemon").Element("port").Value)))
                 {
+                    dashboard.Send("requestSetActiveUser", new { email, password = "wrong", parameters = new { lang = "en_US" } });
+                    Assert.Equal(106, (int)dashboard.WaitFor("login")["body"]["code"]);
                     dashboard.Send("requestSetActiveUser", new { email, password = "secret", parameters = new { lang = "en_US" } });
                     Assert.Equal(email, (string)dashboard.WaitFor("activeUser")["body"]["email"]);
                 }

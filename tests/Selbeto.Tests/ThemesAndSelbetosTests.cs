@@ -152,6 +152,8 @@ namespace Selbeto.Tests
                 daemon.SignIn(NewEmail());
                 var theme = CreateTheme(daemon, "Work");
                 Guid selbeto = Guid.NewGuid();
+                // One that cannot be read (it has no selbeto) does not hold up the ones after it.
+                Broadcast(_fixture, "selbeto:create", new JObject { ["situation"] = new JObject { ["inTheme"] = theme["urn"] } }, DateTime.UtcNow);
                 Broadcast(_fixture, "selbeto:create", new JObject
                 {
                     ["situation"] = new JObject { ["inTheme"] = theme["urn"] },
@@ -183,6 +185,51 @@ namespace Selbeto.Tests
 
                 Assert.Equal("Newer", (string)daemon.Dashboard.WaitFor("themeUpdated")["body"]["name"]);
                 Assert.Equal("Newer", (string)InitData(daemon)["themes"].Single()["name"]);
+            }
+        }
+
+        [Fact]
+        public void Broadcast_LayoutOlderThanAnAppliedOneIsRefused()
+        {
+            using (var daemon = new RunningDaemon(_fixture))
+            {
+                daemon.SignIn(NewEmail());
+                var theme = CreateTheme(daemon, "Work");
+                var selbeto = CreateSelbeto(daemon, theme, "hello");
+                Func<int, JObject> layout = x => new JObject
+                {
+                    ["situation"] = new JObject { ["inTheme"] = theme["urn"] }, ["hostedEntity"] = selbeto["urn"], ["hostContainer"] = theme["privateSpaceUrn"],
+                    ["hostContainerLayoutType"] = "freespace", ["hostedEntityLayoutData"] = new JObject { ["x"] = x, ["y"] = 0 }
+                };
+                Broadcast(_fixture, "layoutData:update", layout(70), DateTime.UtcNow.AddMinutes(2));
+                Assert.Equal(70, (int)daemon.Dashboard.WaitFor("layoutDataUpdated")["body"]["hostedEntityLayoutData"]["x"]);
+                Broadcast(_fixture, "layoutData:update", layout(99), DateTime.UtcNow.AddMinutes(1));
+                // A later message shows that the daemon has handled the one before it.
+                Broadcast(_fixture, "theme:update", new JObject { ["situation"] = new JObject { ["inTheme"] = theme["urn"] }, ["name"] = "Newer", ["colour"] = 255 }, DateTime.UtcNow.AddMinutes(1));
+                daemon.Dashboard.WaitFor("themeUpdated");
+                Assert.Equal(70, (int)InitData(daemon)["structures"].Single()["layoutData"]["freespace"]["x"]);
+            }
+        }
+
+        [Fact]
+        public void DeleteTheme_HandsASharedEntityToTheOtherTheme()
+        {
+            using (var daemon = new RunningDaemon(_fixture))
+            {
+                daemon.SignIn(NewEmail());
+                JObject one = CreateTheme(daemon, "One"), two = CreateTheme(daemon, "Two");
+                var selbeto = CreateSelbeto(daemon, one, "hello");
+                Change(daemon, "shareEntity", new
+                {
+                    situation = new { inTheme = one["localUrn"] }, entity = selbeto["localUrn"], shareeTheme = two["localUrn"], rights = 2,
+                    structure = new { hostContainer = two["publicSpace"]["localUrn"], hostContainerLayoutType = "freespace", hostedEntityLayoutData = new { x = 5, y = 5 } }
+                }, "entityShared");
+                // The entity is used most in the theme being deleted.
+                Change(daemon, "classify", new { add = new[] { new { accessor = "https://example.org/", type = 1, associations = new[] { new { selbeto = selbeto["localUrn"], inTheme = one["localUrn"] } } } } }, "classified");
+
+                var deleted = Change(daemon, "deleteTheme", new { situation = new { inTheme = one["localUrn"] } }, "themeDeleted");
+                Assert.Equal(0, (int)deleted.Item2["sendboxCount"]);
+                Assert.Equal((string)two["localUrn"], (string)InitData(daemon)["selbetos"].Single()["owner"]);
             }
         }
     }

@@ -372,7 +372,7 @@ namespace DaemonComponents.Controllers
                 
                 var executor = this.PersistenceBackend.MakeTransaction(activeUserUrn);
                 this.UserDataPersister.StructurePersister.UpdateLayoutData(localHostContainerUrn, localHostedEntityUrn,
-                    messageBody.hostContainerLayoutType, messageBody.hostedEntityLayoutData, DateTime.MinValue,
+                    messageBody.hostContainerLayoutType, messageBody.hostedEntityLayoutData, messageBody.situation.localDateTime,
                     messageBody.situation.globalDateTime, executor);
                 this.UserDataPersister.StructurePersister.SetLayoutDataGlobalUpdatedAt(localHostContainerUrn, localHostedEntityUrn,
                     messageBody.hostContainerLayoutType, messageBody.situation.globalDateTime, executor);
@@ -418,7 +418,8 @@ namespace DaemonComponents.Controllers
             }
             EntityStruct entityStruct = this.UserDataPersister.EntitiesPersister.Get(hostedEntity, this.UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
             // When a non-owner publishes as PUBLIC, this is an advertisement. The entity's own
-            // strategy is left unchanged, and the entity must not be PRIVATE.
+            // strategy is left unchanged, and the entity must not be PRIVATE. Otherwise the
+            // strategy is set.
             if (entityStruct.Owner != publisher && publishingStrategyEnum == PublishingStrategyEnum.Icon)
             {
                 if (entityStruct.PublishingStrategy == PublishingStrategyEnum.Private)
@@ -429,7 +430,7 @@ namespace DaemonComponents.Controllers
                 }
                 Logger.Log(LoggerMessageTypes.EVENT, "Advertise");
             }
-            else if (publishingStrategyEnum != PublishingStrategyEnum.Icon)
+            else
             {
                 this.UserDataPersister.EntitiesPersister.SetPublishingStrategy(hostedEntity, publishingStrategyEnum, localDateTime, transaction);
             }
@@ -771,6 +772,7 @@ namespace DaemonComponents.Controllers
                             {
                                 //Delete the selbeto
                                 this.UserDataPersister.SelbetosPersister.Delete(entityLocalUrn, executor);
+                                orphan = true;
                                 Logger.Log(LoggerMessageTypes.EVENT, "Complete Remove of Entity and Selbeto " + entityLocalUrn);
                             }
                             else

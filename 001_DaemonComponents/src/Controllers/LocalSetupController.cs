@@ -110,6 +110,8 @@ namespace DaemonComponents.Controllers
             }
             catch (Exception exc)
             {
+                //couldn't update the user's parameters, so the user is not activated
+                localUser = LocalUserStruct.MakeLocalUser();
                 Logger.Log(LoggerMessageTypes.Error, null, null, null, exc);
             }
 

@@ -238,10 +238,10 @@ namespace DaemonComponents.Controllers
                 List<ResourceStructAndAssociations> foundResourcesAndAssociationsList = 
                     new List<ResourceStructAndAssociations>();
 
-                // Theme search is used only when every requested theme is non-empty. It replaces
-                // the author filter and searches all entities in the themes' owned spaces, not the
-                // requested tags.
-                if (messageBody.inThemes != null && messageBody.inThemes.All(t => t != Guid.Empty))
+                // Theme search is used only when themes are requested and every one is non-empty. It
+                // replaces the author filter and searches all entities in the themes' owned spaces,
+                // not the requested tags.
+                if (messageBody.inThemes != null && messageBody.inThemes.Count > 0 && messageBody.inThemes.All(t => t != Guid.Empty))
                 {
 
                     ret.inThemes = messageBody.inThemes;
@@ -631,7 +631,7 @@ namespace DaemonComponents.Controllers
                                 {
                                     // If the resource exists and is published
                                     selbetoUserLocalUrn = resolved.LocalUrn;
-                                    selbetoUserGlobalUrn = resolved.GlobalUrn;
+                                    synreqRes.globalUrn = selbetoUserGlobalUrn = resolved.GlobalUrn;
 
                                     locresRes.accessor = synreqRes.accessor = ((UrlStruct)resolved).UrlString;
                                 }
@@ -1457,11 +1457,15 @@ namespace DaemonComponents.Controllers
                 throw new PersistenceException(messageBody.ToString());
             }
 
+            // A file on a storage unit that this machine does not have keeps its relative path.
+            var storageUnitPath = messageBody.type == ResourceTypeEnum.File
+                ? _fileManagement.GetStorageUnitPathByName(((FileStruct)resource).StorageUnit)
+                : null;
             var retMsg = new UpdateResource_BRCAST_DA()
             {
                 situation = new Situation_BRCAST_DA()
                     {
-                        byUser = activeUserUrn,
+                        byUser = messageBody.situation.byUser,
                         globalDateTime = messageBody.situation.globalDateTime
                     },
                 localUrn = localUrn, 
@@ -1469,8 +1473,9 @@ namespace DaemonComponents.Controllers
                 accessor = (messageBody.type == ResourceTypeEnum.Url)
                     ? ((UrlStruct) resource).UrlString
                     : messageBody.type == ResourceTypeEnum.File
-                        ? Path.Combine(_fileManagement.GetStorageUnitPathByName(((FileStruct)resource).StorageUnit),
-                                       ((FileStruct) resource).RelativePath)
+                        ? string.IsNullOrEmpty(storageUnitPath)
+                            ? ((FileStruct) resource).RelativePath
+                            : Path.Combine(storageUnitPath, ((FileStruct) resource).RelativePath)
                         : null,
                 title = messageBody.title
             };

@@ -470,7 +470,7 @@ namespace DaemonComponents.Controllers
             var activeUserUrn = localActiveUser.Urn;
             var isKnownSelbeto = false;
 			Icon icon = null;
-            Guid SelbetoLocalUrn, originLocalUrn, hostContainerLocalUrn, inThemeLocalUrn;
+            Guid SelbetoLocalUrn, originLocalUrn, hostContainerLocalUrn, inThemeLocalUrn, ownerLocalUrn;
             try
             {
                 if (!string.IsNullOrEmpty(messageBody.entity.icon))
@@ -481,7 +481,7 @@ namespace DaemonComponents.Controllers
                 originLocalUrn = GetLocalUrn( messageBody.entity.origin, activeUserUrn );
                 hostContainerLocalUrn = GetLocalUrn( messageBody.structure.hostContainer, activeUserUrn );
                 inThemeLocalUrn = UserDataPersister.ThemesPersister.GetLocalUrn( messageBody.situation.inTheme, UserDataPersister.PersistenceBackend.MakeQueryExecutor( activeUserUrn ) );
-                var ownerLocalUrn = UserDataPersister.ThemesPersister.GetLocalUrn( messageBody.entity.owner, UserDataPersister.PersistenceBackend.MakeQueryExecutor( activeUserUrn ) );
+                ownerLocalUrn = UserDataPersister.ThemesPersister.GetLocalUrn( messageBody.entity.owner, UserDataPersister.PersistenceBackend.MakeQueryExecutor( activeUserUrn ) );
 
                 if (messageBody.entity.names != null && messageBody.entity.names.Count > 0)
                 {
@@ -595,7 +595,7 @@ namespace DaemonComponents.Controllers
                     iconSha1 = messageBody.entity.iconSha1,
                     names = messageBody.entity.names,
                     origin = originLocalUrn,
-                    owner = messageBody.entity.owner,
+                    owner = ownerLocalUrn,
                     publishingStrategy = messageBody.entity.publishingStrategy,
                     publishingStrategyGlobalUpdatedAt = messageBody.entity.publishingStrategyGlobalUpdatedAt,
                     visualProperties = messageBody.entity.visualProperties,

@@ -453,7 +453,8 @@ namespace DaemonComponents.Controllers
 				themeLocalUrn = UserDataPersister.ThemesPersister.GetLocalUrn(messageBody.situation.inTheme, UserDataPersister.PersistenceBackend.MakeQueryExecutor(byUser));
 
 				var fromDao = UserDataPersister.ThemesPersister.Get(themeLocalUrn, PersistenceBackend.MakeQueryExecutor(byUser));
-				if (fromDao.LocalUpdatedAt == DateTime.MinValue || DateTime.Compare(messageBody.situation.localDateTime, fromDao.LocalUpdatedAt) > 0)
+				// A theme not known here goes to the else branch, which reports it unknown.
+				if (themeLocalUrn != Guid.Empty && (fromDao.LocalUpdatedAt == DateTime.MinValue || DateTime.Compare(messageBody.situation.localDateTime, fromDao.LocalUpdatedAt) > 0))
 				{
 					if (!string.IsNullOrEmpty(messageBody.icon))
 					{
@@ -576,10 +577,12 @@ namespace DaemonComponents.Controllers
 							// Gather theme urns of those spaces
 							var themeUrns = UserDataPersister.ThemesPersister.GetThemeUrnsFromSpaces(structureList.Select(s => s.HostContainer), UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
 
-							// Decide for a new theme among those
-							var usageByTheme = UserDataPersister.AssociationsPersister.GetUsageByThemeWithSelbeto(localUrn,
-								UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
-							if (usageByTheme.ToList().Count > 0)
+							// Decide for a new theme among those; the usage lookup gives null when the
+							// entity has no associations.
+							var usageByTheme = (UserDataPersister.AssociationsPersister.GetUsageByThemeWithSelbeto(localUrn,
+								UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn)) ?? Enumerable.Empty<KeyValuePair<Guid, int>>())
+								.Where(u => themeUrns.Contains(u.Key)).ToList();
+							if (usageByTheme.Count > 0)
 							{
 								var mostUsedThemeUrn = usageByTheme.First().Key;
 

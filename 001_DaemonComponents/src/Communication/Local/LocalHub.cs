@@ -285,6 +285,9 @@ namespace DaemonComponents.Communication.Local
                                     catch (WrongPasswordForSuppliedEmailException)
                                     {
                                         Logger.Log(LoggerMessageTypes.Warning, StatusFactory.LoginLocalFailed.ToLog());
+                                        // Without the server, no later answer would tell the applications.
+                                        if (!RemoteHub.IsConnected())
+                                            SendMessageToApplications(MessageTypes.Login, StatusFactory.LoginLocalFailed.ToMessage(), null);
                                     }
                                 }
                                 finally
@@ -564,7 +567,6 @@ namespace DaemonComponents.Communication.Local
             var userDictionary = new Dictionary<string, object>();
             userDictionary.Add("urn", localUserStruct.Urn);
             userDictionary.Add("email", localUserStruct.Email);
-            userDictionary.Add("password", localUserStruct.Password);
             userDictionary.Add(ParametersKey, localUserStruct.Parameters);
             userDictionary.Add(KeyFromLocalDb, isFromLocalDb);
 

@@ -326,7 +326,8 @@ namespace DaemonComponents.Communication.Remote
         private void EnqueueServerMessage(string messageType, string messageBodyString, Guid? id = null, DateTime? receptionDate = null, long sendboxMessageId = -1, long inboxMessageId = -1, int synchronizationCode = -1)
         {
             // Every queued task chains to the next one through its continuation.
-            ServerMessageQueue.Enqueue(MakeQueuedServerMessageTask(messageType, messageBodyString, id, receptionDate, sendboxMessageId, inboxMessageId, synchronizationCode, QueuedServerMessageContinuationStrategy));
+            lock (_serverMessageQueueLock)
+                ServerMessageQueue.Enqueue(MakeQueuedServerMessageTask(messageType, messageBodyString, id, receptionDate, sendboxMessageId, inboxMessageId, synchronizationCode, QueuedServerMessageContinuationStrategy));
         }
         private Task MakeQueuedServerMessageTask(string messageType, string messageBodyString, Guid? id = null, DateTime? receptionDate = null, long sendboxMessageId = -1, long inboxMessageId = -1, int synchronizationCode = -1, Action<Task> continuationStrategy = null)
         {
@@ -345,19 +346,21 @@ namespace DaemonComponents.Communication.Remote
         {
             _logger.Log(LoggerMessageTypes.Info, "TryProcessNextQueuedServerMessage Task=" + (CurrentHandleServerMessageTask == null ? "null" : CurrentHandleServerMessageTask.Status.ToString()));
             // Only one queued server message runs at a time. A new one is dequeued only when there
-            // is no current task or the current one ended as RanToCompletion.
-            if (CurrentHandleServerMessageTask == null || CurrentHandleServerMessageTask.Status == TaskStatus.RanToCompletion)
-            {
-                if (HandleNextQueuedServerMessageStartingStrategy() && ServerMessageQueue.Count > 0)
+            // is no current task or the current one has ended, faulted or not. The receive thread
+            // and the continuations call this, so the check and the dequeue are locked.
+            lock (_serverMessageQueueLock)
+                if (CurrentHandleServerMessageTask == null || CurrentHandleServerMessageTask.IsCompleted)
                 {
-                    // The completion flag is cleared before Start so the continuation, which sets
-                    // it again, cannot race with this reset.
-                    CurrentHandleServerMessageTask = ServerMessageQueue.Dequeue();
-                    CurrentHandleServerMessageTaskCompleted = false;
-                    CurrentHandleServerMessageTask.Start();
-                    _logger.Log(LoggerMessageTypes.Info, "ProcessNextQueuedServerMessage Starting");
+                    if (HandleNextQueuedServerMessageStartingStrategy() && ServerMessageQueue.Count > 0)
+                    {
+                        // The completion flag is cleared before Start so the continuation, which sets
+                        // it again, cannot race with this reset.
+                        CurrentHandleServerMessageTask = ServerMessageQueue.Dequeue();
+                        CurrentHandleServerMessageTaskCompleted = false;
+                        CurrentHandleServerMessageTask.Start();
+                        _logger.Log(LoggerMessageTypes.Info, "ProcessNextQueuedServerMessage Starting");
+                    }
                 }
-            }
         }
 
         public Task InboxTask { get; set; }
@@ -992,6 +995,7 @@ namespace DaemonComponents.Communication.Remote
         }
 
         readonly Nett _nettAvailability;
+        readonly object _serverMessageQueueLock = new object();
         /// <summary>
         /// Availability changes are pushed straight to the applications.
         /// </summary>

@@ -13,10 +13,6 @@ namespace DaemonComponents.Persistence.Persisters.Names.Business
         public const string LocalCreatedAt = "local_created_at";
         public const string LocalUpdatedAt = "local_updated_at";
         public const string GlobalCreatedAt = "global_created_at";
-        /// <summary>
-        /// This constant names the same column as GlobalCreatedAt, so writing the update time
-        /// overwrites the creation time.
-        /// </summary>
-        public const string GlobalUpdatedAt = "global_created_at";
+        public const string GlobalUpdatedAt = "global_updated_at";
     }
 }

@@ -226,12 +226,15 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
             // With an empty tag list, no tag condition is added, so only the resource list and the
             // author filter narrow the result.
             if (selbetoUrnList.Count > 0)
-                q += " WHERE a.selbeto IN ('" + string.Join("','", selbetoUrnList) + "') ";
+                q += " WHERE (a.selbeto IN ('" + string.Join("','", selbetoUrnList) + "') ";
 
             // The logical operator joins the tag condition to the resource-list condition. With no
-            // tags, the resource list opens the WHERE clause on its own.
+            // tags, the resource list opens the WHERE clause on its own. The two are bracketed, so
+            // the author filter applies to both.
             if (resourcesList != null && resourcesList.Count > 0)
-                q += (selbetoUrnList.Count > 0 ? " " + Selbeto.Data.Enums.LogicalOperatorEnumValue.ToStringSql(logicalOperator) + " " : " WHERE ") + "r.local_urn IN ('" + string.Join("','", resourcesList) + "') ";
+                q += (selbetoUrnList.Count > 0 ? " " + Selbeto.Data.Enums.LogicalOperatorEnumValue.ToStringSql(logicalOperator) + " " : " WHERE (") + "r.local_urn IN ('" + string.Join("','", resourcesList) + "') ";
+            if (selbetoUrnList.Count > 0 || (resourcesList != null && resourcesList.Count > 0))
+                q += ") ";
 
             q += w + " ORDER BY r.type; ";
 

@@ -171,9 +171,8 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
 					new Dictionary<string, object> { { "local_urn", FormatGuid(localUrn) } }));
 
 			// A mapped value comes back only when a row exists with a non-null, non-empty
-			// global_urn. A null result list also gives Guid.Empty. Zero rows pass the negated
-			// test and reach First(), which throws.
-			return !(dics == null || (dics.Count != 0 && dics.First().ContainsKey("global_urn") && dics.First()["global_urn"] != null && !string.IsNullOrEmpty(dics.First()["global_urn"].ToString()))) ? Guid.Empty :
+			// global_urn. A null result list or zero rows give Guid.Empty.
+			return dics == null || !(dics.Count != 0 && dics.First().ContainsKey("global_urn") && dics.First()["global_urn"] != null && !string.IsNullOrEmpty(dics.First()["global_urn"].ToString())) ? Guid.Empty :
 				MakeGuid(dics.First()["global_urn"], "resources::global_urn");
 		}
 
@@ -190,9 +189,9 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
 			var dics = queryExecutor.AddWithResult(BuildSelectQuery("resources", new List<string> { "local_urn" },
 					new Dictionary<string, object> { { "global_urn", FormatGuid(globalUrn) } }));
 
-			// This applies the same rule as GetGlobalUrn to local_urn. A null list or a blank
-			// value gives Guid.Empty, while zero rows reach First() and throw.
-			return !(dics == null || (dics.Count != 0 && dics.First().ContainsKey("local_urn") && dics.First()["local_urn"] != null && !string.IsNullOrEmpty(dics.First()["local_urn"].ToString()))) ? Guid.Empty :
+			// This applies the same rule as GetGlobalUrn to local_urn. A null list, zero rows or
+			// a blank value give Guid.Empty.
+			return dics == null || !(dics.Count != 0 && dics.First().ContainsKey("local_urn") && dics.First()["local_urn"] != null && !string.IsNullOrEmpty(dics.First()["local_urn"].ToString())) ? Guid.Empty :
 				MakeGuid(dics.First()["local_urn"], "resources::local_urn");
 		}
 

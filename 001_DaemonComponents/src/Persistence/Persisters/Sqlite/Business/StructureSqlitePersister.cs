@@ -302,14 +302,17 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
                 }
                 else
                 {
+                    // A new group starts a new struct; the rows that follow in the group add to
+                    // its dictionary.
+                    dic = new Dictionary<string, int>();
+                    tmpLayoutData = LayoutDataStruct.MakeLayoutData();
                     dic.Add(dbDic["property"].ToString(), int.Parse(dbDic["value"].ToString()));
                     tmpLayoutData.LayoutDataProperties = dic;
+                    tmpLayoutData.HostContainerLayoutType = hostContainerLayoutType;
                     tmpLayoutData.LocalUpdatedAt = MakeDateTimeFromDb(dbDic["local_updated_at"]);
                     tmpLayoutData.GlobalUpdatedAt = MakeDateTimeFromDb(dbDic["global_updated_at"]);
                     list.Add(tmpLayoutData);
 
-                    dic = new Dictionary<string, int>();
-                    tmpLayoutData = LayoutDataStruct.MakeLayoutData();
                     prevHostContainerLayoutType = hostContainerLayoutType;
                     prevHostContainer = hostContainer;
                 }

@@ -81,14 +81,13 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
         }
 
         /// <summary>
-        /// First() throws when no icons row has this sha1, so a user whose icon row was never
-        /// stored fails to load.
+        /// A user whose icon row was never stored gets an empty base64.
         /// </summary>
         private string GetBase64(string sha1, IQueryExecutor queryExecutor)
 		{
             var res = queryExecutor.AddWithResult(BuildSelectQuery("icons", new List<string>() { "base64" }, new Dictionary<string, object>() { { "sha1", sha1 } }));
 
-            return res.First()["base64"].ToString();
+            return res.Count == 0 ? "" : res.First()["base64"].ToString();
 		}
 
         /// <summary>
