@@ -59,15 +59,8 @@ namespace Selbeto.Communication.Api.MessageBodies {
       // Both IDs must have been assigned before either is rewritten.
       if(localAndGlobalUrns[this.entity] == Guid.Empty || localAndGlobalUrns[this.structure.hostContainer] == Guid.Empty)
         return false;
-      if(localAndGlobalUrns[this.entity] != Guid.Empty)
-        this.entity = localAndGlobalUrns[this.entity];
-      else
-        return false;
-
-      if(localAndGlobalUrns[this.structure.hostContainer] != Guid.Empty)
-        this.structure.hostContainer = localAndGlobalUrns[this.structure.hostContainer];
-      else
-        return false;
+      this.entity = localAndGlobalUrns[this.entity];
+      this.structure.hostContainer = localAndGlobalUrns[this.structure.hostContainer];
 
       return true;
     }

@@ -64,14 +64,8 @@ namespace Selbeto.Communication.Api.MessageBodies
             if (!localAndGlobalUrns.ContainsKey(entity)
                 || !localAndGlobalUrns.ContainsKey(structure.hostContainer)) return false;
             if (localAndGlobalUrns[entity] == Guid.Empty || localAndGlobalUrns[structure.hostContainer] == Guid.Empty) return false;
-            if (localAndGlobalUrns[entity] != Guid.Empty)
-                entity = localAndGlobalUrns[entity];
-            else
-                return false;
-            if (localAndGlobalUrns[structure.hostContainer] != Guid.Empty)
-                structure.hostContainer = localAndGlobalUrns[structure.hostContainer];
-            else
-                return false;
+            entity = localAndGlobalUrns[entity];
+            structure.hostContainer = localAndGlobalUrns[structure.hostContainer];
             return true;
         }
         public IEnumerable<Guid> GetThemesMissingGlobalUrns()

@@ -79,17 +79,10 @@ namespace Selbeto.Communication.Api.MessageBodies
             // either is replaced.
             if (localAndGlobalUrns[entity] == Guid.Empty || localAndGlobalUrns[structure.hostContainer] == Guid.Empty)
                 return false;
-            if (localAndGlobalUrns[entity] != Guid.Empty)
-                entity = localAndGlobalUrns[entity];
-            else
-                return false;
-
+            entity = localAndGlobalUrns[entity];
             // Looked up with the original hostContainer, which is still local because entity was
             // replaced first and the two are separate fields.
-            if (localAndGlobalUrns[structure.hostContainer] != Guid.Empty)
-                structure.hostContainer = localAndGlobalUrns[structure.hostContainer];
-            else
-                return false;
+            structure.hostContainer = localAndGlobalUrns[structure.hostContainer];
             // True only when both urns were replaced by non-empty global urns.
             return true;
         }

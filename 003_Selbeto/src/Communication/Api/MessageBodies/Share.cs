@@ -130,16 +130,8 @@ namespace Selbeto.Communication.Api.MessageBodies
             // Both must have been issued before either is replaced.
             if (localAndGlobalUrns[entity] == Guid.Empty || localAndGlobalUrns[structure.hostContainer] == Guid.Empty)
                 return false;
-            if (localAndGlobalUrns[entity] != Guid.Empty)
-                entity = localAndGlobalUrns[entity];
-            else
-                return false;
-
-            // The container urn is replaced only after the entity urn has been accepted.
-            if (localAndGlobalUrns[structure.hostContainer] != Guid.Empty)
-                structure.hostContainer = localAndGlobalUrns[structure.hostContainer];
-            else
-                return false;
+            entity = localAndGlobalUrns[entity];
+            structure.hostContainer = localAndGlobalUrns[structure.hostContainer];
             // True only when both entity urns are now global.
             return true;
         }
@@ -169,16 +161,8 @@ namespace Selbeto.Communication.Api.MessageBodies
             // Both must have been issued before either is replaced.
             if (localAndGlobalUrns[shareeTheme] == Guid.Empty || localAndGlobalUrns[situation.inTheme] == Guid.Empty)
                 return false;
-            if (localAndGlobalUrns[shareeTheme] != Guid.Empty)
-                shareeTheme = localAndGlobalUrns[shareeTheme];
-            else
-                return false;
-
-            // An empty mapping stops here with false.
-            if (localAndGlobalUrns[situation.inTheme] != Guid.Empty)
-                situation.inTheme = localAndGlobalUrns[situation.inTheme];
-            else
-                return false;
+            shareeTheme = localAndGlobalUrns[shareeTheme];
+            situation.inTheme = localAndGlobalUrns[situation.inTheme];
             // True only when both theme urns are global.
             return true;
         }

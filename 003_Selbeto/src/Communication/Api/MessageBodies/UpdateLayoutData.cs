@@ -119,16 +119,8 @@ namespace Selbeto.Communication.Api.MessageBodies
             // Both must have been issued before either is replaced.
             if (localAndGlobalUrns[hostedEntity] == Guid.Empty || localAndGlobalUrns[hostContainer] == Guid.Empty)
                 return false;
-            if (localAndGlobalUrns[hostedEntity] != Guid.Empty)
-                hostedEntity = localAndGlobalUrns[hostedEntity];
-            else
-                return false;
-
-            // Replaced only after the entity succeeded.
-            if (localAndGlobalUrns[hostContainer] != Guid.Empty)
-                hostContainer = localAndGlobalUrns[hostContainer];
-            else
-                return false;
+            hostedEntity = localAndGlobalUrns[hostedEntity];
+            hostContainer = localAndGlobalUrns[hostContainer];
             // True when both urns are global.
             return true;
         }

@@ -84,8 +84,8 @@ namespace Selbeto.Communication.Api.MessageBodies
             // A key mapped to Guid.Empty counts as not yet known and makes the fix return false,
             // before anything is swapped.
             if (localAndGlobalUrns[entity] == Guid.Empty || localAndGlobalUrns[structure.hostContainer] == Guid.Empty) { return false; }
-            if (localAndGlobalUrns[entity] != Guid.Empty) { entity = localAndGlobalUrns[entity]; } else { return false; }
-            if (localAndGlobalUrns[structure.hostContainer] != Guid.Empty) { structure.hostContainer = localAndGlobalUrns[structure.hostContainer]; } else { return false; }
+            entity = localAndGlobalUrns[entity];
+            structure.hostContainer = localAndGlobalUrns[structure.hostContainer];
 
             return true;
         }
@@ -103,8 +103,8 @@ namespace Selbeto.Communication.Api.MessageBodies
             if (!localAndGlobalUrns.ContainsKey(shareeTheme) || !localAndGlobalUrns.ContainsKey(situation.inTheme)) { return false; }
             if (localAndGlobalUrns[shareeTheme] == Guid.Empty || localAndGlobalUrns[situation.inTheme] == Guid.Empty) { return false; }
 
-            if (localAndGlobalUrns[shareeTheme] != Guid.Empty) { shareeTheme = localAndGlobalUrns[shareeTheme]; } else { return false; }
-            if (localAndGlobalUrns[situation.inTheme] != Guid.Empty) { situation.inTheme = localAndGlobalUrns[situation.inTheme]; } else { return false; }
+            shareeTheme = localAndGlobalUrns[shareeTheme];
+            situation.inTheme = localAndGlobalUrns[situation.inTheme];
             return true;
         }
     }
