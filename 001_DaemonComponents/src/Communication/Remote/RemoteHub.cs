@@ -136,8 +136,8 @@ namespace DaemonComponents.Communication.Remote
             _localSetupController = localSetupController;
             ServerMessageQueue = new Queue<Task>();
 
-            _nettAvailability = new Nett();
-            _nettAvailability.Changed += OnWebAvailabilityChange;
+            _webAvailability = new WebAvailability();
+            _webAvailability.Changed += OnWebAvailabilityChange;
 
             RightsController = rightsController;
             ThemesController = themesController;
@@ -910,7 +910,7 @@ namespace DaemonComponents.Communication.Remote
             // can be reported separately from the server being down.
             if (_remoteConnectionCount == 0)
             {
-                _nettAvailability.start();
+                _webAvailability.start();
                 CheckAndNotifyWebAvailability();
             }
             // The retry timer is re-enabled after any drop, since a successful connection disabled
@@ -925,7 +925,7 @@ namespace DaemonComponents.Communication.Remote
             // Availability is checked once more before the watcher stops, so the last reported
             // state is current.
             CheckAndNotifyWebAvailability();
-            _nettAvailability.stop();
+            _webAvailability.stop();
             _remoteConnectionTimer.Enabled = false;
             // Resetting the count makes the next outage log in detail again and restart the
             // watcher.
@@ -994,7 +994,7 @@ namespace DaemonComponents.Communication.Remote
             _serverManager.OnServerOff = OnServerUnreachable;
         }
 
-        readonly Nett _nettAvailability;
+        readonly WebAvailability _webAvailability;
         readonly object _serverMessageQueueLock = new object();
         /// <summary>
         /// Availability changes are pushed straight to the applications.
@@ -1006,7 +1006,7 @@ namespace DaemonComponents.Communication.Remote
         }
         public void CheckAndNotifyWebAvailability()
         {
-            _isWebAvailable = _nettAvailability.WebAreYouHere();
+            _isWebAvailable = _webAvailability.WebAreYouHere();
             NotifyServiceStatus();
         }
         private void NotifyServiceStatus()

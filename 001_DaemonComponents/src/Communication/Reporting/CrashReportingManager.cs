@@ -13,7 +13,7 @@ namespace DaemonComponents.Communication.Reporting
     {
         private const string RUNNING_MARKER_FILE_NAME = "running";
 
-        private readonly Nett _nett;
+        private readonly WebAvailability _webAvailability;
         private readonly IReportingStrategy _onlineStrategy;
         private readonly string _runningFileFolder;
 
@@ -24,7 +24,7 @@ namespace DaemonComponents.Communication.Reporting
             if (!Directory.Exists(runningFileFolder)) throw new Exception(runningFileFolder + " is not a valid folder");
 
             _runningFileFolder = runningFileFolder;
-            _nett = new Nett();
+            _webAvailability = new WebAvailability();
 
             _onlineStrategy = onlineReportingStrategy;
         }
@@ -32,10 +32,10 @@ namespace DaemonComponents.Communication.Reporting
         public void CreateReport(Guid activeUserUrn, string activeUserEmail)
         {
             IReportingStrategy strategy = null;
-            _nett.start();
+            _webAvailability.start();
             // Without reachability no strategy is chosen and the report is skipped, but the marker
             // stays, so the next start tries again.
-            if (_nett.WebAreYouHere())
+            if (_webAvailability.WebAreYouHere())
             {
                 strategy = _onlineStrategy;
             }
@@ -86,7 +86,7 @@ namespace DaemonComponents.Communication.Reporting
         public void Dispose()
         {
             // Deleting the marker on dispose marks this run as a clean shutdown.
-            _nett.stop();
+            _webAvailability.stop();
             if (!Debugger.IsAttached)
                 File.Delete(Path.Combine(_runningFileFolder, RUNNING_MARKER_FILE_NAME));
         }

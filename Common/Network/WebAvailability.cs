@@ -9,7 +9,7 @@ namespace Common.Network
     /// Polls for internet access every 500 ms after start and raises Changed only when reachability
     /// flips.
     /// </summary>
-    public class Nett
+    public class WebAvailability
     {
         private readonly Timer _timer;
         private bool _lastState;
@@ -19,7 +19,7 @@ namespace Common.Network
 
         public delegate void ChangedEventHandler(bool reachable);
 
-        public Nett()
+        public WebAvailability()
         {
             _webClient = new WebClient();
 
@@ -74,9 +74,9 @@ namespace Common.Network
             if (!Monitor.TryEnter(_webClient)) return;
             try
             {
-                bool intune = WebAreYouHere();
-                if (_lastState != intune) Changed.Invoke(intune);
-                _lastState = intune;
+                bool reachable = WebAreYouHere();
+                if (_lastState != reachable) Changed.Invoke(reachable);
+                _lastState = reachable;
             }
             finally
             {
