@@ -25,7 +25,7 @@ namespace Common.Network
 
         private readonly ILogger _logger;
 
-        private ILocalCommunicationEndpoint _socketAdapter;
+        private SocketAdapter _socketAdapter;
 
         public LocalTcpSocketListener(int serverPort, ILogger logger)
         {
@@ -44,9 +44,9 @@ namespace Common.Network
                 IPEndPoint serverEndPoint = new IPEndPoint(IPAddress.Loopback, port);
                 _socketAdapter = new SocketAdapter(new Socket(serverEndPoint.AddressFamily, SocketType.Stream,
                     ProtocolType.Tcp));
-                ((SocketAdapter)_socketAdapter).Socket.Bind(serverEndPoint);
-                ((SocketAdapter)_socketAdapter).Socket.Listen(10);
-                ((SocketAdapter)_socketAdapter).Socket.BeginAccept(AcceptCallback, ((SocketAdapter)_socketAdapter).Socket);
+                _socketAdapter.Socket.Bind(serverEndPoint);
+                _socketAdapter.Socket.Listen(10);
+                _socketAdapter.Socket.BeginAccept(AcceptCallback, _socketAdapter.Socket);
             }
             catch (Exception e)
             {

@@ -29,8 +29,8 @@ namespace Common.Network
             string text = data as string;
             if (text != null)
                 dataToSend = Encoding.UTF8.GetBytes(text);
-            else if (data is byte[])
-                dataToSend = (byte[])data;
+            else if (data is byte[] bytes)
+                dataToSend = bytes;
 
             if (dataToSend != null)
                 _socket.BeginSend(dataToSend, 0, dataToSend.Length, 0,

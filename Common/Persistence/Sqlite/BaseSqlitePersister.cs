@@ -120,8 +120,7 @@ namespace Common.Persistence.Sqlite
                         (string.IsNullOrEmpty(whereQueryPart) ? "" : " WHERE " + whereQueryPart) +
                         (string.IsNullOrEmpty(groupClause) ? "" : " GROUP BY " + groupClause) + (string.IsNullOrEmpty(orderClause) ? "" : " ORDER BY " + orderClause) + ";";
 
-            var res = new Tuple<string, Dictionary<string, object>>(query, whereQueryArguments);
-            return res;
+            return new Tuple<string, Dictionary<string, object>>(query, whereQueryArguments);
         }
 
         /// <summary>
@@ -205,8 +204,7 @@ namespace Common.Persistence.Sqlite
                      (string.IsNullOrEmpty(whereQueryPart) ? "" : " WHERE " + whereQueryPart) +
                      (string.IsNullOrEmpty(orderClause) ? "" : " ORDER BY " + orderClause) + ";";
 
-            var res = new Tuple<string, Dictionary<string, object>>(query, whereQueryArguments);
-            return res;
+            return new Tuple<string, Dictionary<string, object>>(query, whereQueryArguments);
         }
 
         /// <summary>
@@ -292,8 +290,7 @@ namespace Common.Persistence.Sqlite
 
             query += ";";
 
-            var res = new Tuple<string, Dictionary<string, object>>(query, whereQueryArguments);
-            return res;
+            return new Tuple<string, Dictionary<string, object>>(query, whereQueryArguments);
         }
 
 
@@ -421,10 +418,10 @@ namespace Common.Persistence.Sqlite
             if (value == null) return DateTime.MinValue;
             // A boxed DateTime is converted to UTC. An empty string maps back to MinValue,
             // matching FormatDateTime.
-            if (value as DateTime? != null) return ((DateTime)value).ToUniversalTime();
+            if (value is DateTime dateTime) return dateTime.ToUniversalTime();
 
             return string.IsNullOrEmpty(value.ToString()) ? DateTime.MinValue :
-                DateTime.Parse(value.ToString(), null, System.Globalization.DateTimeStyles.AdjustToUniversal);
+                DateTime.Parse(value.ToString(), null, DateTimeStyles.AdjustToUniversal);
         }
 
         protected static Guid MakeGuid(object urn, string context, bool validGuidRequired = false)

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
 using Common.Persistence.Interfaces;
 
 namespace Common.Persistence.Sqlite
@@ -66,12 +67,12 @@ namespace Common.Persistence.Sqlite
         {
             // Without a configured database name, the first cached connection is used. If none has
             // been opened yet, First throws InvalidOperationException.
-            return !string.IsNullOrEmpty(_databaseName) ? new SqliteTransaction(GetSqLiteConnection(_databaseName)) : new SqliteTransaction(System.Linq.Enumerable.First(Connections).Value);
+            return !string.IsNullOrEmpty(_databaseName) ? new SqliteTransaction(GetSqLiteConnection(_databaseName)) : new SqliteTransaction(Connections.First().Value);
         }
 
         public IQueryExecutor MakeQueryExecutor()
         {
-            return !string.IsNullOrEmpty(_databaseName) ? new SqliteQueryExecutor(GetSqLiteConnection(_databaseName)) : new SqliteQueryExecutor(System.Linq.Enumerable.First(Connections).Value);
+            return !string.IsNullOrEmpty(_databaseName) ? new SqliteQueryExecutor(GetSqLiteConnection(_databaseName)) : new SqliteQueryExecutor(Connections.First().Value);
         }
     }
 }
