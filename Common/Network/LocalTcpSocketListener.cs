@@ -61,7 +61,7 @@ namespace Common.Network
             {
                 Socket handler = server.EndAccept(ar);
                 StateObject state = new StateObject { WorkSocket = handler };
-                handler.BeginReceive(state.Buffer, 0, StateObject.BufferSize, 0, ReadCallback, state);
+                handler.BeginReceive(state.Buffer, 0, StateObject.BufferSize, SocketFlags.None, ReadCallback, state);
             }
             catch (Exception e)
             {
@@ -110,7 +110,7 @@ namespace Common.Network
                 }
                 finally
                 {
-                    handler.BeginReceive(state.Buffer, 0, StateObject.BufferSize, 0, ReadCallback, state);
+                    handler.BeginReceive(state.Buffer, 0, StateObject.BufferSize, SocketFlags.None, ReadCallback, state);
                 }
             }
             catch (Exception)

@@ -33,7 +33,7 @@ namespace Common.Network
                 dataToSend = bytes;
 
             if (dataToSend != null)
-                _socket.BeginSend(dataToSend, 0, dataToSend.Length, 0,
+                _socket.BeginSend(dataToSend, 0, dataToSend.Length, SocketFlags.None,
                     OnSend, _socket);
         }
 
