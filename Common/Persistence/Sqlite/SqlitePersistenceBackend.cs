@@ -18,11 +18,11 @@ namespace Common.Persistence.Sqlite
         /// </summary>
         private static readonly Dictionary<string, SQLiteConnection> Connections = new Dictionary<string, SQLiteConnection>();
 
-        public SQLiteConnection GetSqLiteConnection(string value)
+        public SQLiteConnection GetSqliteConnection(string databaseName)
         {
             // The connection is created and opened once per file and then kept open for reuse. It
             // is never closed or removed here; one that fails to open is not kept.
-            string path = Path.Combine(_baseDataFolder, value + _databaseExtension);
+            string path = Path.Combine(_baseDataFolder, databaseName + _databaseExtension);
             lock (Connections)
             {
                 if (!Connections.ContainsKey(path))
@@ -55,24 +55,24 @@ namespace Common.Persistence.Sqlite
 
         public ITransaction MakeTransaction(object connectionInfo)
         {
-            return new SqliteTransaction(GetSqLiteConnection(connectionInfo.ToString()));
+            return new SqliteTransaction(GetSqliteConnection(connectionInfo.ToString()));
         }
 
         public IQueryExecutor MakeQueryExecutor(object connectionInfo)
         {
-            return new SqliteQueryExecutor(GetSqLiteConnection(connectionInfo.ToString()));
+            return new SqliteQueryExecutor(GetSqliteConnection(connectionInfo.ToString()));
         }
 
         public ITransaction MakeTransaction()
         {
             // Without a configured database name, the first cached connection is used. If none has
             // been opened yet, First throws InvalidOperationException.
-            return !string.IsNullOrEmpty(_databaseName) ? new SqliteTransaction(GetSqLiteConnection(_databaseName)) : new SqliteTransaction(Connections.First().Value);
+            return !string.IsNullOrEmpty(_databaseName) ? new SqliteTransaction(GetSqliteConnection(_databaseName)) : new SqliteTransaction(Connections.First().Value);
         }
 
         public IQueryExecutor MakeQueryExecutor()
         {
-            return !string.IsNullOrEmpty(_databaseName) ? new SqliteQueryExecutor(GetSqLiteConnection(_databaseName)) : new SqliteQueryExecutor(Connections.First().Value);
+            return !string.IsNullOrEmpty(_databaseName) ? new SqliteQueryExecutor(GetSqliteConnection(_databaseName)) : new SqliteQueryExecutor(Connections.First().Value);
         }
     }
 }
