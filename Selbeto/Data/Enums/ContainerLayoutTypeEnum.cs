@@ -1,33 +1,11 @@
-using System;
-
-namespace Selbeto.Data.Enums
-{
-    public class InvalidContainerLayoutTypeEnumValueException : Exception
-    {
-        public InvalidContainerLayoutTypeEnumValueException()
-        {
-        }
-    }
-
-    public static class ContainerLayoutTypeEnumValues
-    {
-        /// <summary>
-        /// Matching is exact and case-sensitive, so "List" or " list" throws; the text must equal
-        /// the enum member names.
-        /// </summary>
-        public static ContainerLayoutTypeEnum ToEnum(string value)
-        {
-            switch (value)
-            {
-                case "freespace":
-                    return ContainerLayoutTypeEnum.freespace;
-                case "list":
-                    return ContainerLayoutTypeEnum.list;
-                case "tabs":
-                    return ContainerLayoutTypeEnum.tabs;
-                default:
-                    throw new InvalidContainerLayoutTypeEnumValueException();
-            }
-        }
+namespace Selbeto.Data.Enums {
+    /// <summary>
+    /// Uninitialized is pinned to 0; freespace, list and tabs follow as 1, 2 and 3.
+    /// </summary>
+    public enum ContainerLayoutTypeEnum {
+        Uninitialized = 0,
+        freespace,
+        list,
+        tabs
     }
 }

@@ -1,30 +1,10 @@
-using System;
-
-namespace Selbeto.Data.Enums
-{
-    public class InvalidEntityTypeEnumValueException : Exception
-    {
-        public InvalidEntityTypeEnumValueException()
-        {
-        }
-    }
-
+namespace Selbeto.Data.Enums {
     /// <summary>
-    /// Only codes 1 and 2 are valid entity types; every other value throws.
+    /// Uninitialized (0) is what an unset field holds; Selbeto is 1 and Container is 2.
     /// </summary>
-    public static class EntityTypeEnumValue
-    {
-        public static EntityTypeEnum ToEnum(int value)
-        {
-            switch (value)
-            {
-                case 1:
-                    return EntityTypeEnum.Selbeto;
-                case 2:
-                    return EntityTypeEnum.Container;
-                default:
-                    throw new InvalidEntityTypeEnumValueException();
-            }
-        }
+    public enum EntityTypeEnum {
+        Uninitialized,
+        Selbeto,
+        Container
     }
 }

@@ -1,35 +1,12 @@
-using System;
-
-namespace Selbeto.Data.Enums
-{
-    public class InvalidStorageUnitTypeEnumValueException : Exception
-    {
-        public InvalidStorageUnitTypeEnumValueException()
-        {
-        }
-    }
-
+namespace Selbeto.Data.Enums {
     /// <summary>
-    /// Turns stored codes 1 to 4 into a storage unit type; codes outside that range throw
-    /// InvalidStorageUnitTypeEnumValueException.
+    /// Local is 1 through GoogleDrive as 4; 0 stands for unset.
     /// </summary>
-    public static class StorageUnitTypeEnumValue
-    {
-        public static StorageUnitTypeEnum ToEnum(int value)
-        {
-            switch (value)
-            {
-                case 1:
-                    return StorageUnitTypeEnum.Local;
-                case 2:
-                    return StorageUnitTypeEnum.AnotherLocal;
-                case 3:
-                    return StorageUnitTypeEnum.Dropbox;
-                case 4:
-                    return StorageUnitTypeEnum.GoogleDrive;
-                default:
-                    throw new InvalidStorageUnitTypeEnumValueException();
-            }
-        }
+    public enum StorageUnitTypeEnum {
+        Uninitialized,
+        Local,
+        AnotherLocal,
+        Dropbox,
+        GoogleDrive
     }
 }

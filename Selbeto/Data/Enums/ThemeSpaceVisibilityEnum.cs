@@ -1,33 +1,11 @@
-using System;
-
-namespace Selbeto.Data.Enums
-{
-    public class InvalidThemeSpaceVisibilityEnumValuesException : Exception
-    {
-        public InvalidThemeSpaceVisibilityEnumValuesException()
-        {
-        }
-    }
-
+namespace Selbeto.Data.Enums {
     /// <summary>
-    /// Maps visibility codes 1 to 3 onto ThemeSpaceVisibilityEnum; 0 and anything above 3 throw
-    /// rather than returning Uninitialized.
+    /// Private is 1, ThemeTree 2 and Public 3; 0 stands for unset.
     /// </summary>
-    public static class ThemeSpaceVisibilityEnumValues
-    {
-       public static ThemeSpaceVisibilityEnum ToEnum(int value)
-        {
-            switch (value)
-            {
-                case 1:
-                    return ThemeSpaceVisibilityEnum.Private;
-                case 2:
-                    return ThemeSpaceVisibilityEnum.ThemeTree;
-                case 3:
-                    return ThemeSpaceVisibilityEnum.Public;
-                default:
-                    throw new InvalidThemeSpaceVisibilityEnumValuesException();
-            }
-        }
+    public enum ThemeSpaceVisibilityEnum {
+        Uninitialized,
+        Private,
+        ThemeTree,
+        Public
     }
 }
