@@ -149,7 +149,7 @@ namespace Selbeto.Communication.Api {
         public const string UpdateResource_BRCAST_SD = "resource:update";
         public const string UpdateResource_BRCAST_DA = "resourceUpdated";
 
-        public const string GetSynhronizedData_DS = "synchronizedData:get";
+        public const string GetSynchronizedData_DS = "synchronizedData:get";
         #pragma warning disable 0414
         public const string Inbox_SD = "inbox";
         #pragma warning restore 0414

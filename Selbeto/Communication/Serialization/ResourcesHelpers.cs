@@ -56,23 +56,23 @@ namespace Selbeto.Communication.Serialization
         {
             // The sorted dictionary fixes key order, so File always serializes as
             // {"path":...,"storageUnit":...} whatever order the caller used.
-            var tmp = new SortedDictionary<string, object>();
+            var identifyingFields = new SortedDictionary<string, object>();
 
             // Note and other types fall through with an empty map, so all of them hash the same
             // "{}" text.
             switch (resourceType)
             {
                 case ResourceTypeEnum.File:
-                    tmp["path"] = identifier["path"];
-                    tmp["storageUnit"] = identifier["storageUnit"];
+                    identifyingFields["path"] = identifier["path"];
+                    identifyingFields["storageUnit"] = identifier["storageUnit"];
                     break;
                 case ResourceTypeEnum.Url:
-                    tmp["url"] = identifier["url"];
+                    identifyingFields["url"] = identifier["url"];
                     break;
             }
             
             //serialize to json... Here : 
-            var jsonString = JsonConvert.SerializeObject(tmp);
+            var jsonString = JsonConvert.SerializeObject(identifyingFields);
             
             // And make a sha1 from the serialized result.
             return MakeSha1(jsonString);

@@ -52,7 +52,7 @@ namespace Selbeto.Communication.Api.MessageBodies
                     association.selbeto = localAndGlobalUrns[association.selbeto];
             }
 
-            foreach (var association in remove.SelectMany(removeUrl => removeUrl.associations))
+            foreach (var association in remove.SelectMany(removeResource => removeResource.associations))
             {
                 if (!localAndGlobalUrns.ContainsKey(association.selbeto))
                     return false;
