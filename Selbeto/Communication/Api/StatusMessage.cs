@@ -15,11 +15,10 @@ namespace Selbeto.Communication.Api
         /// </summary>
         public DA_Status ToMessage()
         {
-            var rep = new DA_Status
+            return new DA_Status
             {
                 code = Code,
             };
-            return rep;
         }
 
         /// <summary>

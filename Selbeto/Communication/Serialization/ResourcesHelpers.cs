@@ -87,8 +87,7 @@ namespace Selbeto.Communication.Serialization
             byte[] hash;
             using (SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider())
                 hash = sha1.ComputeHash(Encoding.UTF8.GetBytes(source));
-            string hex = BitConverter.ToString(hash);
-            return hex.Replace("-", "");
+            return BitConverter.ToString(hash).Replace("-", "");
         }
     }
 }

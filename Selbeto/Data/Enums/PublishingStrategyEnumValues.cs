@@ -13,12 +13,11 @@ namespace Selbeto.Data.Enums
     public static class PublishingStrategyEnumValues
     {
         /// <summary>
-        /// The int is printed and parsed back unchanged, so only 1 to 4 are accepted and other
-        /// values throw.
+        /// Only 1 to 4 are accepted; other values throw.
         /// </summary>
         public static PublishingStrategyEnum ToEnum(int value)
         {
-            switch (int.Parse(value.ToString()))
+            switch (value)
             {
                 case 1:
                     return PublishingStrategyEnum.Private;

@@ -22,8 +22,7 @@ namespace Selbeto.Communication.Serialization.Converters
             if ((ContainerLayoutTypeEnum)value == ContainerLayoutTypeEnum.Uninitialized)
                 throw new UninitializedContainerLayoutTypeEnumException("Uninitialized: " + writer.Path);
 
-            var e = (ContainerLayoutTypeEnum)value;
-            serializer.Serialize(writer, e.ToString());
+            serializer.Serialize(writer, value.ToString());
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)

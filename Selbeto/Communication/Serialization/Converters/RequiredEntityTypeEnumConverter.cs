@@ -22,8 +22,7 @@ namespace Selbeto.Communication.Serialization.Converters
             if ((EntityTypeEnum)value == EntityTypeEnum.Uninitialized)
                 throw new UninitializedEntityTypeEnumException("Uninitialized: " + writer.Path);
 
-            var e = (EntityTypeEnum)value;
-            serializer.Serialize(writer, e);
+            serializer.Serialize(writer, value);
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)

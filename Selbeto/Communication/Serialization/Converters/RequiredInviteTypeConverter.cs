@@ -23,8 +23,7 @@ public override void WriteJson(JsonWriter writer, object value, JsonSerializer s
 if ((InviteTypeEnum)value == InviteTypeEnum.Uninitialized)
 throw new UninitializedInviteTypeEnumException("Uninitialized: " + writer.Path);
 
-var e = (InviteTypeEnum)value;
-serializer.Serialize(writer, e);
+serializer.Serialize(writer, value);
 }
 
 public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)

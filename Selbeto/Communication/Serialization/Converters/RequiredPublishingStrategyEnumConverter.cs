@@ -23,8 +23,7 @@ namespace Selbeto.Communication.Serialization.Converters
             if ((PublishingStrategyEnum)value == PublishingStrategyEnum.Uninitialized)
                 throw new UninitializedPublishingStrategyEnumException(writer.Path);
 
-            var e = (PublishingStrategyEnum)value;
-            serializer.Serialize(writer, (int)e);
+            serializer.Serialize(writer, (int)(PublishingStrategyEnum)value);
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)

@@ -28,8 +28,7 @@ namespace Selbeto.Communication.Serialization.Converters
             // throws.
             if ((ResourceTypeEnum)value == ResourceTypeEnum.Uninitialized)
                 throw new UninitializedResourceTypeEnumException(writer.Path);
-            var lol = (ResourceTypeEnum) value;
-            serializer.Serialize(writer, lol);
+            serializer.Serialize(writer, value);
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)

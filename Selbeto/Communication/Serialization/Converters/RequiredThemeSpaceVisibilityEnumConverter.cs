@@ -22,8 +22,7 @@ namespace Selbeto.Communication.Serialization.Converters
             if ((ThemeSpaceVisibilityEnum)value == ThemeSpaceVisibilityEnum.Uninitialized)
                 throw new UninitializedThemeSpaceVisibilityEnumException("Uninitialized: " + writer.Path);
 
-            var e = (ThemeSpaceVisibilityEnum)value;
-            serializer.Serialize(writer, e);
+            serializer.Serialize(writer, value);
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)

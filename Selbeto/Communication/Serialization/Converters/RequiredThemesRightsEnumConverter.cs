@@ -22,8 +22,7 @@ namespace Selbeto.Communication.Serialization.Converters
             if ((RightsEnum)value == RightsEnum.Uninitialized)
                 throw new UninitializedThemesRightsEnumException("Uninitialized: " + writer.Path);
 
-            var e = (RightsEnum)value;
-            serializer.Serialize(writer, e);
+            serializer.Serialize(writer, value);
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
