@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 
 using Selbeto.Data.Enums;
 using Selbeto.Communication.Api.Common;
+using Selbeto.Communication.Api.Interfaces;
 using Selbeto.Communication.Serialization.Converters;
 
 
@@ -20,7 +21,7 @@ namespace Selbeto.Communication.Api.MessageBodies {
     /// code reads the base field.
     /// </summary>
     [JsonProperty(Required=Required.Always)]
-    public Selbeto.Communication.Api.Common.Situation_LOCRES_DA situation;
+    public Situation_LOCRES_DA situation;
   }
   #endregion
   //----------------------------------------------------------------------------------
@@ -30,13 +31,13 @@ namespace Selbeto.Communication.Api.MessageBodies {
   //----------------------------------------------------------------------------------
   #region :: Req/Upds :: UpdatePublishingStrategy_SYNREQ_DS
   [Serializable]
-  public class UpdatePublishingStrategy_SYNREQ_DS : UpdateEntityPublishingStrategy_LOCRES_DA, Selbeto.Communication.Api.Interfaces.IEntitiesMissingGlobalUrns, Selbeto.Communication.Api.Interfaces.IThemesMissingGlobalUrns {
+  public class UpdatePublishingStrategy_SYNREQ_DS : UpdateEntityPublishingStrategy_LOCRES_DA, IEntitiesMissingGlobalUrns, IThemesMissingGlobalUrns {
     /// <summary>
     /// Hides the inherited situation with the sync-request shape; this is the field that
     /// GetThemes/FixThemes read and write.
     /// </summary>
     [JsonProperty(Required=Required.Always)]
-	public Selbeto.Communication.Api.Common.Situation_SYNREQ_DS situation;
+	public Situation_SYNREQ_DS situation;
 
     /// <summary>
     /// Both IDs come back even when they are equal or already global; callers must look up each one
@@ -104,7 +105,7 @@ namespace Selbeto.Communication.Api.MessageBodies {
 	/// declared again here.
 	/// </summary>
 	[JsonProperty(Required=Required.Always)]
-	public Selbeto.Communication.Api.Common.Situation_SYNRES_SD situation;
+	public Situation_SYNRES_SD situation;
 
     /// <summary>
     /// RequiredGuidConverter governs how this ID is read and written to JSON, alongside
@@ -139,7 +140,7 @@ namespace Selbeto.Communication.Api.MessageBodies {
     /// Hides the SD situation with the DA shape, as in the local chain.
     /// </summary>
     [JsonProperty(Required=Required.Always)]
-    public Selbeto.Communication.Api.Common.Situation_SYNRES_DA situation;
+    public Situation_SYNRES_DA situation;
   }
   #endregion
   //----------------------------------------------------------------------------------
@@ -154,7 +155,7 @@ namespace Selbeto.Communication.Api.MessageBodies {
     /// situation fields of the local chain.
     /// </summary>
     [JsonProperty(Required=Required.Always)]
-    public Selbeto.Communication.Api.Common.Situation_BRCAST_SD situation;
+    public Situation_BRCAST_SD situation;
 
     /// <summary>
     /// Optional, so deserializing a body without these lists leaves them null; readers must check
@@ -178,7 +179,7 @@ namespace Selbeto.Communication.Api.MessageBodies {
         structure = new UpdateEntityPublishingStrategy_BRCAST_SD.Structure {
           hostContainer = hostContainerGlobalUrn
         },
-        situation = new Selbeto.Communication.Api.Common.Situation_BRCAST_SD {
+        situation = new Situation_BRCAST_SD {
           byUser = broadcastUser,
           inTheme = inThemeUrn,
           localDateTime = DateTime.Now,
@@ -197,7 +198,7 @@ namespace Selbeto.Communication.Api.MessageBodies {
   #region :: Req/Upds :: UpdateEntityPublishingStrategy_BRCAST_DA
   public class UpdateEntityPublishingStrategy_BRCAST_DA : UpdateEntityPublishingStrategy_BRCAST_SD {
     [JsonProperty(Required = Required.Always)]
-    public Selbeto.Communication.Api.Common.Situation_BRCAST_DA situation;
+    public Situation_BRCAST_DA situation;
   }
   #endregion
   //----------------------------------------------------------------------------------

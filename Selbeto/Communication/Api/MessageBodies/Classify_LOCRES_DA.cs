@@ -26,7 +26,7 @@ namespace Selbeto.Communication.Api.MessageBodies
         /// must be set.
         /// </summary>
         [Serializable]
-        public class AddResource : Selbeto.Communication.Api.MessageBodies.BaseClassify.AddResource
+        public class AddResource : BaseClassify.AddResource
         {
             [JsonProperty(Required = Required.Default)]
             public string title;
@@ -43,7 +43,7 @@ namespace Selbeto.Communication.Api.MessageBodies
         }
 
         [Serializable]
-        public class RemoveResource : Selbeto.Communication.Api.MessageBodies.BaseClassify.RemoveResource
+        public class RemoveResource : BaseClassify.RemoveResource
         {
             [JsonProperty(Required = Required.Default)]
             public string title;

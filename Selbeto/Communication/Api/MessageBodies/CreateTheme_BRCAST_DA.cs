@@ -31,7 +31,7 @@ namespace Selbeto.Communication.Api.MessageBodies
         /// <summary>
         /// Adds the space's local identifier to the base container's global urn.
         /// </summary>
-        [SerializableAttribute()]
+        [Serializable]
         public class Container : CreateTheme_BRCAST_SD.Container
         {
             [JsonProperty(Required = Required.Always)]

@@ -32,7 +32,7 @@ namespace Selbeto.Communication.Api.MessageBodies
         [JsonProperty(Required = Required.Default)]
         public Container privateSpace;
 
-        [SerializableAttribute()]
+        [Serializable]
         public class Container
         {
             /// <summary>

@@ -12,7 +12,7 @@ namespace Selbeto.Communication.Api.MessageBodies
     /// Request body for creating a theme locally. The sync and broadcast bodies inherit from it and
     /// hide its situation with their own type.
     /// </summary>
-    [System.SerializableAttribute()]
+    [System.Serializable]
     public  class CreateTheme_LOCREQ_AD
     {
         [JsonProperty(Required = Required.Always)]

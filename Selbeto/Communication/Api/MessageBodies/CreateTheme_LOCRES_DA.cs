@@ -14,7 +14,7 @@ namespace Selbeto.Communication.Api.MessageBodies
     /// Local response body. It inherits name, colour and icon from the request and adds the locally
     /// made identifiers for the theme and its two spaces.
     /// </summary>
-    [System.SerializableAttribute()]
+    [Serializable]
     public class CreateTheme_LOCRES_DA : CreateTheme_LOCREQ_AD
     {
         /// <summary>
@@ -74,7 +74,7 @@ namespace Selbeto.Communication.Api.MessageBodies
         /// Describes one of the theme's spaces using only its local identifier. The server-issued
         /// identifier is not known yet.
         /// </summary>
-        [SerializableAttribute()]
+        [Serializable]
         public class Container
         {
             [JsonProperty(Required = Required.Always)]

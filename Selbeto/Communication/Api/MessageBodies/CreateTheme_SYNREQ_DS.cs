@@ -11,7 +11,7 @@ using Selbeto.Data.Enums;
 
 namespace Selbeto.Communication.Api.MessageBodies
 {
-    [System.SerializableAttribute()]
+    [Serializable]
     public partial class CreateTheme_SYNREQ_DS : CreateTheme_LOCREQ_AD, IEntitiesMissingGlobalUrns, IThemesMissingGlobalUrns
     {
         /// <summary>
@@ -39,7 +39,7 @@ namespace Selbeto.Communication.Api.MessageBodies
         /// Same shape as CreateTheme_LOCRES_DA.Container. It is declared separately, so the two
         /// types are not assignable to each other.
         /// </summary>
-        [SerializableAttribute()]
+        [Serializable]
         public class Container
         {
             [JsonProperty(Required = Required.Always)]

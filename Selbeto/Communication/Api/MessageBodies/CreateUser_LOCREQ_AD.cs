@@ -10,7 +10,7 @@ namespace Selbeto.Communication.Api.MessageBodies
     /// <summary>
     /// All three credentials are Required.Always. Icon and colour are optional.
     /// </summary>
-    [System.SerializableAttribute()]
+    [Serializable]
     public class CreateUser_LOCREQ_AD
     {
         [JsonProperty(Required = Required.Always)]

@@ -5,7 +5,7 @@ namespace Selbeto.Communication.Api.MessageBodies
     /// <summary>
     /// Sends the local request unchanged to the server.
     /// </summary>
-    [System.SerializableAttribute()]
+    [Serializable]
     public class CreateUser_SYNREQ_DS : CreateUser_LOCREQ_AD
     { }
 }

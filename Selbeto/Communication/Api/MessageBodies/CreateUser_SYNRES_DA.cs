@@ -5,7 +5,7 @@ namespace Selbeto.Communication.Api.MessageBodies
     /// <summary>
     /// Same fields as the SD body.
     /// </summary>
-    [System.SerializableAttribute()]
+    [Serializable]
     public class CreateUser_SYNRES_DA : CreateUser_SYNRES_SD
     { }
 }

@@ -8,7 +8,7 @@ namespace Selbeto.Communication.Api.MessageBodies
     /// <summary>
     /// Echoes the request fields and adds the server-issued urn and creation time.
     /// </summary>
-    [System.SerializableAttribute()]
+    [Serializable]
     public class CreateUser_SYNRES_SD : CreateUser_LOCREQ_AD
     {
         [JsonProperty(Required = Required.Always)]

@@ -1,3 +1,5 @@
+using Newtonsoft.Json;
+
 namespace Selbeto.Communication.Api.MessageBodies
 {
     /// <summary>
@@ -5,7 +7,7 @@ namespace Selbeto.Communication.Api.MessageBodies
     /// </summary>
     public class DA_Status
     {
-        [Newtonsoft.Json.JsonProperty(Required = Newtonsoft.Json.Required.Always)]
+        [JsonProperty(Required = Required.Always)]
         public int code;
     }
 }

@@ -11,7 +11,7 @@ namespace Selbeto.Communication.Api.MessageBodies
     /// <summary>
     /// Asks to delete an entity of the given type from the container that hosts it.
     /// </summary>
-    [System.SerializableAttribute()]
+    [Serializable]
     public class DeleteEntity_LOCREQ_AD
     {
         [JsonProperty(Required = Required.Always)]

@@ -9,7 +9,7 @@ namespace Selbeto.Communication.Api.MessageBodies
     /// <summary>
     /// Adds the local-response situation type.
     /// </summary>
-    [System.SerializableAttribute()]
+    [Serializable]
     public class DeleteEntity_LOCRES_DA : DeleteEntity_LOCREQ_AD
     {
         [JsonProperty(Required = Required.Always)]

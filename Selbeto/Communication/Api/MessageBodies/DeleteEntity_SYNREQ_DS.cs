@@ -15,7 +15,7 @@ namespace Selbeto.Communication.Api.MessageBodies
     /// Sync request. Its entity and hostContainer can be swapped from local identifiers to global
     /// urns once the server has issued them.
     /// </summary>
-    [System.SerializableAttribute()]
+    [Serializable]
     public class DeleteEntity_SYNREQ_DS : DeleteEntity_LOCRES_DA, IEntitiesMissingGlobalUrns, IThemesMissingGlobalUrns
     {
         [JsonProperty(Required = Required.Always)]

@@ -7,7 +7,7 @@ namespace Selbeto.Communication.Api.MessageBodies
     /// <summary>
     /// Only the situation is needed, since the theme comes from it.
     /// </summary>
-    [System.SerializableAttribute()]
+    [System.Serializable]
     public class DeleteTheme_LOCREQ_AD
     {
         [JsonProperty(Required = Required.Always)]

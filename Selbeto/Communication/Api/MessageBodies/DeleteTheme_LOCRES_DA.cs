@@ -7,7 +7,7 @@ using Selbeto.Communication.Api.Common;
 
 namespace Selbeto.Communication.Api.MessageBodies
 {
-    [System.SerializableAttribute()]
+    [Serializable]
     public class DeleteTheme_LOCRES_DA
     {
         [JsonProperty(Required = Required.Always)]

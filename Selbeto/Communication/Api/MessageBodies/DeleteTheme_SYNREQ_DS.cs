@@ -14,7 +14,7 @@ namespace Selbeto.Communication.Api.MessageBodies
     /// Sync request. The entity keys and owner-theme values of entitiesNewOwners, and the situation
     /// theme, can be swapped for global urns.
     /// </summary>
-    [System.SerializableAttribute()]
+    [Serializable]
     public class DeleteTheme_SYNREQ_DS : DeleteTheme_LOCRES_DA, IEntitiesMissingGlobalUrns, IThemesMissingGlobalUrns
     {
         [JsonProperty(Required = Required.Always)]

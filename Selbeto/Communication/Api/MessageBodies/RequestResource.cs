@@ -4,6 +4,7 @@ using Selbeto.Data.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Serialization;
 
 namespace Selbeto.Communication.Api.MessageBodies
 {
@@ -35,8 +36,8 @@ namespace Selbeto.Communication.Api.MessageBodies
         /// Empty hook; Json.NET calls it after deserializing, so it is a place for checks on
         /// accessor and type.
         /// </summary>
-        [System.Runtime.Serialization.OnDeserialized]
-        public void OnDeserialized(System.Runtime.Serialization.StreamingContext Context)
+        [OnDeserialized]
+        public void OnDeserialized(StreamingContext Context)
         {
         }
 
@@ -132,8 +133,8 @@ namespace Selbeto.Communication.Api.MessageBodies
         /// <summary>
         /// Empty hook run by Json.NET just before this object is written.
         /// </summary>
-        [System.Runtime.Serialization.OnSerializing]
-        public void OnSerializing(System.Runtime.Serialization.StreamingContext Context)
+        [OnSerializing]
+        public void OnSerializing(StreamingContext Context)
         {
 
         }

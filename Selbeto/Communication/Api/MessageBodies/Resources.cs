@@ -60,7 +60,7 @@ namespace Selbeto.Communication.Api.MessageBodies {
   [Serializable]
   public class UpdateResource_LOCRES_DA : UpdateResource_LOCREQ_AD {
     [JsonProperty(Required=Required.Always)]
-    public Selbeto.Communication.Api.Common.Situation_LOCRES_DA situation;
+    public Situation_LOCRES_DA situation;
 
     /// <summary>
     /// This local ID is read through RequiredGuidConverter and is not translated to a global one
