@@ -325,10 +325,10 @@ namespace DaemonComponents.Controllers
             try
             {
                 transaction.Execute();
-                ITransaction transaction2 = _userSynchroDataPersister.PersistenceBackend.MakeTransaction(activeUserUrn);
-                _userSynchroDataPersister.SynchroStatePersister.SetFullServerSnapshotDone(true, transaction2);
-                _userSynchroDataPersister.SynchroStatePersister.SetLastMessageId(messageBody.lastMessageId, transaction2);
-                transaction2.Execute();
+                ITransaction synchroStateTransaction = _userSynchroDataPersister.PersistenceBackend.MakeTransaction(activeUserUrn);
+                _userSynchroDataPersister.SynchroStatePersister.SetFullServerSnapshotDone(true, synchroStateTransaction);
+                _userSynchroDataPersister.SynchroStatePersister.SetLastMessageId(messageBody.lastMessageId, synchroStateTransaction);
+                synchroStateTransaction.Execute();
                 _globalLocalRegistry.Clear();
             }
             catch (Exception exc)

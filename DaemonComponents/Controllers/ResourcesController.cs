@@ -763,7 +763,7 @@ namespace DaemonComponents.Controllers
                                         {
                                             allMIThemes.Add(activeUserUrn);
                                             //code.['    ||(( inThem is-One_of-(allMyInterestThem) )) AND (( touchFn-> saysThatIcanDoGivenActionOnEntity(entity->(Someone_already_allowed-)target) ))||'];
-                                            var allTK =
+                                            var themesRights =
                                                 UserDataPersister.ThemesRightsPersister.GetAllFromThemeList(allMIThemes,
                                                                                           item.associations[blockIndex]
                                                                                               .selbeto,
@@ -771,7 +771,7 @@ namespace DaemonComponents.Controllers
                                                                                               .MakeQueryExecutor(
                                                                                                   activeUserUrn));
 
-                                            if (allTK.Any(ar => ar.Rights == RightsEnum.Owner))
+                                            if (themesRights.Any(ar => ar.Rights == RightsEnum.Owner))
                                                 activeUserIsEntityOwnerOrInterestedIn++;
                                         }
                                     }
@@ -1187,7 +1187,7 @@ namespace DaemonComponents.Controllers
                             }
                         }
 
-                        var brphMsg = new Classify_BRCAST_DA.AddResource()
+                        var addedResource = new Classify_BRCAST_DA.AddResource()
                             {
                                 accessor = item.accessor,
                                 type = item.type,
@@ -1197,7 +1197,7 @@ namespace DaemonComponents.Controllers
                                 associations = validAssociations
                             };
 
-                        retMsg.add.Add(brphMsg);
+                        retMsg.add.Add(addedResource);
                     }
                 }
                 trans.Execute();
@@ -1389,7 +1389,7 @@ namespace DaemonComponents.Controllers
                     title = messageBody.title
                 };
 
-            var retMsg2 = new UpdateResource_SYNREQ_DS()
+            var syncRequest = new UpdateResource_SYNREQ_DS()
                 {
                     situation = new Situation_SYNREQ_DS()
                         {
@@ -1403,7 +1403,7 @@ namespace DaemonComponents.Controllers
 
             // Only the resource flag can be true here. It is set when the resource is unpublished,
             // in which case its local URN was sent as globalUrn.
-            return Tuple.Create(retMsg, retMsg2, false, false, resource.GlobalUrn == Guid.Empty);
+            return Tuple.Create(retMsg, syncRequest, false, false, resource.GlobalUrn == Guid.Empty);
         }
 
 

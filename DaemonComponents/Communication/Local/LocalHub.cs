@@ -346,87 +346,87 @@ namespace DaemonComponents.Communication.Local
                         break; // MESSAGE OBSOLETE
 
                     case MessageTypes.CreateSelbeto:
-                        Tuple<CreateSelbeto_LOCRES_DA, CreateSelbeto_SYNREQ_DS, bool, bool> crTup =
+                        Tuple<CreateSelbeto_LOCRES_DA, CreateSelbeto_SYNREQ_DS, bool, bool> createSelbetoResult =
                             _selbetosController.CreateFromApplication(JsonConvert.DeserializeObject<CreateSelbeto_LOCREQ_AD>(body, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
-                        _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.SelbetoCreateSyncRequest, crTup.Item2, requestGuid, crTup.Item3, crTup.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
-                        SendMessageToApplications(MessageTypes.SelbetoCreated, crTup.Item1, requestGuid, emitter);
+                        _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.SelbetoCreateSyncRequest, createSelbetoResult.Item2, requestGuid, createSelbetoResult.Item3, createSelbetoResult.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
+                        SendMessageToApplications(MessageTypes.SelbetoCreated, createSelbetoResult.Item1, requestGuid, emitter);
                         break;
 
                     case MessageTypes.UpdateSelbeto:
-                        Tuple<UpdateSelbeto_LOCRES_DA, UpdateSelbeto_SYNREQ_DS, bool, bool> upsTup =
+                        Tuple<UpdateSelbeto_LOCRES_DA, UpdateSelbeto_SYNREQ_DS, bool, bool> updateSelbetoResult =
                             _selbetosController.UpdateFromApplication(JsonConvert.DeserializeObject<UpdateSelbeto_LOCREQ_AD>(body, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
-                        _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.SelbetoUpdateSyncRequest, upsTup.Item2, requestGuid, upsTup.Item3, upsTup.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
-                        SendMessageToApplications(MessageTypes.SelbetoUpdated, upsTup.Item1, requestGuid, emitter);
+                        _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.SelbetoUpdateSyncRequest, updateSelbetoResult.Item2, requestGuid, updateSelbetoResult.Item3, updateSelbetoResult.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
+                        SendMessageToApplications(MessageTypes.SelbetoUpdated, updateSelbetoResult.Item1, requestGuid, emitter);
                         break;
 
                     case MessageTypes.UpdateLayoutData:
-                        Tuple<UpdateLayoutData_LOCRES_DA, UpdateLayoutData_SYNREQ_DS, bool, bool> layTup =
+                        Tuple<UpdateLayoutData_LOCRES_DA, UpdateLayoutData_SYNREQ_DS, bool, bool> updateLayoutDataResult =
                             _entitiesController.UpdateLayoutDataFromApplication(_localSetupController.GetActiveUser().Urn, JsonConvert.DeserializeObject<UpdateLayoutData_LOCREQ_AD>(body, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                        _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.LayoutDataUpdateSyncRequest, layTup.Item2, requestGuid, layTup.Item3, layTup.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
-                        SendMessageToApplications(MessageTypes.LayoutDataUpdated, layTup.Item1, requestGuid, emitter);
+                        _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.LayoutDataUpdateSyncRequest, updateLayoutDataResult.Item2, requestGuid, updateLayoutDataResult.Item3, updateLayoutDataResult.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
+                        SendMessageToApplications(MessageTypes.LayoutDataUpdated, updateLayoutDataResult.Item1, requestGuid, emitter);
                         break;
 
                     case MessageTypes.PublishEntity:
-                        Tuple<PublishEntity_LOCRES_DA, Publish_SYNREQ_DS, bool, bool> pusTup =
+                        Tuple<PublishEntity_LOCRES_DA, Publish_SYNREQ_DS, bool, bool> publishResult =
                             _entitiesController.PublishFromApplication(_localSetupController.GetActiveUser().Urn, JsonConvert.DeserializeObject<PublishEntity_LOCREQ_AD>(body, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                        if (pusTup != null)
+                        if (publishResult != null)
                         {
-                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.EntityPublishSyncRequest, pusTup.Item2, requestGuid, pusTup.Item3, pusTup.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
-                            SendMessageToApplications(MessageTypes.EntityPublished, pusTup.Item1, requestGuid, emitter);
+                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.EntityPublishSyncRequest, publishResult.Item2, requestGuid, publishResult.Item3, publishResult.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
+                            SendMessageToApplications(MessageTypes.EntityPublished, publishResult.Item1, requestGuid, emitter);
                         }
                         break;
 
                     case MessageTypes.UpdateEntityPublishingStrategy:
-                        Tuple<UpdateEntityPublishingStrategy_LOCRES_DA, UpdatePublishingStrategy_SYNREQ_DS, bool, bool> psuTup =
+                        Tuple<UpdateEntityPublishingStrategy_LOCRES_DA, UpdatePublishingStrategy_SYNREQ_DS, bool, bool> updatePublishingStrategyResult =
                             _entitiesController.UpdatePublishingStrategyFromApplication(_localSetupController.GetActiveUser().Urn, JsonConvert.DeserializeObject<UpdateEntityPublishingStrategy_LOCREQ_AD>(body, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                        if (psuTup != null)
+                        if (updatePublishingStrategyResult != null)
                         {
-                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.EntityPublishingStrategyUpdateSyncRequest, psuTup.Item2, requestGuid, psuTup.Item3, psuTup.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
-                            SendMessageToApplications(MessageTypes.EntityPublishingStrategyUpdated, psuTup.Item1, requestGuid, emitter);
+                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.EntityPublishingStrategyUpdateSyncRequest, updatePublishingStrategyResult.Item2, requestGuid, updatePublishingStrategyResult.Item3, updatePublishingStrategyResult.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
+                            SendMessageToApplications(MessageTypes.EntityPublishingStrategyUpdated, updatePublishingStrategyResult.Item1, requestGuid, emitter);
                         }
                         break;
 
                     case MessageTypes.ShareEntity:
-                        Tuple<ShareEntity_LOCRES_DA, Share_SYNREQ_DS, bool, bool> shuTup =
+                        Tuple<ShareEntity_LOCRES_DA, Share_SYNREQ_DS, bool, bool> shareResult =
                             _entitiesController.ShareFromApplication(_localSetupController.GetActiveUser().Urn, JsonConvert.DeserializeObject<ShareEntity_LOCREQ_AD>(body, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                        _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.EntityShareSyncRequest, shuTup.Item2, requestGuid, shuTup.Item3, shuTup.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
-                        SendMessageToApplications(MessageTypes.EntityShared, shuTup.Item1, requestGuid, emitter);
+                        _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.EntityShareSyncRequest, shareResult.Item2, requestGuid, shareResult.Item3, shareResult.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
+                        SendMessageToApplications(MessageTypes.EntityShared, shareResult.Item1, requestGuid, emitter);
                         break;
 
                     case MessageTypes.UpdateEntityShareRights:
-                        Tuple<UpdateShareRights_LOCRES_DA, UpdateShareRights_SYNREQ_DS, bool, bool> shruTup =
+                        Tuple<UpdateShareRights_LOCRES_DA, UpdateShareRights_SYNREQ_DS, bool, bool> updateShareRightsResult =
                             _entitiesController.UpdateShareRightsFromApplication(_localSetupController.GetActiveUser().Urn, JsonConvert.DeserializeObject<UpdateShareRights_LOCREQ_AD>(body, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                        if (shruTup != null)
+                        if (updateShareRightsResult != null)
                         {
-                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.EntityShareRightsUpdateSyncRequest, shruTup.Item2, requestGuid, shruTup.Item3, shruTup.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
-                            SendMessageToApplications(MessageTypes.EntityShareRightsUpdated, shruTup.Item1, requestGuid, emitter);
+                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.EntityShareRightsUpdateSyncRequest, updateShareRightsResult.Item2, requestGuid, updateShareRightsResult.Item3, updateShareRightsResult.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
+                            SendMessageToApplications(MessageTypes.EntityShareRightsUpdated, updateShareRightsResult.Item1, requestGuid, emitter);
                         }
                         break;
 
                     case MessageTypes.LinkEntity:
-                        Tuple<LinkEntity_LOCRES_DA, Link_SYNREQ_DS, bool, bool> linkTup =
+                        Tuple<LinkEntity_LOCRES_DA, Link_SYNREQ_DS, bool, bool> linkResult =
                             _entitiesController.LinkFromApplication(_localSetupController.GetActiveUser().Urn, JsonConvert.DeserializeObject<LinkEntity_LOCREQ_AD>(body, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                        if (linkTup != null)
+                        if (linkResult != null)
                         {
-                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.EntityLinkSyncRequest, linkTup.Item2, requestGuid, linkTup.Item3, linkTup.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
-                            SendMessageToApplications(MessageTypes.EntityLinked, linkTup.Item1, requestGuid, emitter);
+                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.EntityLinkSyncRequest, linkResult.Item2, requestGuid, linkResult.Item3, linkResult.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
+                            SendMessageToApplications(MessageTypes.EntityLinked, linkResult.Item1, requestGuid, emitter);
                         }
                         break;
 
                     case MessageTypes.DeleteEntity:
-                        Tuple<DeleteEntity_LOCRES_DA, DeleteEntity_SYNREQ_DS, bool, bool> delTup =
+                        Tuple<DeleteEntity_LOCRES_DA, DeleteEntity_SYNREQ_DS, bool, bool> deleteEntityResult =
                             _entitiesController.DeleteFromApplication(_localSetupController.GetActiveUser().Urn, JsonConvert.DeserializeObject<DeleteEntity_LOCREQ_AD>(body, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                        _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.EntityDeleteSyncRequest, delTup.Item2, requestGuid, delTup.Item3, delTup.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn); 
-                        SendMessageToApplications(MessageTypes.EntityDeleted, delTup.Item1, requestGuid, emitter);
+                        _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.EntityDeleteSyncRequest, deleteEntityResult.Item2, requestGuid, deleteEntityResult.Item3, deleteEntityResult.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn); 
+                        SendMessageToApplications(MessageTypes.EntityDeleted, deleteEntityResult.Item1, requestGuid, emitter);
                         break;
 
                     case MessageTypes.Classify:
-                        Tuple<Classify_LOCRES_DA, Classify_SYNREQ_DS, bool, bool, bool> clsTup =
+                        Tuple<Classify_LOCRES_DA, Classify_SYNREQ_DS, bool, bool, bool> classifyResult =
                             _resourcesController.ClassifyFromApplication(_localSetupController.GetActiveUser().Urn, JsonConvert.DeserializeObject<Classify_LOCREQ_AD>(body, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                        if (clsTup != null)
+                        if (classifyResult != null)
                         {
-                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.ResourceClassifySyncRequest, clsTup.Item2, requestGuid, clsTup.Item3, clsTup.Item4, clsTup.Item5, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
-                            SendMessageToApplications(MessageTypes.Classified, clsTup.Item1, requestGuid, emitter);
+                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.ResourceClassifySyncRequest, classifyResult.Item2, requestGuid, classifyResult.Item3, classifyResult.Item4, classifyResult.Item5, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
+                            SendMessageToApplications(MessageTypes.Classified, classifyResult.Item1, requestGuid, emitter);
                         }
                         break;
 
@@ -438,53 +438,53 @@ namespace DaemonComponents.Communication.Local
                         break;
 
                     case MessageTypes.FindResources:
-                        FindResources_LOCRES_DA ress =
+                        FindResources_LOCRES_DA resourcesFound =
                             _resourcesController.FindResources(_localSetupController.GetActiveUser().Urn, JsonConvert.DeserializeObject<FindResources_LOCREQ_AD>(body, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
 
-                        if (ress != null)
-                            SendMessageToApplications(MessageTypes.ResourcesFound, ress, requestGuid, emitter);
+                        if (resourcesFound != null)
+                            SendMessageToApplications(MessageTypes.ResourcesFound, resourcesFound, requestGuid, emitter);
                         break;
 
                     case MessageTypes.UpdateResource:
-                        Tuple<UpdateResource_LOCRES_DA, UpdateResource_SYNREQ_DS, bool, bool, bool> upsTup2 =
+                        Tuple<UpdateResource_LOCRES_DA, UpdateResource_SYNREQ_DS, bool, bool, bool> updateResourceResult =
                             _resourcesController.UpdateFromApplication(_localSetupController.GetActiveUser().Urn, JsonConvert.DeserializeObject<UpdateResource_LOCREQ_AD>(body, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                        if (upsTup2 != null)
+                        if (updateResourceResult != null)
                         {
-                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.ResourceUpdateSyncRequest, upsTup2.Item2, requestGuid, upsTup2.Item3, upsTup2.Item4, upsTup2.Item5, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
-                            SendMessageToApplications(MessageTypes.ResourceUpdated, upsTup2.Item1, requestGuid, emitter);
+                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.ResourceUpdateSyncRequest, updateResourceResult.Item2, requestGuid, updateResourceResult.Item3, updateResourceResult.Item4, updateResourceResult.Item5, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
+                            SendMessageToApplications(MessageTypes.ResourceUpdated, updateResourceResult.Item1, requestGuid, emitter);
                         }
 
                         break;
 
                     case MessageTypes.CreateTheme:
-                        Tuple<CreateTheme_LOCRES_DA, CreateTheme_SYNREQ_DS, bool, bool> cthTup =
+                        Tuple<CreateTheme_LOCRES_DA, CreateTheme_SYNREQ_DS, bool, bool> createThemeResult =
                             _themesController.CreateFromApplication(JsonConvert.DeserializeObject<CreateTheme_LOCREQ_AD>(body, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
 
-                        if (cthTup != null)
+                        if (createThemeResult != null)
                         {
-                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.ThemeCreateSyncRequest, cthTup.Item2, requestGuid, cthTup.Item3, cthTup.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
-                            SendMessageToApplications(MessageTypes.ThemeCreated, cthTup.Item1, requestGuid, emitter);
+                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.ThemeCreateSyncRequest, createThemeResult.Item2, requestGuid, createThemeResult.Item3, createThemeResult.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
+                            SendMessageToApplications(MessageTypes.ThemeCreated, createThemeResult.Item1, requestGuid, emitter);
                         }
                         break;
 
                     case MessageTypes.UpdateTheme:
-                        Tuple<UpdateTheme_LOCRES_DA, UpdateTheme_SYNREQ_DS, bool, bool> ctheTup =
+                        Tuple<UpdateTheme_LOCRES_DA, UpdateTheme_SYNREQ_DS, bool, bool> updateThemeResult =
                             _themesController.UpdateFromApplication(JsonConvert.DeserializeObject<UpdateTheme_LOCREQ_AD>(body, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
 
-                        if (ctheTup != null)
+                        if (updateThemeResult != null)
                         {
-                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.ThemeUpdateSyncRequest, ctheTup.Item2, requestGuid, ctheTup.Item3, ctheTup.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
-                            SendMessageToApplications(MessageTypes.ThemeUpdated, ctheTup.Item1, requestGuid, emitter);
+                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.ThemeUpdateSyncRequest, updateThemeResult.Item2, requestGuid, updateThemeResult.Item3, updateThemeResult.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
+                            SendMessageToApplications(MessageTypes.ThemeUpdated, updateThemeResult.Item1, requestGuid, emitter);
                         }
                         break;
 
                     case MessageTypes.DeleteTheme:
-                        Tuple<DeleteTheme_LOCRES_DA, DeleteTheme_SYNREQ_DS, bool, bool> dthTup =
+                        Tuple<DeleteTheme_LOCRES_DA, DeleteTheme_SYNREQ_DS, bool, bool> deleteThemeResult =
                             _themesController.DeleteFromApplication(JsonConvert.DeserializeObject<DeleteTheme_LOCREQ_AD>(body, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
-                        if (dthTup != null)
+                        if (deleteThemeResult != null)
                         {
-                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.ThemeDeleteSyncRequest, dthTup.Item2, requestGuid, dthTup.Item3, dthTup.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
-                            SendMessageToApplications(MessageTypes.ThemeDeleted, dthTup.Item1, requestGuid, emitter);
+                            _userSynchroDataController.CreateInSendboxAndProcessNextMessage(MessageTypes.ThemeDeleteSyncRequest, deleteThemeResult.Item2, requestGuid, deleteThemeResult.Item3, deleteThemeResult.Item4, false, _localSetupController.GetActiveUser().Urn, RemoteHub.SendMessageToServer, SendMessageToApplications, _entitiesController.GetGlobalUrn, _themesController.GetGlobalUrn, _resourcesController.GetGlobalUrn, _resourcesController.GetLocalUrn);
+                            SendMessageToApplications(MessageTypes.ThemeDeleted, deleteThemeResult.Item1, requestGuid, emitter);
                         }
                         break;
                 }

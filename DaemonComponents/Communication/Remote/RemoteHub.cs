@@ -496,26 +496,26 @@ namespace DaemonComponents.Communication.Remote
                     switch (messageType)
                     {
                         case "authentication:failed":
-                            var messageBody3 = JsonConvert.DeserializeObject<SD_AuthenticationFailed>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization());
-                            LocalHub.SendMessageToApplications("login", new DA_Status() {  code = messageBody3.code });
+                            var authenticationFailedBody = JsonConvert.DeserializeObject<SD_AuthenticationFailed>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization());
+                            LocalHub.SendMessageToApplications("login", new DA_Status() {  code = authenticationFailedBody.code });
                             break;
                         case "authentication":
                             // The active user before login is kept so the applications are told
                             // only when login switched users.
                             var stillActiveUserUrn = _localSetupController.GetActiveUser().Urn;
                             _logger.Log(LoggerMessageTypes.Debug, "Authentication :: currentActiveUserUrn=" + stillActiveUserUrn, null, null, null);
-                            var messageBody1 = JsonConvert.DeserializeObject<SD_Authentication>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization());
+                            var authenticationBody = JsonConvert.DeserializeObject<SD_Authentication>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization());
                             // With a usable database the user is stored and activated. Otherwise
                             // the user is held in memory only, built from the message body.
                             if (_localSetupController.IsDatabaseUsable()) 
                             {
-                                _localSetupController.CreateAndActivateUser(messageBody1);
-                                _accessToken = messageBody1.accessToken;
+                                _localSetupController.CreateAndActivateUser(authenticationBody);
+                                _accessToken = authenticationBody.accessToken;
                             }
                             else
                             {
-                                _localSetupController.SetActiveUser(LocalUserStruct.MakeFromMessageBody((Dictionary<string, object>)messageBody1.parameters, messageBody1.email, messageBody1.password, messageBody1.urn));
-                                _accessToken = messageBody1.accessToken;
+                                _localSetupController.SetActiveUser(LocalUserStruct.MakeFromMessageBody((Dictionary<string, object>)authenticationBody.parameters, authenticationBody.email, authenticationBody.password, authenticationBody.urn));
+                                _accessToken = authenticationBody.accessToken;
                             }
                             // The reset runs only on the first authentication after the flag was
                             // last cleared. It prevents a re-authentication from dropping work
@@ -579,148 +579,148 @@ namespace DaemonComponents.Communication.Remote
                             SetFullServerSnapshotTask(JsonConvert.DeserializeObject<SD_FullServerSnapshotDeserialization>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), FullServerSnapshotContinuationStrategy, messageBodyString.Length);
                             break;
                         case "selbeto:create":
-                            var selbetosResult4 = SelbetosController.CreateFromServer(JsonConvert.DeserializeObject<CreateSelbeto_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
+                            var selbetoCreateResult = SelbetosController.CreateFromServer(JsonConvert.DeserializeObject<CreateSelbeto_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
                             // For broadcasts, a non-zero code means the local apply failed. The
                             // message is then only logged: no last message id is stored and no
                             // application is notified.
-                            if (selbetosResult4.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult4.Item2 + " in broadcast selbeto:create");
-                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult4.Item1, "selbetoCreated", id, 0);
+                            if (selbetoCreateResult.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetoCreateResult.Item2 + " in broadcast selbeto:create");
+                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetoCreateResult.Item1, "selbetoCreated", id, 0);
                             break;
                         case "selbeto:update": //If Update From Server, we update locally and transmit the result
-                            var selbetosResult5 = SelbetosController.UpdateFromServer(JsonConvert.DeserializeObject<UpdateSelbeto_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
-                            if (selbetosResult5.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult5.Item2 + " in broadcast selbeto:update");
-                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult5.Item1,"selbetoUpdated", id, 0);
+                            var selbetoUpdateResult = SelbetosController.UpdateFromServer(JsonConvert.DeserializeObject<UpdateSelbeto_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
+                            if (selbetoUpdateResult.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetoUpdateResult.Item2 + " in broadcast selbeto:update");
+                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetoUpdateResult.Item1,"selbetoUpdated", id, 0);
                             break;
                         case "layoutData:update":
-                            var selbetosResult19 = EntitiesController.UpdateLayoutDataFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateLayoutData_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            if (selbetosResult19.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult19.Item2 + " in broadcast layoutData:update");
-                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult19.Item1,"layoutDataUpdated", id, 0);
+                            var layoutDataUpdateResult = EntitiesController.UpdateLayoutDataFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateLayoutData_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            if (layoutDataUpdateResult.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + layoutDataUpdateResult.Item2 + " in broadcast layoutData:update");
+                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, layoutDataUpdateResult.Item1,"layoutDataUpdated", id, 0);
                             break;
                         case "entity:publish":
-                            var selbetosResult20 = SelbetosController.PublishFromServer(JsonConvert.DeserializeObject<PublishEntity_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
-                            if (selbetosResult20?.Item3 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult20?.Item3 + " in broadcast entity:publish");
-                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, (object)selbetosResult20.Item1 ?? selbetosResult20.Item2, "entityPublished", id, 0);
+                            var entityPublishResult = SelbetosController.PublishFromServer(JsonConvert.DeserializeObject<PublishEntity_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
+                            if (entityPublishResult?.Item3 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + entityPublishResult?.Item3 + " in broadcast entity:publish");
+                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, (object)entityPublishResult.Item1 ?? entityPublishResult.Item2, "entityPublished", id, 0);
                             break;
                         case "entityPublishingStrategy:update":
-                            var selbetosResult21 = EntitiesController.UpdatePublishingStrategyFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateEntityPublishingStrategy_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            if (selbetosResult21.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult21.Item2 + " in broadcast entityPublishingStrategy:update");
-                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult21.Item1,"entityPublishingStrategyUpdated", id, 0);
+                            var entityPublishingStrategyUpdateResult = EntitiesController.UpdatePublishingStrategyFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateEntityPublishingStrategy_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            if (entityPublishingStrategyUpdateResult.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + entityPublishingStrategyUpdateResult.Item2 + " in broadcast entityPublishingStrategy:update");
+                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, entityPublishingStrategyUpdateResult.Item1,"entityPublishingStrategyUpdated", id, 0);
                             break;
                         case "entity:share":
-                            var selbetosResult22 = SelbetosController.ShareFromServer(JsonConvert.DeserializeObject<ShareEntity_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
-                            if (selbetosResult22.Item3 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult22.Item3 + " in broadcast entity:share");
-                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, (object)selbetosResult22.Item1 ?? selbetosResult22.Item2, "entityShared", id, 0);
+                            var entityShareResult = SelbetosController.ShareFromServer(JsonConvert.DeserializeObject<ShareEntity_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
+                            if (entityShareResult.Item3 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + entityShareResult.Item3 + " in broadcast entity:share");
+                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, (object)entityShareResult.Item1 ?? entityShareResult.Item2, "entityShared", id, 0);
                             break;
                         case "entityShareRights:update":
-                            var selbetosResult23 = EntitiesController.UpdateShareRightsFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateShareRights_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            if (selbetosResult23.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult23.Item2 + " in broadcast entityShareRights:update");
-                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult23.Item1,"entityShareRightsUpdated", id, 0);
+                            var entityShareRightsUpdateResult = EntitiesController.UpdateShareRightsFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateShareRights_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            if (entityShareRightsUpdateResult.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + entityShareRightsUpdateResult.Item2 + " in broadcast entityShareRights:update");
+                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, entityShareRightsUpdateResult.Item1,"entityShareRightsUpdated", id, 0);
                             break;
                         case "entity:link":
-                            var selbetosResult24 = SelbetosController.LinkFromServer(JsonConvert.DeserializeObject<LinkEntity_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
-                            if (selbetosResult24.Item3 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult24.Item3 + " in broadcast entity:link");
-                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, (object)selbetosResult24.Item1 ?? selbetosResult24.Item2, "entityLinked", id, 0);
+                            var entityLinkResult = SelbetosController.LinkFromServer(JsonConvert.DeserializeObject<LinkEntity_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
+                            if (entityLinkResult.Item3 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + entityLinkResult.Item3 + " in broadcast entity:link");
+                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, (object)entityLinkResult.Item1 ?? entityLinkResult.Item2, "entityLinked", id, 0);
                             break;
                         case "entity:delete":
-                            var selbetosResult25 = SelbetosController.DeleteFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<DeleteEntity_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            if (selbetosResult25.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult25.Item2 + " in broadcast entity:delete");
-                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult25.Item1,"entityDeleted", id, 0);
+                            var entityDeleteResult = SelbetosController.DeleteFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<DeleteEntity_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            if (entityDeleteResult.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + entityDeleteResult.Item2 + " in broadcast entity:delete");
+                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, entityDeleteResult.Item1,"entityDeleted", id, 0);
                             break;
                         case "resource:classify":
-                            var selbetosResult28 = ResourcesController.ClassifyFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<Classify_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            if (selbetosResult28.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult28.Item2 + " in broadcast resource:classify");
-                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult28.Item1, "classified", id, 0);
+                            var resourceClassifyResult = ResourcesController.ClassifyFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<Classify_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            if (resourceClassifyResult.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + resourceClassifyResult.Item2 + " in broadcast resource:classify");
+                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, resourceClassifyResult.Item1, "classified", id, 0);
                             break;
                         case "resource:update":
-                            var selbetosResult29 = ResourcesController.UpdateFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateResource_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            if (selbetosResult29?.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult29?.Item2 + " in broadcast resource:update");
-                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult29.Item1,"resourceUpdated", id, 0);
+                            var resourceUpdateResult = ResourcesController.UpdateFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateResource_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            if (resourceUpdateResult?.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + resourceUpdateResult?.Item2 + " in broadcast resource:update");
+                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, resourceUpdateResult.Item1,"resourceUpdated", id, 0);
                             break;
                         case "theme:create":
-                            var selbetosResult30 = ThemesController.CreateFromServer(JsonConvert.DeserializeObject<CreateTheme_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
-                            if (selbetosResult30.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult30.Item2 + " in broadcast theme:create");
-                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult30.Item1,"themeCreated", id, 0);
+                            var themeCreateResult = ThemesController.CreateFromServer(JsonConvert.DeserializeObject<CreateTheme_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
+                            if (themeCreateResult.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + themeCreateResult.Item2 + " in broadcast theme:create");
+                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, themeCreateResult.Item1,"themeCreated", id, 0);
                             break;
                         case "theme:update": //If Update From Server, we update locally and transmit the result
-                            var selbetosResult31 = ThemesController.UpdateFromServer(JsonConvert.DeserializeObject<UpdateTheme_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
-                            if (selbetosResult31.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult31.Item2 + " in broadcast theme:update");
-                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult31.Item1, "themeUpdated", id, 0);
+                            var themeUpdateResult = ThemesController.UpdateFromServer(JsonConvert.DeserializeObject<UpdateTheme_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
+                            if (themeUpdateResult.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + themeUpdateResult.Item2 + " in broadcast theme:update");
+                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, themeUpdateResult.Item1, "themeUpdated", id, 0);
                             break;
                         case "theme:delete":
-                            var selbetosResult32 = ThemesController.DeleteFromServer(JsonConvert.DeserializeObject<DeleteTheme_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
-                            if (selbetosResult32.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + selbetosResult32.Item2 + " in broadcast theme:delete");
-                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult32.Item1,"themeDeleted", id, 0);
+                            var themeDeleteResult = ThemesController.DeleteFromServer(JsonConvert.DeserializeObject<DeleteTheme_BRCAST_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUser());
+                            if (themeDeleteResult.Item2 != 0) _logger.Log(LoggerMessageTypes.Warning, "Synchronization code: " + themeDeleteResult.Item2 + " in broadcast theme:delete");
+                            else SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, themeDeleteResult.Item1,"themeDeleted", id, 0);
                             break;
                         case "selbeto:created":
-                            var selbetosResult33 = SelbetosController.CreatedFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<CreateSelbeto_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult33.Item1, "selbetoCreated", id,
-                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : selbetosResult33.Item2);
+                            var selbetoCreatedResult = SelbetosController.CreatedFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<CreateSelbeto_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetoCreatedResult.Item1, "selbetoCreated", id,
+                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : selbetoCreatedResult.Item2);
                             break;
                         case "selbeto:updated":
-                            var selbetosResult34 = SelbetosController.UpdatedFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateSelbeto_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult34.Item1,"selbetoUpdated", id,
-                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : selbetosResult34.Item2);
+                            var selbetoUpdatedResult = SelbetosController.UpdatedFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateSelbeto_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetoUpdatedResult.Item1,"selbetoUpdated", id,
+                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : selbetoUpdatedResult.Item2);
                             break;
                         case "layoutData:updated":
-                            var selbetosResult46 = SelbetosController.UpdatedLayoutDataFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateLayoutData_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult46.Item1, "layoutDataUpdated", id,
-                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : selbetosResult46.Item2);
+                            var layoutDataUpdatedResult = SelbetosController.UpdatedLayoutDataFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateLayoutData_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, layoutDataUpdatedResult.Item1, "layoutDataUpdated", id,
+                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : layoutDataUpdatedResult.Item2);
                             break;
                         case "entity:published":
-                            var selbetosResult47 = SelbetosController.PublishedFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<PublishEntity_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult47.Item1,"entityPublished", id, (inboxMessageId == -1)
+                            var entityPublishedResult = SelbetosController.PublishedFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<PublishEntity_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, entityPublishedResult.Item1,"entityPublished", id, (inboxMessageId == -1)
                                                                           ? SynchronizationCodeRejectedByServer
-                                                                          : selbetosResult47.Item2);
+                                                                          : entityPublishedResult.Item2);
                             break;
                         case "entityPublishingStrategy:updated":
-                            var selbetosResult48 = SelbetosController.UpdatedPublishingStrategyFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateEntityPublishingStrategy_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult48.Item1, "entityPublishingStrategyUpdated", id,
-                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : selbetosResult48.Item2);
+                            var entityPublishingStrategyUpdatedResult = SelbetosController.UpdatedPublishingStrategyFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateEntityPublishingStrategy_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, entityPublishingStrategyUpdatedResult.Item1, "entityPublishingStrategyUpdated", id,
+                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : entityPublishingStrategyUpdatedResult.Item2);
                             break;
                         case "entity:shared":
-                            var selbetosResult49 = SelbetosController.SharedFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<ShareEntity_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult49.Item1, "entityShared", id,
-                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : selbetosResult49.Item2);
+                            var entitySharedResult = SelbetosController.SharedFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<ShareEntity_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, entitySharedResult.Item1, "entityShared", id,
+                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : entitySharedResult.Item2);
                             break;
                         case "entityShareRights:updated":
-                            var selbetosResult50 = SelbetosController.UpdatedShareRightsFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateShareRights_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult50.Item1, "entityShareRightsUpdated", id,
-                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : selbetosResult50.Item2);
+                            var entityShareRightsUpdatedResult = SelbetosController.UpdatedShareRightsFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateShareRights_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, entityShareRightsUpdatedResult.Item1, "entityShareRightsUpdated", id,
+                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : entityShareRightsUpdatedResult.Item2);
                             break;
                         case "entity:linked":
-                            var selbetosResult51 = SelbetosController.LinkedFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<LinkEntity_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult51.Item1, "entityLinked", id,
-                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : selbetosResult51.Item2);
+                            var entityLinkedResult = SelbetosController.LinkedFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<LinkEntity_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, entityLinkedResult.Item1, "entityLinked", id,
+                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : entityLinkedResult.Item2);
                             break;
                         case "entity:deleted":
-                            var selbetosResult52 = SelbetosController.DeletedFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<DeleteEntity_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult52.Item1, "entityDeleted", id,
-                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : selbetosResult52.Item2);
+                            var entityDeletedResult = SelbetosController.DeletedFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<DeleteEntity_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, entityDeletedResult.Item1, "entityDeleted", id,
+                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : entityDeletedResult.Item2);
                             break;
                         case "resource:classified":
-                            var selbetosResult54 = ResourcesController.ClassifiedFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<Classify_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult54.Item1, "classified", id,
-                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : selbetosResult54.Item2);
+                            var resourceClassifiedResult = ResourcesController.ClassifiedFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<Classify_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, resourceClassifiedResult.Item1, "classified", id,
+                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : resourceClassifiedResult.Item2);
                             break;
                         case "resource:updated":
-                            var selbetosResult55 = ResourcesController.UpdatedFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateResource_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
-                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult55.Item1, "resourceUpdated", id,
-                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : selbetosResult55.Item2);
+                            var resourceUpdatedResult = ResourcesController.UpdatedFromServer(_localSetupController.GetActiveUserUrn(), JsonConvert.DeserializeObject<UpdateResource_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()));
+                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, resourceUpdatedResult.Item1, "resourceUpdated", id,
+                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : resourceUpdatedResult.Item2);
                             break;
                         case "theme:created":
-                            var selbetosResult56 = ThemesController.CreatedFromServer(JsonConvert.DeserializeObject<CreateTheme_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUserUrn());
-                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult56.Item1, "themeCreated", id,
-                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : selbetosResult56.Item2);
+                            var themeCreatedResult = ThemesController.CreatedFromServer(JsonConvert.DeserializeObject<CreateTheme_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUserUrn());
+                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, themeCreatedResult.Item1, "themeCreated", id,
+                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : themeCreatedResult.Item2);
                             break;
                         case "theme:updated":
-                            var selbetosResult57 = ThemesController.UpdatedFromServer(JsonConvert.DeserializeObject<UpdateTheme_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUserUrn());
-                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult57.Item1, "themeUpdated", id,
-                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : selbetosResult57.Item2);
+                            var themeUpdatedResult = ThemesController.UpdatedFromServer(JsonConvert.DeserializeObject<UpdateTheme_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUserUrn());
+                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, themeUpdatedResult.Item1, "themeUpdated", id,
+                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : themeUpdatedResult.Item2);
                             break;
                         case "theme:deleted":
-                            var selbetosResult58 = ThemesController.DeletedFromServer(JsonConvert.DeserializeObject<DeleteTheme_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUserUrn());
-                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, selbetosResult58.Item1, "themeDeleted", id,
-                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : selbetosResult58.Item2);
+                            var themeDeletedResult = ThemesController.DeletedFromServer(JsonConvert.DeserializeObject<DeleteTheme_SYNRES_SD>(messageBodyString, DeserializerSettings.GetSettingsForOptionalEnumDeserialization()), _localSetupController.GetActiveUserUrn());
+                            SynchroAndSendToApplications(isInboxMessage, sendboxMessageId, inboxMessageId, themeDeletedResult.Item1, "themeDeleted", id,
+                                                                     (inboxMessageId == -1) ? SynchronizationCodeRejectedByServer : themeDeletedResult.Item2);
                             break;
                     }
                 }

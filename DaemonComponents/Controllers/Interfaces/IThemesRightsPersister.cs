@@ -11,7 +11,7 @@ namespace DaemonComponents.Controllers.Interfaces
     /// </summary>
     public interface IThemesRightsPersister
     {
-        void Create(Guid themeUrn, Guid entityLocalurn,
+        void Create(Guid themeUrn, Guid entityLocalUrn,
                     DateTime localDateTime, DateTime globalDateTime, RightsEnum rights,
                     IQueryExecutor queryExecutor);
 
@@ -23,7 +23,7 @@ namespace DaemonComponents.Controllers.Interfaces
         void DeleteAllOnEntity(Guid entityLocalUrn, IQueryExecutor queryExecutor);
         void DeleteAllForTheme(Guid themeUrn, IQueryExecutor queryExecutor);
 
-        void Update(Guid themeUrn, Guid entityLocalurn,
+        void Update(Guid themeUrn, Guid entityLocalUrn,
                     DateTime localDateTime, DateTime globalDateTime, RightsEnum rights,
                     ITransaction transaction);
 
@@ -39,7 +39,7 @@ namespace DaemonComponents.Controllers.Interfaces
         /// <summary>
         /// Records the server-side creation time once the server acknowledges the right.
         /// </summary>
-        void SetGlobalCreatedAt(Guid themeUrn, Guid entitylocalUrn, DateTime globalCreatedAt,
+        void SetGlobalCreatedAt(Guid themeUrn, Guid entityLocalUrn, DateTime globalCreatedAt,
                                 IQueryExecutor queryExecutor);
     }
 }

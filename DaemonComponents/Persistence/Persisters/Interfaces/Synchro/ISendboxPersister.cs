@@ -26,7 +26,7 @@ namespace DaemonComponents.Persistence.Persisters.Interfaces.Synchro
         /// <summary>
         /// The name is kept as it stands, since callers depend on it.
         /// </summary>
-        SendboxMessage GeLastMessage(IQueryExecutor queryExecutor);
+        SendboxMessage GetLastMessage(IQueryExecutor queryExecutor);
 
         int GetCount(IQueryExecutor queryExecutor);
     }

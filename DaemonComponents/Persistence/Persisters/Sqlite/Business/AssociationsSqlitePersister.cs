@@ -133,16 +133,16 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
             };
             if (createdByUser != Guid.Empty) where.Add("created_by_user", FormatGuid(createdByUser));
 
-            Tuple<string, List<object>> andworkOrInTheme = null;
+            Tuple<string, List<object>> whereInTheme = null;
             // The theme condition is added only for a non-empty list. Null or empty means all
             // themes.
             if (inThemes != null && inThemes.Any())
             { 
 
-                andworkOrInTheme = new Tuple<string, List<object>>("in_theme",
+                whereInTheme = new Tuple<string, List<object>>("in_theme",
                     new List<object>{ inThemes.Select(FormatGuid).ToList()});
             }
-            return queryExecutor.AddWithResult(BuildSelectQuery("associations", null, where, new List<string> { "resource" }, andworkOrInTheme)).Select(
+            return queryExecutor.AddWithResult(BuildSelectQuery("associations", null, where, new List<string> { "resource" }, whereInTheme)).Select(
                 DbDicToStruct).ToList();
         }
 
@@ -384,10 +384,10 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
             // and C is kept. An empty tag list keeps every resource.
             return resourcesAndAssociations.FindAll(r =>
             {
-                var sectag = r.Associations.Select(a => a.Selbeto).ToList();
+                var resourceTags = r.Associations.Select(a => a.Selbeto).ToList();
                 // Intersect removes duplicate tags, so a tag attached by several users or in
                 // several themes counts once.
-                var intersection = sectag.Intersect(selbetoUrnList);
+                var intersection = resourceTags.Intersect(selbetoUrnList);
                 return intersection.Count() >= selbetoUrnList.Count;
             } );
         }

@@ -75,17 +75,17 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
         /// </summary>
         public FileStruct Get(Guid localUrn, IQueryExecutor queryExecutor)
         {
-            var r = base.Get(localUrn, queryExecutor);
-            var r2 = queryExecutor.AddWithResult(BuildSelectQuery("files", null, new Dictionary<string, object>
+            var resource = base.Get(localUrn, queryExecutor);
+            var rows = queryExecutor.AddWithResult(BuildSelectQuery("files", null, new Dictionary<string, object>
             {
                 {"resource", FormatGuid(localUrn)}
             }));
-            if (r2.Count == 0) return FileStruct.MakeFileStruct();
+            if (rows.Count == 0) return FileStruct.MakeFileStruct();
 
-            var r3 = DbDicToStruct(r2.First());
-            CheckInheritanceConsistency(r.LocalUrn, r3.LocalUrn);
-            r3.ResourceStruct = r;
-            return r3;
+            var file = DbDicToStruct(rows.First());
+            CheckInheritanceConsistency(resource.LocalUrn, file.LocalUrn);
+            file.ResourceStruct = resource;
+            return file;
         }
 
         /// <summary>
@@ -94,18 +94,18 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
         /// </summary>
         public FileStruct Get(string relativePath, string storageUnit, Guid userUrn, IQueryExecutor queryExecutor)
         {
-            var r = queryExecutor.AddWithResult(BuildSelectQuery("files", null, new Dictionary<string, object>
+            var rows = queryExecutor.AddWithResult(BuildSelectQuery("files", null, new Dictionary<string, object>
             {
                 {"storage_unit", storageUnit},
                 {"relative_path", relativePath},
                 {"user", FormatGuid(userUrn)}
             }));
-            if (r.Count == 0) return FileStruct.MakeFileStruct();
-            var r2 = DbDicToStruct(r.First());
-            var r3 = base.Get(r2.LocalUrn, queryExecutor);
-            CheckInheritanceConsistency(r3.LocalUrn, r2.LocalUrn);
-            r2.ResourceStruct = r3;
-            return r2;
+            if (rows.Count == 0) return FileStruct.MakeFileStruct();
+            var file = DbDicToStruct(rows.First());
+            var resource = base.Get(file.LocalUrn, queryExecutor);
+            CheckInheritanceConsistency(resource.LocalUrn, file.LocalUrn);
+            file.ResourceStruct = resource;
+            return file;
         }
 
         #endregion Gets

@@ -26,14 +26,14 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
         /// Only queues the insert on the executor; nothing reaches the database until the executor
         /// runs its queued queries.
         /// </summary>
-        public void Create(Guid themeUrn, Guid entityLocalurn, DateTime localDateTime, DateTime globalDateTime, RightsEnum rights,
+        public void Create(Guid themeUrn, Guid entityLocalUrn, DateTime localDateTime, DateTime globalDateTime, RightsEnum rights,
             IQueryExecutor queryExecutor)
         {
             queryExecutor.Add(BuildInsertQuery("themes_rights",
                 new Dictionary<string, object>
                 {
                     {"theme", FormatGuid(themeUrn)},
-                    {"entity", FormatGuid(entityLocalurn)},
+                    {"entity", FormatGuid(entityLocalUrn)},
                     {"local_created_at", FormatDateTime(localDateTime)},
                     {"global_created_at", FormatDateTime(globalDateTime)},
                     {"type", rights}
@@ -77,17 +77,17 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
         /// pair never ends up with two rows or none. The delete must come first or the new row
         /// would be removed too.
         /// </summary>
-        public void Update(Guid themeUrn, Guid entityLocalurn, DateTime localDateTime, DateTime globalDateTime, RightsEnum rights,
+        public void Update(Guid themeUrn, Guid entityLocalUrn, DateTime localDateTime, DateTime globalDateTime, RightsEnum rights,
             ITransaction transaction)
         {
-            Delete(themeUrn, entityLocalurn, transaction);
-            Create(themeUrn, entityLocalurn, localDateTime, globalDateTime, rights, transaction);
+            Delete(themeUrn, entityLocalUrn, transaction);
+            Create(themeUrn, entityLocalUrn, localDateTime, globalDateTime, rights, transaction);
         }
 
         /// <summary>
         /// Changes only the global timestamp and leaves the rights and local timestamp as they are.
         /// </summary>
-        public void SetGlobalCreatedAt(Guid themeUrn, Guid entitylocalUrn, DateTime globalCreatedAt, IQueryExecutor queryExecutor)
+        public void SetGlobalCreatedAt(Guid themeUrn, Guid entityLocalUrn, DateTime globalCreatedAt, IQueryExecutor queryExecutor)
         {
             queryExecutor.Add(BuildUpdateQuery("themes_rights", new Dictionary<string, object>
             {
@@ -95,7 +95,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
             }, new Dictionary<string, object>
             {
                 {"theme", FormatGuid(themeUrn)},
-                {"entity", FormatGuid(entitylocalUrn)}
+                {"entity", FormatGuid(entityLocalUrn)}
             }));
         }
 

@@ -63,12 +63,12 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Synchro
                                                }));
         }
 
-        public void DeleteMessage(long messsageId, ITransaction transaction)
+        public void DeleteMessage(long messageId, ITransaction transaction)
         {
             transaction.Add(BuildDeleteQuery("sendbox",
                                              new Dictionary<string, object>
                                              {
-                                                { "id", messsageId }
+                                                { "id", messageId }
                                              }));
         }
 
@@ -114,7 +114,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Synchro
         /// <summary>
         /// Same as GetNextMessage but for the newest message, via MAX(id).
         /// </summary>
-        public SendboxMessage GeLastMessage(IQueryExecutor queryExecutor)
+        public SendboxMessage GetLastMessage(IQueryExecutor queryExecutor)
         {
             return DbDicToStruct(queryExecutor.AddWithResult(BuildSelectQuery("sendbox", new List<string>
                                                                                             {
