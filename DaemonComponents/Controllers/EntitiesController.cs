@@ -547,7 +547,7 @@ namespace DaemonComponents.Controllers
             return new Tuple<PublishEntity_SYNRES_DA, int>(new PublishEntity_SYNRES_DA
             {
                 entity = entityLocalUrn,
-                structure = new Selbeto.Communication.Api.MessageBodies.PublishEntity_SYNRES_SD.Structure
+                structure = new PublishEntity_SYNRES_SD.Structure
                 {
                     hostContainer = structureLocalUrn
                 },
@@ -1391,8 +1391,8 @@ namespace DaemonComponents.Controllers
         /// holding any rights removes only the one placement. Any other user gets
         /// ForbiddenActionException.
         /// </summary>
-        public Tuple<Selbeto.Communication.Api.MessageBodies.DeleteEntity_LOCRES_DA, Selbeto.Communication.Api.MessageBodies.DeleteEntity_SYNREQ_DS, bool, bool> DeleteFromApplication(
-            Guid activeUserUrn, Selbeto.Communication.Api.MessageBodies.DeleteEntity_LOCREQ_AD messageBody)
+        public Tuple<DeleteEntity_LOCRES_DA, DeleteEntity_SYNREQ_DS, bool, bool> DeleteFromApplication(
+            Guid activeUserUrn, DeleteEntity_LOCREQ_AD messageBody)
         {
             if (ContainClassedResources(messageBody.entity, activeUserUrn))
                 return null;
@@ -1402,7 +1402,7 @@ namespace DaemonComponents.Controllers
             Guid inThemeLocalUrn = messageBody.situation.inTheme;
 
             Guid entityGlobalUrn, structureGlobalUrn, themeGlobalUrn;
-            Selbeto.Communication.Api.MessageBodies.DeleteEntity_SYNREQ_DS deleteEntitySyncrequest;
+            DeleteEntity_SYNREQ_DS deleteEntitySyncrequest;
             try
             {
                 // Global URNs are resolved before anything is deleted, while the mapping still
@@ -1480,7 +1480,7 @@ namespace DaemonComponents.Controllers
                         throw new ForbiddenActionException(
                             "ActiveUser is neither owner nor has she rights on selbeto " + messageBody.entity);
                 }
-                deleteEntitySyncrequest = new Selbeto.Communication.Api.MessageBodies.DeleteEntity_SYNREQ_DS
+                deleteEntitySyncrequest = new DeleteEntity_SYNREQ_DS
                 {
                     entity = entityGlobalUrn == Guid.Empty ? messageBody.entity : entityGlobalUrn,
                     entityLocalUrn = messageBody.entity,
@@ -1510,7 +1510,7 @@ namespace DaemonComponents.Controllers
                 throw new PersistenceException(messageBody.ToString());
             }
 
-            var deleteentitylocrespond = new Selbeto.Communication.Api.MessageBodies.DeleteEntity_LOCRES_DA
+            var deleteentitylocrespond = new DeleteEntity_LOCRES_DA
             {
                 entity = messageBody.entity,
                 entityType = messageBody.entityType,
@@ -1531,8 +1531,8 @@ namespace DaemonComponents.Controllers
         /// On the server's acknowledgement only the global-to-local mapping is removed. The
         /// entity's local URN comes from the message because it can no longer be resolved.
         /// </summary>
-        public Tuple<Selbeto.Communication.Api.MessageBodies.DeleteEntity_SYNRES_DA, int> DeletedFromServer(
-            Guid activeUserUrn, Selbeto.Communication.Api.MessageBodies.DeleteEntity_SYNRES_SD messageBody)
+        public Tuple<DeleteEntity_SYNRES_DA, int> DeletedFromServer(
+            Guid activeUserUrn, DeleteEntity_SYNRES_SD messageBody)
         {
             Guid structureLocalUrn, themeLocalUrn;
             try
@@ -1549,8 +1549,8 @@ namespace DaemonComponents.Controllers
                 throw new PersistenceException(messageBody.ToString());
             }
 
-            return new Tuple<Selbeto.Communication.Api.MessageBodies.DeleteEntity_SYNRES_DA, int>(
-                new Selbeto.Communication.Api.MessageBodies.DeleteEntity_SYNRES_DA
+            return new Tuple<DeleteEntity_SYNRES_DA, int>(
+                new DeleteEntity_SYNRES_DA
                 {
                     entity = messageBody.entityLocalUrn,
                     entityType = messageBody.entityType,
@@ -1571,8 +1571,8 @@ namespace DaemonComponents.Controllers
         /// Applies a deletion broadcast by the server, with the same owner and non-owner rules as
         /// the local delete.
         /// </summary>
-        public Tuple<Selbeto.Communication.Api.MessageBodies.DeleteEntity_BRCAST_DA, int> DeleteFromServer(Guid activeUserUrn,
-            Selbeto.Communication.Api.MessageBodies.DeleteEntity_BRCAST_SD messageBody)
+        public Tuple<DeleteEntity_BRCAST_DA, int> DeleteFromServer(Guid activeUserUrn,
+            DeleteEntity_BRCAST_SD messageBody)
         {
             Guid entityLocalUrn, structureLocalUrn, themeLocalUrn;
             try
@@ -1660,8 +1660,8 @@ namespace DaemonComponents.Controllers
                 throw new PersistenceException(messageBody.ToString());
             }
 
-            return new Tuple<Selbeto.Communication.Api.MessageBodies.DeleteEntity_BRCAST_DA, int>(
-                new Selbeto.Communication.Api.MessageBodies.DeleteEntity_BRCAST_DA
+            return new Tuple<DeleteEntity_BRCAST_DA, int>(
+                new DeleteEntity_BRCAST_DA
                 {
                     entity = entityLocalUrn,
                     entityType = messageBody.entityType,

@@ -9,6 +9,7 @@ using DaemonComponents.Persistence.Persisters.Interfaces.Business;
 using DaemonComponents.Persistence.Persisters.Interfaces.Synchro;
 using Selbeto.Communication.Api.MessageBodies;
 using Selbeto.Data.Enums;
+using DaemonComponents.Communication.Exceptions;
 
 namespace DaemonComponents.Controllers
 {
@@ -132,7 +133,7 @@ namespace DaemonComponents.Controllers
             user.Parameters = messageBody.parameters;
             try
             {
-                if (messageBody.urn == Guid.Empty) throw new DaemonComponents.Communication.Exceptions.PersistenceException("authentication");
+                if (messageBody.urn == Guid.Empty) throw new PersistenceException("authentication");
                 ITransaction t = PersistenceBackend.MakeTransaction();
                 _localSetupPersister.CreateAndActivateUser(user, t);
                 t.Execute();
@@ -141,7 +142,7 @@ namespace DaemonComponents.Controllers
             } catch (Exception e)
             {
                 Logger.Log(LoggerMessageTypes.Error, null, null, null, e);
-                throw new DaemonComponents.Communication.Exceptions.PersistenceException("authentication");
+                throw new PersistenceException("authentication");
             }
         }
 

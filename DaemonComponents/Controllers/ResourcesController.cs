@@ -19,6 +19,7 @@ using DaemonComponents.Communication.Local;
 using Common.Logger;
 using DaemonComponents.Communication.Exceptions;
 using Selbeto.Data.Enums;
+using Selbeto.Communication.Serialization.Converters;
 
 namespace DaemonComponents.Controllers
 {
@@ -311,7 +312,7 @@ namespace DaemonComponents.Controllers
                             // A request with neither a valid theme list nor an author filter is
                             // rejected. The outer catch turns the exception into a
                             // PersistenceException.
-                            throw new Selbeto.Communication.Serialization.Converters.UninitializedAssociationAuthorFilterEnum("FindResources called, without inTheme and without auThorFilter");
+                            throw new UninitializedAssociationAuthorFilterEnum("FindResources called, without inTheme and without auThorFilter");
                     }
                 }
                 if (foundResourcesAndAssociationsList.Any())
@@ -396,7 +397,7 @@ namespace DaemonComponents.Controllers
         /// the request for the sync server, and three flags that say whether any tag, theme or
         /// resource URN was sent as a local URN. Returns null when no resource resolved.
         /// </summary>
-        public Tuple<Selbeto.Communication.Api.MessageBodies.Classify_LOCRES_DA,Selbeto.Communication.Api.MessageBodies.Classify_SYNREQ_DS, bool, bool, bool> 
+        public Tuple<Classify_LOCRES_DA,Classify_SYNREQ_DS, bool, bool, bool> 
             ClassifyFromApplication(Guid activeUserUrn, Classify_LOCREQ_AD messageBody)
         {
             var currentDate = LocalHub.GetCurrentDateTime();
@@ -886,7 +887,7 @@ namespace DaemonComponents.Controllers
         }
 
 
-        public Tuple<Selbeto.Communication.Api.MessageBodies.Classify_SYNRES_DA, int> ClassifiedFromServer(
+        public Tuple<Classify_SYNRES_DA, int> ClassifiedFromServer(
             Guid activeUserUrn, Classify_SYNRES_SD messageBody)
         {
             Classify_SYNRES_DA retMsg = new Classify_SYNRES_DA

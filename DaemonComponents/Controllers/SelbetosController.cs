@@ -16,6 +16,7 @@ using DaemonComponents.Communication.Exceptions;
 using DaemonComponents.Communication.Local;
 using System.Linq;
 using Common.Logger;
+using System.IO;
 
 namespace DaemonComponents.Controllers
 {
@@ -638,7 +639,7 @@ namespace DaemonComponents.Controllers
 
             // The icon is read only when the given file exists. This happens outside the try, so a
             // failure reading it is not wrapped in PersistenceException.
-            if ( !string.IsNullOrEmpty( messageBody.selbeto.icon) && System.IO.File.Exists( messageBody.selbeto.icon))
+            if ( !string.IsNullOrEmpty( messageBody.selbeto.icon) && File.Exists( messageBody.selbeto.icon))
             {
                 icon = Icon.FromFile(messageBody.selbeto.icon, DaemonParameters.IconCacheFolder, false);
             }
@@ -770,7 +771,7 @@ namespace DaemonComponents.Controllers
         /// </summary>
         public Tuple<CreateSelbeto_SYNRES_DA, int> CreatedFromServer( Guid activeUserUrn, CreateSelbeto_SYNRES_SD messageBody )
         {
-            DaemonComponents.Persistence.Persisters.Interfaces.Business.SelbetoStruct newSelbeto;
+            SelbetoStruct newSelbeto;
             Guid hostContainerUrn, inThemeLocalUrn;
             try
             {
@@ -944,7 +945,7 @@ namespace DaemonComponents.Controllers
             {
                 // When no icon file is given or the file is missing, empty strings are passed for
                 // the icon SHA1 and base64.
-                if ( !string.IsNullOrEmpty( messageBody.icon) && System.IO.File.Exists( messageBody.icon))
+                if ( !string.IsNullOrEmpty( messageBody.icon) && File.Exists( messageBody.icon))
                 {
                     icon = Icon.FromFile(messageBody.icon, DaemonParameters.IconCacheFolder, false);
                 }

@@ -27,13 +27,13 @@ namespace DaemonComponents.Controllers
     /// entries built so far are returned, so a persister failure yields a partial or empty list,
     /// never a throw.
     /// </summary>
-    public System.Collections.Generic.List<StructureSerialization> GetInitData(IQueryExecutor queryExecutor)
+    public List<StructureSerialization> GetInitData(IQueryExecutor queryExecutor)
     {
-      var initData = new System.Collections.Generic.List<StructureSerialization>();
+      var initData = new List<StructureSerialization>();
 
       try
       {
-        System.Collections.Generic.IEnumerable<StructureStruct> structures = UserDataPersister.StructurePersister.GetAll(queryExecutor);
+        IEnumerable<StructureStruct> structures = UserDataPersister.StructurePersister.GetAll(queryExecutor);
 
         foreach (StructureStruct structure in structures)
         {

@@ -15,6 +15,8 @@ using Selbeto.Data;
 using Selbeto.Data.Enums;
 using Selbeto.Communication.Api.Common;
 using DaemonComponents.Communication.Local;
+using Common.Logger;
+using Selbeto.Communication;
 
 namespace DaemonComponents.Controllers
 {
@@ -24,7 +26,7 @@ namespace DaemonComponents.Controllers
 	public class ThemesController : BaseController, IThemesController, IGetGlobalUrnController
     {
 		#region Boilerplate
-		public ThemesController(IDaemonParameters daemonParameters, DaemonComponents.Persistence.Persisters.Interfaces.Business.IUserDataPersister userDataPersister, Common.Logger.ILogger logger)
+		public ThemesController(IDaemonParameters daemonParameters, IUserDataPersister userDataPersister, ILogger logger)
 			: base(userDataPersister.PersistenceBackend, daemonParameters, userDataPersister, logger) { }
 		public List<ThemeSerialization> GetInitData(IQueryExecutor queryExecutor)
 		{
@@ -44,7 +46,7 @@ namespace DaemonComponents.Controllers
 						{
 							t.Icon = Icon.GetIconPathFromSha1(icon.IconFolder, t.Sha1);
 						}
-						catch (Common.Files.IconNotFoundOnDrive)
+						catch (IconNotFoundOnDrive)
 						{
 							icon.Base64 = t.Base64;
 							t.Icon = icon.GetIconPath();
@@ -71,7 +73,7 @@ namespace DaemonComponents.Controllers
 			}
 			catch (Exception e)
 			{
-				Logger.Log(Common.Logger.LoggerMessageTypes.Error, null, null, null, e);
+				Logger.Log(LoggerMessageTypes.Error, null, null, null, e);
 			}
 
 			return result;
@@ -96,7 +98,7 @@ namespace DaemonComponents.Controllers
 			}
 			catch (Exception e)
 			{
-				Logger.Log(Common.Logger.LoggerMessageTypes.Error, null, null, null, e);
+				Logger.Log(LoggerMessageTypes.Error, null, null, null, e);
 			}
 
 			return result;
@@ -121,7 +123,7 @@ namespace DaemonComponents.Controllers
 			}
 			catch (Exception e)
 			{
-				Logger.Log(Common.Logger.LoggerMessageTypes.Error, null, null, null, e);
+				Logger.Log(LoggerMessageTypes.Error, null, null, null, e);
 			}
 
 			return result;
@@ -168,7 +170,7 @@ namespace DaemonComponents.Controllers
 			}
 			catch (Exception e)
 			{
-				Logger.Log(Common.Logger.LoggerMessageTypes.Error, null, null, null, e);
+				Logger.Log(LoggerMessageTypes.Error, null, null, null, e);
 				throw new PersistenceException(messageBody.ToString());
 			}
 
@@ -240,7 +242,7 @@ namespace DaemonComponents.Controllers
 			}
 			catch (Exception e)
 			{
-				Logger.Log(Common.Logger.LoggerMessageTypes.Error, "theme:created" + Selbeto.Communication.TargetOrSource.Server, null, null, e);
+				Logger.Log(LoggerMessageTypes.Error, "theme:created" + TargetOrSource.Server, null, null, e);
 				throw new PersistenceException(messageBody.ToString());
 			}
 
@@ -289,7 +291,7 @@ namespace DaemonComponents.Controllers
 				var alreadyThemeLocalUrn = UserDataPersister.ThemesPersister.GetLocalUrn(messageBody.urn, UserDataPersister.PersistenceBackend.MakeQueryExecutor(localActiveUser.Urn));
 				if (alreadyThemeLocalUrn != Guid.Empty)
 				{
-					Logger.Log(Common.Logger.LoggerMessageTypes.Info, null, null, null, new Exception("Already existing Theme"));
+					Logger.Log(LoggerMessageTypes.Info, null, null, null, new Exception("Already existing Theme"));
 					return new Tuple<CreateTheme_BRCAST_DA, int>(null, StatusFactory.MessageAlreadyProcessed.Code);
 				}
 				var transaction = PersistenceBackend.MakeTransaction(localActiveUser.Urn);
@@ -303,7 +305,7 @@ namespace DaemonComponents.Controllers
 			}
 			catch (Exception e)
 			{
-				Logger.Log(Common.Logger.LoggerMessageTypes.Error, null, null, null, e);
+				Logger.Log(LoggerMessageTypes.Error, null, null, null, e);
 				throw new PersistenceException(messageBody.ToString());
 			}
 			toReturnToApp = new CreateTheme_BRCAST_DA()
@@ -376,7 +378,7 @@ namespace DaemonComponents.Controllers
 			}
 			catch (Exception e)
 			{
-				Logger.Log(Common.Logger.LoggerMessageTypes.Error, null, null, null, e);
+				Logger.Log(LoggerMessageTypes.Error, null, null, null, e);
 				throw new PersistenceException(messageBody.ToString());
 			}
 			notification = new UpdateTheme_SYNREQ_DS()
@@ -423,7 +425,7 @@ namespace DaemonComponents.Controllers
 			}
 			catch (Exception e)
 			{
-				Logger.Log(Common.Logger.LoggerMessageTypes.Error, null, null, null, e);
+				Logger.Log(LoggerMessageTypes.Error, null, null, null, e);
 				throw new PersistenceException(messageBody.ToString());
 			}
 			var returnMessageBody = new UpdateTheme_SYNRES_DA()
@@ -477,7 +479,7 @@ namespace DaemonComponents.Controllers
 			}
 			catch (Exception e)
 			{
-				Logger.Log(Common.Logger.LoggerMessageTypes.Error, null, null, null, e);
+				Logger.Log(LoggerMessageTypes.Error, null, null, null, e);
 				throw new PersistenceException(messageBody.ToString());
 			}
 
@@ -628,11 +630,11 @@ namespace DaemonComponents.Controllers
 
 				transaction.Execute();
 
-				Logger.Log(Common.Logger.LoggerMessageTypes.Debug, "Theme's spaces, structures, layout data, selbetos and associations have been removed");
+				Logger.Log(LoggerMessageTypes.Debug, "Theme's spaces, structures, layout data, selbetos and associations have been removed");
 			}
 			catch (Exception e)
 			{
-				Logger.Log(Common.Logger.LoggerMessageTypes.Error, null, null, null, e);
+				Logger.Log(LoggerMessageTypes.Error, null, null, null, e);
 				throw new PersistenceException(messageBody.ToString());
 			}
 
@@ -673,12 +675,12 @@ namespace DaemonComponents.Controllers
 			}
 			catch (InconsistentMessageException e)
 			{
-				Logger.Log(Common.Logger.LoggerMessageTypes.Error, null, null, null, e);
+				Logger.Log(LoggerMessageTypes.Error, null, null, null, e);
 				return new Tuple<DeleteTheme_SYNRES_DA, int>(null, StatusFactory.SynchronizationMalformedMessage.Code);
 			}
 			catch (Exception e)
 			{
-				Logger.Log(Common.Logger.LoggerMessageTypes.Error, null, null, null, e);
+				Logger.Log(LoggerMessageTypes.Error, null, null, null, e);
 				throw new PersistenceException(messageBody.ToString());
 			}
 
@@ -714,7 +716,7 @@ namespace DaemonComponents.Controllers
 
 					if (theme2delete == Guid.Empty)
 					{
-						Logger.Log(Common.Logger.LoggerMessageTypes.Warning,
+						Logger.Log(LoggerMessageTypes.Warning,
 							"No Theme localUrn for urn " + messageBody.situation.inTheme + " : already processed or malformed ?");
 						return new Tuple<DeleteTheme_BRCAST_DA, int>(null, StatusFactory.SynchronizationMalformedMessage.Code);
 					}
@@ -772,15 +774,15 @@ namespace DaemonComponents.Controllers
 
 				transaction.Execute();
 
-				Logger.Log(Common.Logger.LoggerMessageTypes.Debug, "Everything in Theme " + theme2delete + " has been removed");
+				Logger.Log(LoggerMessageTypes.Debug, "Everything in Theme " + theme2delete + " has been removed");
             }
             catch (InconsistentMessageException e)
             {
-                Logger.Log(Common.Logger.LoggerMessageTypes.Error, null, null, null, e);
+                Logger.Log(LoggerMessageTypes.Error, null, null, null, e);
                 return new Tuple<DeleteTheme_BRCAST_DA, int>(null, StatusFactory.SynchronizationMalformedMessage.Code);
             }
             catch (Exception e) {
-                Logger.Log(Common.Logger.LoggerMessageTypes.Error, null, null, null, e);
+                Logger.Log(LoggerMessageTypes.Error, null, null, null, e);
                 throw new PersistenceException(messageBody.ToString());
             }
 
@@ -821,7 +823,7 @@ namespace DaemonComponents.Controllers
 			}
 			catch (Exception e)
 			{
-				Logger.Log(Common.Logger.LoggerMessageTypes.Error, null, null, null, e);
+				Logger.Log(LoggerMessageTypes.Error, null, null, null, e);
 				throw new PersistenceException(messageBody.ToString());
 			}
 

@@ -37,46 +37,46 @@ namespace DaemonComponents.Controllers
       _namesManager = namesManager;
       _daemonParameters = daemonParameters;
       _lastSendboxMessageIdInProcessing = -1;
-      _lastTimeSendboxProcessWasCalled = System.DateTime.MinValue;
+      _lastTimeSendboxProcessWasCalled = DateTime.MinValue;
       _logger = logger;
-      SendboxMessageIdSentToServerCount = new System.Collections.Generic.Dictionary<int, uint>();
+      SendboxMessageIdSentToServerCount = new Dictionary<int, uint>();
     }
 
     /// <summary>
     /// An empty local urn maps to empty without querying the glu table.
     /// </summary>
-    private System.Guid GetGluGlobalUrn(System.Guid localUrn, System.Guid activeUserUrn)
+    private Guid GetGluGlobalUrn(Guid localUrn, Guid activeUserUrn)
     {
-      return localUrn == System.Guid.Empty ? System.Guid.Empty : UserDataPersister.GluPersister.GetGlobalUrn(localUrn, UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
+      return localUrn == Guid.Empty ? Guid.Empty : UserDataPersister.GluPersister.GetGlobalUrn(localUrn, UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
     }
 
     /// <summary>
     /// True when the candidate already appears as a global urn in the glu table, meaning it needs
     /// no translation.
     /// </summary>
-    private bool IsGlobalUrn(System.Guid candidateUrn, System.Guid activeUserUrn)
+    private bool IsGlobalUrn(Guid candidateUrn, Guid activeUserUrn)
     {
-      return candidateUrn != System.Guid.Empty && UserDataPersister.GluPersister.GetLocalUrn(candidateUrn, UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn)) != System.Guid.Empty;
+      return candidateUrn != Guid.Empty && UserDataPersister.GluPersister.GetLocalUrn(candidateUrn, UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn)) != Guid.Empty;
     }
 
     /// <summary>
     /// Checks both the entities table and the glu table. A hit in either means the local record
     /// still exists.
     /// </summary>
-    private bool CheckLocalUrnExistence(System.Guid localUrn, System.Guid activeUserUrn)
+    private bool CheckLocalUrnExistence(Guid localUrn, Guid activeUserUrn)
     {
-      if (UserDataPersister.EntitiesPersister.Get(localUrn, UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn)).LocalUrn != System.Guid.Empty) return true;
-      System.Guid urn = UserDataPersister.GluPersister.CheckLocalUrn(localUrn, UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
-      return urn != System.Guid.Empty;
+      if (UserDataPersister.EntitiesPersister.Get(localUrn, UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn)).LocalUrn != Guid.Empty) return true;
+      Guid urn = UserDataPersister.GluPersister.CheckLocalUrn(localUrn, UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
+      return urn != Guid.Empty;
     }
 
-    public int GetSendboxCount(System.Guid activeUserUrn)
+    public int GetSendboxCount(Guid activeUserUrn)
     {
       return _userSynchroDataPersister.SendboxPersister.GetCount(_userSynchroDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
     }
 
     // Externally pushes a message with a context function  to SendMessages to server
-    public void CreateInSendboxAndProcessNextMessage(System.String messageType, System.Object messageBody, System.Guid? messageId, System.Boolean entitiesMissingGlobalUrns, System.Boolean themesMissingGlobalUrns, System.Boolean resourcesMissingGlobalUrns, System.Guid activeUserUrn, System.Action<System.String, System.Object, System.Guid?, System.Int32> sendMessageToServer, System.Action<System.String, System.Object, System.Guid?, System.String, System.Collections.Generic.Dictionary<System.String, System.Object>> sendMessageToApplication, System.Func<System.Guid, System.Guid, System.Guid> getEntityGlobalUrn, System.Func<System.Guid, System.Guid, System.Guid> getThemeGlobalUrn, System.Func<System.Guid, System.Guid, System.Guid> getResourceGlobalUrn, System.Func<System.Guid, System.Guid, System.Guid> getResourceLocalUrn)
+    public void CreateInSendboxAndProcessNextMessage(string messageType, object messageBody, Guid? messageId, bool entitiesMissingGlobalUrns, bool themesMissingGlobalUrns, bool resourcesMissingGlobalUrns, Guid activeUserUrn, Action<string, object, Guid?, int> sendMessageToServer, Action<string, object, Guid?, string, Dictionary<string, object>> sendMessageToApplication, Func<Guid, Guid, Guid> getEntityGlobalUrn, Func<Guid, Guid, Guid> getThemeGlobalUrn, Func<Guid, Guid, Guid> getResourceGlobalUrn, Func<Guid, Guid, Guid> getResourceLocalUrn)
     {
       try
       {
@@ -91,21 +91,21 @@ namespace DaemonComponents.Controllers
       ProcessNextSendboxMessageIfOld(messageId, activeUserUrn, sendMessageToServer, sendMessageToApplication, getEntityGlobalUrn, getThemeGlobalUrn, getResourceGlobalUrn, getResourceLocalUrn);
     }
 
-    public void ProcessNextSendboxMessageIfOld(System.Guid? messageId, System.Guid activeUserUrn, System.Action<System.String, System.Object, System.Guid?, System.Int32> sendMessageToServer, System.Action<System.String, System.Object, System.Guid?, System.String, System.Collections.Generic.Dictionary<System.String, System.Object>> sendMessageToApplication, System.Func<System.Guid, System.Guid, System.Guid> getEntityGlobalUrn, System.Func<System.Guid, System.Guid, System.Guid> getThemeGlobalUrn, System.Func<System.Guid, System.Guid, System.Guid> getResourceGlobalUrn, System.Func<System.Guid, System.Guid, System.Guid> getResourceLocalUrn)
+    public void ProcessNextSendboxMessageIfOld(Guid? messageId, Guid activeUserUrn, Action<string, object, Guid?, int> sendMessageToServer, Action<string, object, Guid?, string, Dictionary<string, object>> sendMessageToApplication, Func<Guid, Guid, Guid> getEntityGlobalUrn, Func<Guid, Guid, Guid> getThemeGlobalUrn, Func<Guid, Guid, Guid> getResourceGlobalUrn, Func<Guid, Guid, Guid> getResourceLocalUrn)
     {
       // Starts processing only when nothing is in flight or the last attempt is older than the
       // configured interval. Otherwise the message waits for the pending server reply to drive the
       // queue.
-      if (System.DateTime.Now - _lastTimeSendboxProcessWasCalled > _daemonParameters.SendboxMessageProcessAndResponseInterval|| _lastSendboxMessageIdInProcessing == -1)
+      if (DateTime.Now - _lastTimeSendboxProcessWasCalled > _daemonParameters.SendboxMessageProcessAndResponseInterval|| _lastSendboxMessageIdInProcessing == -1)
       {
         ProcessNextSendboxMessage(messageId, activeUserUrn, sendMessageToServer, sendMessageToApplication, getEntityGlobalUrn, getThemeGlobalUrn, getResourceGlobalUrn, getResourceLocalUrn);
       }
     }
 
-    public System.Func<System.Boolean> MaySendToServer { get; set; }
+    public Func<bool> MaySendToServer { get; set; }
 
     // Load SendboxMessage by oldest and try to send it to server
-    private void ProcessNextSendboxMessage(System.Guid? messageId, System.Guid activeUserUrn, System.Action<System.String, System.Object, System.Guid?, System.Int32> sendMessageToServer, System.Action<System.String, System.Object, System.Guid?, System.String, System.Collections.Generic.Dictionary<System.String, System.Object>> sendMessageToApplication, System.Func<System.Guid, System.Guid, System.Guid> getEntityGlobalUrn, System.Func<System.Guid, System.Guid, System.Guid> getThemeGlobalUrn, System.Func<System.Guid, System.Guid, System.Guid> getResourceGlobalUrn, System.Func<System.Guid, System.Guid, System.Guid> getResourceLocalUrn)
+    private void ProcessNextSendboxMessage(Guid? messageId, Guid activeUserUrn, Action<string, object, Guid?, int> sendMessageToServer, Action<string, object, Guid?, string, Dictionary<string, object>> sendMessageToApplication, Func<Guid, Guid, Guid> getEntityGlobalUrn, Func<Guid, Guid, Guid> getThemeGlobalUrn, Func<Guid, Guid, Guid> getResourceGlobalUrn, Func<Guid, Guid, Guid> getResourceLocalUrn)
     {
       // A null gate means sending is always allowed.
       if (MaySendToServer != null && !MaySendToServer()) return; 
@@ -126,8 +126,8 @@ namespace DaemonComponents.Controllers
 
       if (sendboxMessage.MessageBody != null)
       {
-        MemoryStream stream = new System.IO.MemoryStream((byte[])sendboxMessage.MessageBody);
-        BinaryFormatter bformatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+        MemoryStream stream = new MemoryStream((byte[])sendboxMessage.MessageBody);
+        BinaryFormatter bformatter = new BinaryFormatter();
         // Each message type must match the concrete type stored when it was queued. A mismatch
         // makes the "as" cast yield null.
         switch (sendboxMessage.MessageType)
@@ -185,19 +185,19 @@ namespace DaemonComponents.Controllers
         if (sendboxMessage.EntitiesMissingGlobalUrns)
         {
           // The dictionary de-duplicates repeated urns; Guid.Empty marks entries not yet resolved.
-          System.Collections.Generic.Dictionary<System.Guid, System.Guid> cacheEntityUrns = message.GetEntitiesMissingGlobalUrns().ToDictionary(x => x, x => System.Guid.Empty);
-          foreach (System.Guid localUrn in cacheEntityUrns.Keys.ToList())
+          Dictionary<Guid, Guid> cacheEntityUrns = message.GetEntitiesMissingGlobalUrns().ToDictionary(x => x, x => Guid.Empty);
+          foreach (Guid localUrn in cacheEntityUrns.Keys.ToList())
           {
-            if (localUrn == System.Guid.Empty) throw new LocalUrnEmptyInSendboxMessageException("Entity LocalUrn is empty in " + sendboxMessage.MessageType + " sendboxMessage, can't fix entity missing urn");
+            if (localUrn == Guid.Empty) throw new LocalUrnEmptyInSendboxMessageException("Entity LocalUrn is empty in " + sendboxMessage.MessageType + " sendboxMessage, can't fix entity missing urn");
             try
             {
-              System.Guid globalUrn = getEntityGlobalUrn(localUrn, activeUserUrn);
-              if (globalUrn != System.Guid.Empty)
+              Guid globalUrn = getEntityGlobalUrn(localUrn, activeUserUrn);
+              if (globalUrn != Guid.Empty)
                 cacheEntityUrns[localUrn] = globalUrn;
               else
               {
                 globalUrn = GetGluGlobalUrn(localUrn, activeUserUrn);
-                if (globalUrn != System.Guid.Empty) cacheEntityUrns[localUrn] = globalUrn;
+                if (globalUrn != Guid.Empty) cacheEntityUrns[localUrn] = globalUrn;
                 else
                   if (IsGlobalUrn(localUrn, activeUserUrn)) cacheEntityUrns[localUrn] = localUrn;
                 else
@@ -231,19 +231,19 @@ namespace DaemonComponents.Controllers
         if (sendboxMessage.ThemesMissingGlobalUrns)
         {
           // Themes follow the same resolution and orphan-dropping rules as entities.
-          System.Collections.Generic.Dictionary<System.Guid, System.Guid> cacheThemeUrns = (message as IThemesMissingGlobalUrns).GetThemesMissingGlobalUrns().ToDictionary(x => x, x => System.Guid.Empty);
-          foreach (System.Guid localUrn in cacheThemeUrns.Keys.ToList())
+          Dictionary<Guid, Guid> cacheThemeUrns = (message as IThemesMissingGlobalUrns).GetThemesMissingGlobalUrns().ToDictionary(x => x, x => Guid.Empty);
+          foreach (Guid localUrn in cacheThemeUrns.Keys.ToList())
           {
-            if (localUrn == System.Guid.Empty) throw new LocalUrnEmptyInSendboxMessageException("Theme LocalUrn is empty in " + sendboxMessage.MessageType + " sendboxMessage, can't fix theme missing urn");
+            if (localUrn == Guid.Empty) throw new LocalUrnEmptyInSendboxMessageException("Theme LocalUrn is empty in " + sendboxMessage.MessageType + " sendboxMessage, can't fix theme missing urn");
             try
             {
-              System.Guid globalUrn = getThemeGlobalUrn(localUrn, activeUserUrn);
-              if (globalUrn != System.Guid.Empty)
+              Guid globalUrn = getThemeGlobalUrn(localUrn, activeUserUrn);
+              if (globalUrn != Guid.Empty)
                 cacheThemeUrns[localUrn] = globalUrn;
               else
               {
                 globalUrn = GetGluGlobalUrn(localUrn, activeUserUrn);
-                if (globalUrn != System.Guid.Empty) cacheThemeUrns[localUrn] = globalUrn;
+                if (globalUrn != Guid.Empty) cacheThemeUrns[localUrn] = globalUrn;
                 else
                   if (IsGlobalUrn(localUrn, activeUserUrn)) cacheThemeUrns[localUrn] = localUrn;
                 else
@@ -271,20 +271,20 @@ namespace DaemonComponents.Controllers
         // processing fails.
         if (sendboxMessage.ResourcesMissingGlobalUrns)
         {
-          System.Collections.Generic.Dictionary<System.Guid, System.Guid> cacheResourceUrns = (message as IResourceMissingGlobalUrns).GetResourcesMissingGlobalUrns().ToDictionary(x => x, x => System.Guid.Empty);
-          foreach (System.Guid urn in cacheResourceUrns.Keys.ToList())
+          Dictionary<Guid, Guid> cacheResourceUrns = (message as IResourceMissingGlobalUrns).GetResourcesMissingGlobalUrns().ToDictionary(x => x, x => Guid.Empty);
+          foreach (Guid urn in cacheResourceUrns.Keys.ToList())
           {
-            if (urn == System.Guid.Empty) throw new LocalUrnEmptyInSendboxMessageException("Resource LocalUrn is empty in " + sendboxMessage.MessageType + " sendboxMessage, can't fix resource missing urn");
+            if (urn == Guid.Empty) throw new LocalUrnEmptyInSendboxMessageException("Resource LocalUrn is empty in " + sendboxMessage.MessageType + " sendboxMessage, can't fix resource missing urn");
             try
             {
-              System.Guid globalUrn = getResourceGlobalUrn(urn, activeUserUrn);
-              if (globalUrn != System.Guid.Empty)
+              Guid globalUrn = getResourceGlobalUrn(urn, activeUserUrn);
+              if (globalUrn != Guid.Empty)
                 cacheResourceUrns[urn] = globalUrn;
               else
               {
-                System.Guid localUrn = getResourceLocalUrn(urn, activeUserUrn);
+                Guid localUrn = getResourceLocalUrn(urn, activeUserUrn);
                 // A known local resource with no global urn yet is sent under its own urn.
-                if (localUrn != System.Guid.Empty)
+                if (localUrn != Guid.Empty)
                   cacheResourceUrns[urn] = urn;
                 else
                   throw new GlobalUrnNotFoundInDbException("Resource GlobalUrn and LocalUrn not found in localDatabase for urn: " + urn);
@@ -318,7 +318,7 @@ namespace DaemonComponents.Controllers
     }
 
     // Delete SendboxMessage and process the next one
-    public void DeleteInSendboxAndProcessNextMessage(System.Guid? messageId, System.Int64 sendboxMessageId, System.Int64 inboxMessageId, System.Guid activeUserUrn, System.Action<System.String, System.Object, System.Guid?, System.Int32> sendMessageToServer, System.Action<System.String, System.Object, System.Guid?, System.String, System.Collections.Generic.Dictionary<System.String, System.Object>> sendMessageToApplication, System.Func<System.Guid, System.Guid, System.Guid> getEntityGlobalUrn, System.Func<System.Guid, System.Guid, System.Guid> getThemeGlobalUrn, System.Func<System.Guid, System.Guid, System.Guid> getResourceGlobalUrn, System.Func<System.Guid, System.Guid, System.Guid> getResourceLocalUrn)
+    public void DeleteInSendboxAndProcessNextMessage(Guid? messageId, long sendboxMessageId, long inboxMessageId, Guid activeUserUrn, Action<string, object, Guid?, int> sendMessageToServer, Action<string, object, Guid?, string, Dictionary<string, object>> sendMessageToApplication, Func<Guid, Guid, Guid> getEntityGlobalUrn, Func<Guid, Guid, Guid> getThemeGlobalUrn, Func<Guid, Guid, Guid> getResourceGlobalUrn, Func<Guid, Guid, Guid> getResourceLocalUrn)
     {
       // Replies for a message other than the one in flight are ignored, so a stale acknowledgement
       // cannot delete or advance the queue.
@@ -331,7 +331,7 @@ namespace DaemonComponents.Controllers
       }
     }
 
-    private bool DeleteMessageInSendbox(System.Int64 sendboxMessageId, System.Guid activeUserUrn)
+    private bool DeleteMessageInSendbox(long sendboxMessageId, Guid activeUserUrn)
     {
       return _userSynchroDataPersister.DeleteSendboxMessage(sendboxMessageId, activeUserUrn);
     }
@@ -339,19 +339,19 @@ namespace DaemonComponents.Controllers
     /// <summary>
     /// Keyed by sendbox id, never pruned here; entries survive deletion of their message.
     /// </summary>
-    public System.Collections.Generic.Dictionary<System.Int32, System.UInt32> SendboxMessageIdSentToServerCount;
+    public Dictionary<int, uint> SendboxMessageIdSentToServerCount;
 
-    public bool DeleteMessageInSendboxAndSetLastMessageId(System.Int64 sendboxMessageId, System.Int64 inboxMessageId, System.Guid activeUserUrn)
+    public bool DeleteMessageInSendboxAndSetLastMessageId(long sendboxMessageId, long inboxMessageId, Guid activeUserUrn)
     {
       return _userSynchroDataPersister.DeleteSendboxMessageAndSetLastMessageId(sendboxMessageId, inboxMessageId, activeUserUrn);
     }
 
-    public bool SetLastMessageId(System.Int64 inboxMessageId, System.Guid activeUserUrn)
+    public bool SetLastMessageId(long inboxMessageId, Guid activeUserUrn)
     {
       return _userSynchroDataPersister.SetLastMessageId(inboxMessageId, activeUserUrn);
     }
 
-    public bool ClearSendbox(System.Guid activeUserUrn)
+    public bool ClearSendbox(Guid activeUserUrn)
     {
       // The return value is always true; persister failures surface as exceptions.
       _userSynchroDataPersister.SendboxPersister.DeleteAll(_userSynchroDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));

@@ -22,9 +22,9 @@ namespace DaemonComponents.Controllers
     /// <summary>
     /// Lists every known user except the caller, whose own data comes from GetMeInitData.
     /// </summary>
-    public System.Collections.Generic.List<UserSerialization> GetInitData(System.Guid me, IQueryExecutor queryExecutor)
+    public List<UserSerialization> GetInitData(Guid me, IQueryExecutor queryExecutor)
     {
-      System.Collections.Generic.IEnumerable<UserStruct> users = UserDataPersister.UsersPersister.GetAll(queryExecutor);
+      IEnumerable<UserStruct> users = UserDataPersister.UsersPersister.GetAll(queryExecutor);
       return users.Where(u => u.Urn != me).Select(u =>
       {
         Icon icon = null;

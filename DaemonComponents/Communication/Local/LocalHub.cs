@@ -22,6 +22,7 @@ using Selbeto.Communication.Api.MessageBodies;
 using Selbeto.Communication.Serialization;
 using Selbeto.Data.Enums;
 using Newtonsoft.Json;
+using DaemonComponents.Communication.Exceptions;
 
 namespace DaemonComponents.Communication.Local
 {
@@ -498,7 +499,7 @@ namespace DaemonComponents.Communication.Local
             {
                 _logger.Log(LoggerMessageTypes.Exception, null, null, null, new MessageUnreadableException(e));
             }
-            catch (DaemonComponents.Communication.Exceptions.PersistenceException e)
+            catch (PersistenceException e)
             {
                 _logger.Log(LoggerMessageTypes.Exception, null, null, null, e);
             }

@@ -5,10 +5,10 @@ namespace DaemonComponents.Controllers.Interfaces
 {
   public struct ActorRightStruct
   {
-    public System.Guid ThemeUrn;
-    public System.Guid EntityLocalUrn;
-    public System.DateTime GlobalCreatedAt;
-    public System.DateTime LocalCreatedAt;
+    public Guid ThemeUrn;
+    public Guid EntityLocalUrn;
+    public DateTime GlobalCreatedAt;
+    public DateTime LocalCreatedAt;
     public RightsEnum Rights;
 
     /// <summary>
@@ -18,11 +18,11 @@ namespace DaemonComponents.Controllers.Interfaces
     {
       return new ActorRightStruct()
       {
-        ThemeUrn = System.Guid.Empty,
-        EntityLocalUrn = System.Guid.Empty,
+        ThemeUrn = Guid.Empty,
+        EntityLocalUrn = Guid.Empty,
         Rights = RightsEnum.Icon,
-        GlobalCreatedAt = System.DateTime.MinValue,
-        LocalCreatedAt = System.DateTime.MinValue
+        GlobalCreatedAt = DateTime.MinValue,
+        LocalCreatedAt = DateTime.MinValue
       };
     }
 

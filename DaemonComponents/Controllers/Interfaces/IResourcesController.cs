@@ -1,5 +1,6 @@
 using System;
 using Selbeto.Communication.Api.MessageBodies;
+using System.Collections.Generic;
 
 namespace DaemonComponents.Controllers.Interfaces
 {
@@ -27,6 +28,6 @@ namespace DaemonComponents.Controllers.Interfaces
         Tuple<UpdateResource_BRCAST_DA, int> UpdateFromServer(Guid activeUserUrn, UpdateResource_BRCAST_SD messageBody);
 
         // StorageUnit related
-        System.Collections.Generic.Dictionary<string, string> GetStorageUnitInitData(Guid activeUserUrn);
+        Dictionary<string, string> GetStorageUnitInitData(Guid activeUserUrn);
     }
 }

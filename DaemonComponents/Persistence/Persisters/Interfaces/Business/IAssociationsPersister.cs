@@ -36,7 +36,7 @@ namespace DaemonComponents.Persistence.Persisters.Interfaces.Business
         /// field.
         /// </summary>
         IEnumerable<AssociationStruct> GetAllAssociationsFromResource(Guid resource, IQueryExecutor queryExecutor, Guid createdByUser = default(Guid), List<Guid> inThemes = null);
-        List<AssociationStruct> GetAllAssociationsFromResources(IEnumerable<Guid> resources, IQueryExecutor queryExecutor, Guid createdByUser = default(System.Guid), List<Guid> inThemes = null);
+        List<AssociationStruct> GetAllAssociationsFromResources(IEnumerable<Guid> resources, IQueryExecutor queryExecutor, Guid createdByUser = default(Guid), List<Guid> inThemes = null);
         void ChangeAllAssociationsInThemeMadeWithSelbeto(Guid selbeto, Guid newOwner, ITransaction transaction);
         /// <summary>
         /// Returns, for each theme, how many associations use the tag, already ordered by that

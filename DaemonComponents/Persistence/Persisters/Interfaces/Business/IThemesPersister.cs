@@ -1,6 +1,7 @@
 using Common.Persistence.Interfaces;
 using System;
 using System.Collections.Generic;
+using Selbeto.Data.Enums;
 
 namespace DaemonComponents.Persistence.Persisters.Interfaces.Business
 {
@@ -46,7 +47,7 @@ namespace DaemonComponents.Persistence.Persisters.Interfaces.Business
         /// <summary>
         /// Chooses the public or the private space of the theme.
         /// </summary>
-        Guid GetSpaceLocalUrn(Guid themeLocalUrn, Selbeto.Data.Enums.ThemeSpaceVisibilityEnum visibility, IQueryExecutor queryExecutor);
+        Guid GetSpaceLocalUrn(Guid themeLocalUrn, ThemeSpaceVisibilityEnum visibility, IQueryExecutor queryExecutor);
 
         /// <summary>
         /// The reverse of GetSpaceLocalUrn: spaces are mapped back to the themes that own them.

@@ -232,7 +232,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
             // tags, the resource list opens the WHERE clause on its own. The two are bracketed, so
             // the author filter applies to both.
             if (resourcesList != null && resourcesList.Count > 0)
-                q += (selbetoUrnList.Count > 0 ? " " + Selbeto.Data.Enums.LogicalOperatorEnumValue.ToStringSql(logicalOperator) + " " : " WHERE (") + "r.local_urn IN ('" + string.Join("','", resourcesList) + "') ";
+                q += (selbetoUrnList.Count > 0 ? " " + LogicalOperatorEnumValue.ToStringSql(logicalOperator) + " " : " WHERE (") + "r.local_urn IN ('" + string.Join("','", resourcesList) + "') ";
             if (selbetoUrnList.Count > 0 || (resourcesList != null && resourcesList.Count > 0))
                 q += ") ";
 
