@@ -80,15 +80,13 @@ namespace DaemonComponents.Communication.Local
         public static string ReplaceIconBase64InMessageBody(string messageBodyString)
         {
             var regex = new Regex("\"icon\":\".*?\\\"");
-            var res = regex.Replace(messageBodyString, "\"icon\":\"base64\"");
-            return res;
+            return regex.Replace(messageBodyString, "\"icon\":\"base64\"");
         }
 
         public static string ReplacePasswordInMessageBody(string messageBodyString)
         {
             var regex = new Regex("\"password\":\".*?\\\"");
-            var res = regex.Replace(messageBodyString, "\"password\":\"...\"");
-            return res;
+            return regex.Replace(messageBodyString, "\"password\":\"...\"");
         }
 
         public static string ReplaceMessageProperties(string messageType, string messageBody)

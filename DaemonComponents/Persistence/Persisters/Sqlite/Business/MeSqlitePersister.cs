@@ -66,10 +66,9 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
         {
             var data = queryExecutor.AddWithResult(BuildSelectQuery("me"));
             // With no stored row, a null dictionary is passed on and MakeMe's default is returned.
-            var me = data.Count == 0
+            return data.Count == 0
                 ? DbDicToStruct(null, queryExecutor)
                 : DbDicToStruct(data.First(), queryExecutor);
-            return me;
         }
         #endregion
 

@@ -71,7 +71,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
             // row. Without the matching sort, Zip would join unrelated records.
             var urls = GetAllByType(ResourceTypeEnum.Url, queryExecutor).OrderBy(r => r.LocalUrn);
 
-            var urlsResources = ((List<Dictionary<string, object>>)queryExecutor.AddWithResult(BuildSelectQuery("urls")))
+            var urlsResources = queryExecutor.AddWithResult(BuildSelectQuery("urls"))
                 .Select(DbDicToStruct)
                 .OrderBy(u => u.LocalUrn);
 
@@ -107,7 +107,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
             // The base record is read first, before it is known whether a urls row exists.
             var resource = base.Get(localUrn, queryExecutor);
 
-            var urls = ((List<Dictionary<string, object>>)queryExecutor.AddWithResult(BuildSelectQuery("urls",
+            var urls = queryExecutor.AddWithResult(BuildSelectQuery("urls",
                                                                            null,
                                                                            new Dictionary<string, object>
                                                                                  {
@@ -117,7 +117,6 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
                                                                                      }
                                                                                  }
                                                                            ))
-                )
                 .ToList();
 
             // A missing urls row gives an empty struct instead of null or an exception.
@@ -136,7 +135,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
         /// </summary>
         public UrlStruct GetByUrl(string urlString, IQueryExecutor queryExecutor)
         {
-            var urls = ((List<Dictionary<string, object>>)queryExecutor.AddWithResult(
+            var urls = queryExecutor.AddWithResult(
                 BuildSelectQuery("urls",
                                   null,
                                   new Dictionary<string, object>
@@ -146,7 +145,7 @@ namespace DaemonComponents.Persistence.Persisters.Sqlite.Business
                                               urlString
                                           }
                                       }
-                    )))
+                    ))
                 .ToList();
 
             // An unknown URL string returns an empty struct. When several rows share the string,
