@@ -16,6 +16,7 @@ using Common;
 using Ionic;
 using Common.Files;
 using DaemonComponents.Communication.Local;
+using DaemonComponents.Communication.Remote;
 using Common.Logger;
 using DaemonComponents.Communication.Exceptions;
 using Selbeto.Data.Enums;
@@ -1000,7 +1001,7 @@ namespace DaemonComponents.Controllers
             // change.
             return new Tuple<Classify_SYNRES_DA, int>(
                 retMsg,
-                7);
+                RemoteHub.SynchronizationCodeAcceptedByServer);
         }
 
 

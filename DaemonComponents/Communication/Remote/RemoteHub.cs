@@ -779,7 +779,7 @@ namespace DaemonComponents.Communication.Remote
                 {"password", password},
                 {"parameters",new Dictionary<string,object>{{"lang",lang.ToString()}}},
                 { KeyOsId, FileManagement.OsIdentifier },
-                { KeyRelease, "v"+0+"r"+12}
+                { KeyRelease, "v"+CurrentVersionAndRelease.VERSION+"r"+CurrentVersionAndRelease.RELEASE}
             };
             SendMessageToServer("authentication:get", login);
             LocalHub.SendMessageToApplications("login",StatusFactory.LoginInProgress.ToMessage());
@@ -792,7 +792,7 @@ namespace DaemonComponents.Communication.Remote
                 {"password", activeUser.Password},
                 {"parameters",new Dictionary<string,object>{{"lang",activeUser.Parameters["lang"].ToString()}}},
                 { KeyOsId, FileManagement.OsIdentifier },
-                { KeyRelease, "v"+0+"r"+12}
+                { KeyRelease, "v"+CurrentVersionAndRelease.VERSION+"r"+CurrentVersionAndRelease.RELEASE}
             };
             SendMessageToServer("authentication:get", login);
             LocalHub.SendMessageToApplications("login",StatusFactory.LoginInProgress.ToMessage());
