@@ -449,7 +449,7 @@ namespace DaemonComponents.Controllers
         {
             DateTime localDateTime = LocalHub.GetCurrentDateTime();
             Guid inThemeLocalUrn = messageBody.situation.inTheme;
-            Publish_SYNREQ_DS publishsyncrequest;
+            Publish_SYNREQ_DS publishSyncrequest;
             Guid entityGlobalUrn, structureGlobalUrn, themeGlobalUrn;
 
             try
@@ -466,7 +466,7 @@ namespace DaemonComponents.Controllers
                 structureGlobalUrn = GetGlobalUrn(messageBody.structure.hostContainer, activeUserUrn);
                 themeGlobalUrn = this.UserDataPersister.ThemesPersister.GetGlobalUrn(messageBody.situation.inTheme, this.UserDataPersister.PersistenceBackend.MakeQueryExecutor(activeUserUrn));
 
-                publishsyncrequest = new Publish_SYNREQ_DS
+                publishSyncrequest = new Publish_SYNREQ_DS
                 {
                     entity = entityGlobalUrn == Guid.Empty ? messageBody.entity : entityGlobalUrn,
                     publishingStrategy = messageBody.publishingStrategy,
@@ -491,7 +491,7 @@ namespace DaemonComponents.Controllers
                 throw new PersistenceException(messageBody.ToString());
             }
 
-            var publishentitylocrespond = new PublishEntity_LOCRES_DA
+            var publishEntityLocresponse = new PublishEntity_LOCRES_DA
             {
                 entity = messageBody.entity,
                 publishingStrategy = messageBody.publishingStrategy,
@@ -509,7 +509,7 @@ namespace DaemonComponents.Controllers
                 }
             };
 
-            return Tuple.Create(publishentitylocrespond, publishsyncrequest,
+            return Tuple.Create(publishEntityLocresponse, publishSyncrequest,
                 entityGlobalUrn == Guid.Empty || structureGlobalUrn == Guid.Empty, themeGlobalUrn == Guid.Empty);
         }
 
@@ -958,7 +958,7 @@ namespace DaemonComponents.Controllers
                 throw new PersistenceException(messageBody.ToString());
             }
 
-            var shareentitylocrespond = new ShareEntity_LOCRES_DA
+            var shareEntityLocresponse = new ShareEntity_LOCRES_DA
             {
                 entity = messageBody.entity,
                 rights = messageBody.rights,
@@ -977,7 +977,7 @@ namespace DaemonComponents.Controllers
                 }
             };
 
-            return Tuple.Create(shareentitylocrespond, shareSyncrequest,
+            return Tuple.Create(shareEntityLocresponse, shareSyncrequest,
                 entityGlobalUrn == Guid.Empty || structureGlobalUrn == Guid.Empty, situationLocalUrn == Guid.Empty || shareeThemeGlobalUrn == Guid.Empty);
         }
 
@@ -1322,7 +1322,7 @@ namespace DaemonComponents.Controllers
                 throw new PersistenceException(messageBody.ToString());
             }
 
-            var linkentitylocrespond = new LinkEntity_LOCRES_DA
+            var linkEntityLocresponse = new LinkEntity_LOCRES_DA
             {
                 entity = messageBody.entity,
                 actingInTheNameOf = messageBody.actingInTheNameOf,
@@ -1340,7 +1340,7 @@ namespace DaemonComponents.Controllers
                 }
             };
 
-            return Tuple.Create(linkentitylocrespond, linkSyncrequest,
+            return Tuple.Create(linkEntityLocresponse, linkSyncrequest,
                 entityGlobalUrn == Guid.Empty || structureGlobalUrn == Guid.Empty, themeGlobalUrn == Guid.Empty);
         }
 
@@ -1510,7 +1510,7 @@ namespace DaemonComponents.Controllers
                 throw new PersistenceException(messageBody.ToString());
             }
 
-            var deleteentitylocrespond = new DeleteEntity_LOCRES_DA
+            var deleteEntityLocresponse = new DeleteEntity_LOCRES_DA
             {
                 entity = messageBody.entity,
                 entityType = messageBody.entityType,
@@ -1523,7 +1523,7 @@ namespace DaemonComponents.Controllers
                 }
             };
 
-            return Tuple.Create(deleteentitylocrespond, deleteEntitySyncrequest,
+            return Tuple.Create(deleteEntityLocresponse, deleteEntitySyncrequest,
                 entityGlobalUrn == Guid.Empty || structureGlobalUrn == Guid.Empty, themeGlobalUrn == Guid.Empty);
         }
 
