@@ -3,17 +3,16 @@ namespace SelbetoDaemon
     using Common.Network.Interfaces;
 
     /// <summary>
-    /// These values repeat literals used elsewhere, such as the default settings in
-    /// ReadXmlParameters, the dashboard path and the update URLs, so a change must be made in both
-    /// places.
+    /// Built-in settings: the defaults that ReadXmlParameters keeps when config.xml does not give
+    /// them, the default dashboard path and the update URLs.
     /// </summary>
     public static class ConfigParameters
     {
         public const bool DAEMON_FULLLOG = true;
         public const int DAEMON_PORT = 13467;
-        public const string DOWNLOAD_URL = "http://www.lanroro.example/download/";
+        public const string DOWNLOAD_URL = "https://www.lanroro.example/download/";
         public const string GUI_APPLICATION_PATH = @"LanroroDesktopDashboard\Lanroro Desktop Dashboard.exe";
-        public const string LATEST_VERSION_URL = "http://www.lanroro.example/latest.txt";
+        public const string LATEST_VERSION_URL = "https://www.lanroro.example/latest.txt";
 
         public const string PROGRAM_NAME = "Lanroro Desktop Service";
         public const string LOG_FOLDER_NAME = "logs";

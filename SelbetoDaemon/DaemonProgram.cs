@@ -105,12 +105,10 @@ namespace SelbetoDaemon
         /// </summary>
         public void ReadXmlParameters()
         {
-            // These defaults match DAEMON_FULLLOG, SERVER_HOSTNAME, SERVER_PORT and DAEMON_PORT in
-            // ConfigParameters and must be changed together with them.
-            var activeFullLog = true;
-            var activeServerHostName = "203.0.113.10";
-            var activeServerPort = 413;
-            var activeDaemonPort = 13467;
+            var activeFullLog = ConfigParameters.DAEMON_FULLLOG;
+            var activeServerHostName = ConfigParameters.SERVER_HOSTNAME;
+            var activeServerPort = ConfigParameters.SERVER_PORT;
+            var activeDaemonPort = ConfigParameters.DAEMON_PORT;
 
             try
             {

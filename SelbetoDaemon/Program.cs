@@ -69,7 +69,7 @@ namespace SelbetoDaemon
         {
             if (_app == null)
             {
-                var path = @"LanroroDesktopDashboard\Lanroro Desktop Dashboard.exe";
+                var path = ConfigParameters.GUI_APPLICATION_PATH;
                 try
                 {
                     // Get option nodes from the config.xml file

@@ -6,6 +6,7 @@ namespace SelbetoDaemon
     using System.Net.Http;
     using System.Reflection;
     using System.Windows.Forms;
+    using DaemonComponents;
 
     public class SysTrayContext : ApplicationContext
     {
@@ -117,7 +118,7 @@ namespace SelbetoDaemon
             {
                 string version;
                 using (var client = new HttpClient())
-                    version = await client.GetStringAsync(new Uri("https://www.lanroro.example/latest.txt"));
+                    version = await client.GetStringAsync(new Uri(ConfigParameters.LATEST_VERSION_URL));
                 // Expects the major and minor numbers separated by a single space, for example "0 13",
                 // which offers an update because 13 is greater than the installed 12.
                 var versionParts = version.Split(' ');
@@ -130,20 +131,19 @@ namespace SelbetoDaemon
                 return;
             }
 
-            // The installed version is fixed at 0.12 here; a later major or a later minor of 0
-            // offers the update.
-            if (major > 0 || (major == 0 && minor > 12))
+            // A later major, or a later minor of the installed major, offers the update.
+            if (major > CurrentVersionAndRelease.VERSION || (major == CurrentVersionAndRelease.VERSION && minor > CurrentVersionAndRelease.RELEASE))
             {
-                var dlg = MessageBox.Show(string.Format("You've got Lanroro v{0}r{1}. Would you like to update to the latest v{2}r{3}?", 0, 12, major, minor), "Update Lanroro?", MessageBoxButtons.YesNo);
+                var dlg = MessageBox.Show(string.Format("You've got Lanroro v{0}r{1}. Would you like to update to the latest v{2}r{3}?", CurrentVersionAndRelease.VERSION, CurrentVersionAndRelease.RELEASE, major, minor), "Update Lanroro?", MessageBoxButtons.YesNo);
 
                 if (dlg == DialogResult.Yes)
                 {
-                    Process.Start("https://www.lanroro.example/download/");
+                    Process.Start(ConfigParameters.DOWNLOAD_URL);
                 }
             }
             else
             {
-                MessageBox.Show(string.Format("Congratulations, you have the latest version of Lanroro (v{0}r{1}).", 0, 12));
+                MessageBox.Show(string.Format("Congratulations, you have the latest version of Lanroro (v{0}r{1}).", CurrentVersionAndRelease.VERSION, CurrentVersionAndRelease.RELEASE));
             }
         }
     }
