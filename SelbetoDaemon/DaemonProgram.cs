@@ -2,6 +2,7 @@ namespace SelbetoDaemon
 {
     using System;
     using System.Collections.Generic;
+    using System.IO;
     using System.Linq;
     using System.Net;
     using System.Windows.Forms;
@@ -57,16 +58,16 @@ namespace SelbetoDaemon
             // including the databases and logs, is separate for each Windows account.
             this._roamingFolder = Environment.GetFolderPath(
                 Environment.SpecialFolder.ApplicationData);
-            this._lanroroFolder = System.IO.Path.Combine(
+            this._lanroroFolder = Path.Combine(
                 this._roamingFolder, ConfigParameters.PROGRAM_NAME);
-            this._logFolderPath = System.IO.Path.Combine(
+            this._logFolderPath = Path.Combine(
                 this._lanroroFolder, ConfigParameters.LOG_FOLDER_NAME);
 
             // The crash reporter below is given this folder, so it has to exist before the
             // reporter is built; the log folder is not created here.
-            if (!System.IO.Directory.Exists(this._lanroroFolder))
+            if (!Directory.Exists(this._lanroroFolder))
             {
-                System.IO.Directory.CreateDirectory(this._lanroroFolder);
+                Directory.CreateDirectory(this._lanroroFolder);
             }
 
             this._crm = new CrashReportingManager(
@@ -171,7 +172,7 @@ namespace SelbetoDaemon
         /// </summary>
         public void Dispose()
         {
-            ((IDisposable)this._crm).Dispose();
+            this._crm.Dispose();
             this._localWebSocketCommunication.Dispose();
             this._localWebSocketCommunication = null;
             this._remoteServerManager.Dispose();
@@ -224,12 +225,12 @@ namespace SelbetoDaemon
             try
             {
                 /* LOGGING */
-                MultiLogger _logger = new
+                MultiLogger logger = new
                     MultiLogger(new List<ILogger> 
                     { 
                         new FileLogger(this._logFolderPath) 
                     });
-                _logger.Log(
+                logger.Log(
                     LoggerMessageTypes.Info,
                     "Lanroro Daemon running on "
                     + Environment.MachineName
@@ -243,7 +244,7 @@ namespace SelbetoDaemon
                     + " PORT = " + this._daemonPort
                     );
 
-                NamesManager _nm =
+                NamesManager namesManager =
                     new NamesManager();
 
                 // Persistence layer for local information
@@ -258,7 +259,7 @@ namespace SelbetoDaemon
                     this._localSetupPersistenceBackend,
                     this._lanroroFolder,
                     LocalDataDatabaseName,
-                    _logger);
+                    logger);
 
                 // Business and synchro persisters share this one backend, so both see the same
                 // user database file.
@@ -272,13 +273,13 @@ namespace SelbetoDaemon
                 var userDataSqlitePersister = new UserDataSqlitePersister(
                     this._userDataPersistenceBackend,
                     this._daemonParameters,
-                    _logger);
+                    logger);
 
                 // Sqlite wrapper for Synchro
                 var userSynchroSqlitePersister = new UserSynchroDataSqlitePersister(
                     this._userDataPersistenceBackend,
                     this._daemonParameters,
-                    _logger);
+                    logger);
 
                 /**************************************
                  * INITIALIZE SYNCHRO
@@ -286,7 +287,7 @@ namespace SelbetoDaemon
                 this._localSetupController = new LocalSetupController(
                     this._daemonParameters,
                     this._localSetupSqlitePersister,
-                    _logger,
+                    logger,
                     userDataSqlitePersister,
                     userSynchroSqlitePersister);
 
@@ -295,61 +296,61 @@ namespace SelbetoDaemon
                 var au = this._localSetupController.GetActiveUser();
                 this._crm.InspectPastCrash(au.Urn, au.Email);
 
-                var _rightsController = new RightsController(
+                var rightsController = new RightsController(
                     this._daemonParameters,
                     userDataSqlitePersister,
-                    _logger);
+                    logger);
 
-                var _themesController = new ThemesController(
+                var themesController = new ThemesController(
                     this._daemonParameters,
                     userDataSqlitePersister,
-                    _logger);
+                    logger);
 
-                var _containersController = new ContainersController(
+                var containersController = new ContainersController(
                      this._daemonParameters,
                      userDataSqlitePersister,
-                     _logger,
+                     logger,
                      this._fm);
 
-                var _entitiesController = new EntitiesController(
+                var entitiesController = new EntitiesController(
                     this._daemonParameters,
                     userDataSqlitePersister,
-                    _logger,
+                    logger,
                     this._fm);
 
-                var _fullServerSnapshotController = new FullServerSnapshotController(
+                var fullServerSnapshotController = new FullServerSnapshotController(
                     this._daemonParameters,
                     userDataSqlitePersister,
                     userSynchroSqlitePersister,
-                    _logger);
-                var _selbetosController = new SelbetosController(
+                    logger);
+                var selbetosController = new SelbetosController(
                     this._daemonParameters,
                     userDataSqlitePersister,
-                    _logger,
+                    logger,
                     this._fm);
 
-                var _structuresController = new StructuresController(
+                var structuresController = new StructuresController(
                     this._daemonParameters,
                     userDataSqlitePersister,
-                    _logger);
+                    logger);
 
-                var _resourcesController = new ResourcesController(
+                var resourcesController = new ResourcesController(
                     this._daemonParameters,
                     userDataSqlitePersister,
-                    _logger,
+                    logger,
                     this._fm);
 
-                var _usersController = new UsersController(
+                var usersController = new UsersController(
                     this._daemonParameters,
                     userDataSqlitePersister,
-                    _logger);
+                    logger);
 
-                var _userSynchroDataController = new UserSynchroDataController(
+                var userSynchroDataController = new UserSynchroDataController(
                     this._daemonParameters,
                     userDataSqlitePersister,
                     userSynchroSqlitePersister,
-                    _nm,
-                    _logger);
+                    namesManager,
+                    logger);
 
                 /*************************************
                  * NETWORKING
@@ -357,39 +358,38 @@ namespace SelbetoDaemon
                 this._remoteServerManager = new WebSocketRemoteServerManager(
                     this._daemonParameters.ServerHostname,
                     this._daemonParameters.ServerPort,
-                    _logger);
+                    logger);
 
                 // The remote hub is built before the local hub because the local hub receives it
                 // through its RemoteHub property.
-                IRemoteHub _remoteHub = null;
-                _remoteHub = new RemoteHub(
+                IRemoteHub remoteHub = new RemoteHub(
                     this._localSetupController,
                     userDataSqlitePersister,
                     userSynchroSqlitePersister,
-                    _nm,
+                    namesManager,
                     this._remoteServerManager,
                     this._daemonParameters,
-                    _rightsController,
-                    _themesController,
-                    _containersController,
-                    _entitiesController,
-                    _selbetosController,
-                    _structuresController,
-                    _resourcesController,
-                    _usersController,
-                    _userSynchroDataController,
-                    _fullServerSnapshotController);
+                    rightsController,
+                    themesController,
+                    containersController,
+                    entitiesController,
+                    selbetosController,
+                    structuresController,
+                    resourcesController,
+                    usersController,
+                    userSynchroDataController,
+                    fullServerSnapshotController);
 
-                ((ILoggerConsumer)_remoteHub).Logger = _logger;
-                ((ILoggerConsumer)_remoteHub).FullLog = this._fullLog;
+                ((ILoggerConsumer)remoteHub).Logger = logger;
+                ((ILoggerConsumer)remoteHub).FullLog = this._fullLog;
 
                 this._localWebSocketCommunication = new LocalWebSocketCommunication(
                         this._daemonParameters.LocalTcpSocketPort,
-                        _logger);
+                        logger);
 
                 // The local socket object is passed twice, filling two separate parameters of
                 // LocalHub.
-                ILocalHub _localHub = new LocalHub(
+                ILocalHub localHub = new LocalHub(
                     this._fm,
                     this._localSetupController,
                     userDataSqlitePersister,
@@ -398,26 +398,26 @@ namespace SelbetoDaemon
                     this._localWebSocketCommunication,
                     this._localWebSocketCommunication,
                     /* Controllers */
-                    _rightsController,
-                    _themesController,
-                    _containersController,
-                    _entitiesController,
-                    _selbetosController,
-                    _structuresController,
-                    _resourcesController,
-                    _usersController,
-                    _userSynchroDataController,
-                    _fullServerSnapshotController)
+                    rightsController,
+                    themesController,
+                    containersController,
+                    entitiesController,
+                    selbetosController,
+                    structuresController,
+                    resourcesController,
+                    usersController,
+                    userSynchroDataController,
+                    fullServerSnapshotController)
                 {
-                    RemoteHub = _remoteHub
+                    RemoteHub = remoteHub
                 };
 
-                ((ILoggerConsumer)_localHub).Logger = _logger;
-                ((ILoggerConsumer)_localHub).FullLog = this._fullLog;
+                ((ILoggerConsumer)localHub).Logger = logger;
+                ((ILoggerConsumer)localHub).FullLog = this._fullLog;
 
                 // Starting the local hub comes last so that the dashboard cannot connect before
                 // every controller and both hubs are wired.
-                _localHub.Start();
+                localHub.Start();
             }
             catch (Exception ex)
             {

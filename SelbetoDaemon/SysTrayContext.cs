@@ -1,6 +1,7 @@
 namespace SelbetoDaemon
 {
     using System;
+    using System.ComponentModel;
     using System.Diagnostics;
     using System.Linq;
     using System.Net.Http;
@@ -10,7 +11,7 @@ namespace SelbetoDaemon
 
     public class SysTrayContext : ApplicationContext
     {
-        private readonly System.ComponentModel.Container _components;
+        private readonly Container _components;
         private readonly NotifyIcon _notifyIcon;
         private readonly DaemonProgram _dp;
 
@@ -18,7 +19,7 @@ namespace SelbetoDaemon
         {
             this._dp = dp;
 
-            this._components = new System.ComponentModel.Container();
+            this._components = new Container();
 
             // This placeholder menu exists only so the Opening event can be subscribed; its items
             // are rebuilt every time it opens.
@@ -31,7 +32,7 @@ namespace SelbetoDaemon
             };
 
             this._notifyIcon.DoubleClick += new EventHandler(Program.StartApplication);
-            this._notifyIcon.ContextMenuStrip.Opening += new System.ComponentModel.CancelEventHandler(ContextMenuOpening);
+            this._notifyIcon.ContextMenuStrip.Opening += new CancelEventHandler(ContextMenuOpening);
 
             Application.ApplicationExit += OnDaemonExit;
         }
@@ -62,7 +63,7 @@ namespace SelbetoDaemon
             this._dp.ReStart();
         }
 
-        private void ContextMenuOpening(object sender, System.ComponentModel.CancelEventArgs e)
+        private void ContextMenuOpening(object sender, CancelEventArgs e)
         {
             e.Cancel = false;
             // Items are cleared first so that repeated openings do not pile up duplicate entries;
