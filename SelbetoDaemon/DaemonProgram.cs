@@ -293,8 +293,8 @@ namespace SelbetoDaemon
 
                 // Last session's crash is checked only once the setup controller can name the
                 // active user, so the report carries their urn and email.
-                var au = this._localSetupController.GetActiveUser();
-                this._crm.InspectPastCrash(au.Urn, au.Email);
+                var activeUser = this._localSetupController.GetActiveUser();
+                this._crm.InspectPastCrash(activeUser.Urn, activeUser.Email);
 
                 var rightsController = new RightsController(
                     this._daemonParameters,
