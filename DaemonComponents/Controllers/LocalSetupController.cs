@@ -89,9 +89,9 @@ namespace DaemonComponents.Controllers
                 try
                 {
                     // activate user
-                    ITransaction transaction2 = PersistenceBackend.MakeTransaction();
-                    _localSetupPersister.SetActiveUser(localUser.Urn, transaction2);
-                    transaction2.Execute();
+                    ITransaction activationTransaction = PersistenceBackend.MakeTransaction();
+                    _localSetupPersister.SetActiveUser(localUser.Urn, activationTransaction);
+                    activationTransaction.Execute();
                     localUser = GetActiveUser();
                 }
                 catch (Exception exc)
